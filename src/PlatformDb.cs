@@ -1,5 +1,6 @@
 using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
+using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Platform;
 

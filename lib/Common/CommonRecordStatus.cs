@@ -1,0 +1,7 @@
+namespace TorroZo.Common;
+
+public enum CommonRecordStatus
+{
+    Active,
+    Inactive
+}

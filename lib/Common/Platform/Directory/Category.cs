@@ -1,0 +1,27 @@
+namespace TorroZo.Common.Platform.Directory;
+
+/// <summary>
+/// A node of a merchant's category tree. Ancestors holds the ids from the root down to the parent,
+/// so a whole subtree is found by one id; CategoryData carries what the kind of category adds.
+/// </summary>
+public class Category<T> where T : CategoryData
+{
+    public DbObjectId Id { get; set; }
+
+    public DbObjectId? OwnerMerchantId { get; set; }
+
+    public string? Purpose { get; set; }
+
+    public int SortOrder { get; set; }
+
+    public DbObjectId? ParentId { get; set; }
+
+    public DbObjectId[]? Ancestors { get; set; }
+
+    public T? CategoryData { get; set; }
+}
+
+/// <summary>The base of the data that a kind of category carries.</summary>
+public class CategoryData
+{
+}

@@ -1,0 +1,20 @@
+using TorroZo.Common;
+
+namespace TorroZo.Common.Platform.Directory;
+
+public class Country
+{
+    public DbObjectId Id { get; set; }
+
+    public string Name { get; set; } = "";
+
+    public CommonRecordStatus Status { get; set; }
+}
+
+public class CountryQuery : EntityQuery
+{
+}
+
+public class CountryCollection : EntityCollection<Country>
+{
+}

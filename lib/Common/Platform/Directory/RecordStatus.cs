@@ -1,0 +1,7 @@
+namespace TorroZo.Common.Platform.Directory;
+
+public enum RecordStatus
+{
+    Active,
+    Inactive
+}

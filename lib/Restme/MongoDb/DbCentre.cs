@@ -1,0 +1,16 @@
+using TorroZo.Common.Infrastructure;
+using TorroZo.Common.Platform.Directory;
+
+namespace TorroZo.Restme.MongoDb;
+
+/// <summary>The platform database's named sets of entities, each a query over its own collection.</summary>
+public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
+{
+    public IMongoQuery<Address> Addresses => GetQuery<Address>();
+
+    public IMongoQuery<Country> Countries => GetQuery<Country>();
+
+    public IMongoQuery<Currency> Currencies => GetQuery<Currency>();
+
+    public IMongoQuery<Language> Languages => GetQuery<Language>();
+}

@@ -1,0 +1,62 @@
+using System.Linq.Expressions;
+using MongoDB.Driver;
+using TorroZo.Common;
+
+namespace TorroZo.Restme.MongoDb;
+
+/// <summary>
+/// A query over one collection, built up with Where, OrderBy, Skip and Take and run on the server
+/// by its terminal calls. Every call that narrows or orders returns a new query.
+/// </summary>
+public interface IMongoQuery<T>
+{
+    IMongoCollection<T> Collection { get; }
+
+    IMongoQuery<T> Where(Expression<Func<T, bool>> predicate);
+
+    IMongoQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector);
+
+    IMongoQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
+
+    /// <summary>A further sort key, after those given before it.</summary>
+    IMongoQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector);
+
+    IMongoQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
+
+    IMongoQuery<T> Skip(int count);
+
+    IMongoQuery<T> Take(int count);
+
+    Task<List<T>> ToListAsync();
+
+    /// <summary>The first match, or null.</summary>
+    Task<T?> FetchAsync();
+
+    /// <summary>
+    /// The matches as a collection; with expectTotalCount it also counts every match, ignoring
+    /// Skip and Take, into TotalRecordsCount.
+    /// </summary>
+    Task<TCollection> FetchAsync<TItem, TCollection>(bool expectTotalCount = false)
+        where TCollection : EntityCollection<TItem>, new();
+
+    Task<T?> FirstOrDefaultAsync();
+
+    Task<bool> AnyAsync();
+
+    Task<long> CountAsync();
+
+    /// <summary>The driver's LINQ over the whole collection, narrowed by this query's Where filters.</summary>
+    IQueryable<T> AsQueryable();
+
+    Task InsertAsync(T entity);
+
+    /// <summary>Applies the update that the builder gives to every match.</summary>
+    Task<UpdateResult> UpdateAsync(Func<UpdateDefinitionBuilder<T>, UpdateDefinition<T>> update);
+
+    Task<DeleteResult> DeleteAsync();
+
+    Task<DeleteResult> DeleteManyAsync();
+
+    /// <summary>Replaces the stored document that has the entity's id; with upsert, inserts it when none has.</summary>
+    Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false);
+}

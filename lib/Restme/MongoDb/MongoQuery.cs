@@ -1,0 +1,98 @@
+using System.Linq.Expressions;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using MongoDB.Driver.Linq;
+using TorroZo.Common;
+
+namespace TorroZo.Restme.MongoDb;
+
+/// <summary>
+/// Runs an IMongoQuery through the driver: Where expressions become one filter, OrderBy keys a
+/// sort, Skip and Take the find's skip and limit.
+/// </summary>
+public class MongoQuery<T>(
+    IMongoCollection<T> collection,
+    FilterDefinition<T>? filter = null,
+    SortDefinition<T>? sort = null,
+    int? skip = null,
+    int? limit = null) : IMongoQuery<T>
+{
+    public IMongoCollection<T> Collection { get; } = collection;
+
+    private FilterDefinition<T> Filter => filter ?? Builders<T>.Filter.Empty;
+
+    private SortDefinition<T> Sort => sort ?? new BsonDocument();
+
+    public IMongoQuery<T> Where(Expression<Func<T, bool>> predicate)
+    {
+        var condition = Builders<T>.Filter.Where(predicate);
+        return new MongoQuery<T>(Collection, filter == null ? condition : filter & condition, sort, skip, limit);
+    }
+
+    public IMongoQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Ascending(Field(keySelector)), skip, limit);
+
+    public IMongoQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Descending(Field(keySelector)), skip, limit);
+
+    public IMongoQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Ascending(Field(keySelector))), skip, limit);
+
+    public IMongoQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Descending(Field(keySelector))), skip, limit);
+
+    public IMongoQuery<T> Skip(int count) => new MongoQuery<T>(Collection, filter, sort, count, limit);
+
+    public IMongoQuery<T> Take(int count) => new MongoQuery<T>(Collection, filter, sort, skip, count);
+
+    public Task<List<T>> ToListAsync() => Find().ToListAsync();
+
+    public async Task<T?> FetchAsync() => await FirstOrDefaultAsync();
+
+    public async Task<TCollection> FetchAsync<TItem, TCollection>(bool expectTotalCount = false)
+        where TCollection : EntityCollection<TItem>, new()
+    {
+        var result = new TCollection();
+        result.AddRange((await ToListAsync()).Cast<TItem>());
+        if (expectTotalCount)
+            result.TotalRecordsCount = (int)await Collection.CountDocumentsAsync(Filter);
+        return result;
+    }
+
+    public async Task<T?> FirstOrDefaultAsync() => await Find().Limit(1).FirstOrDefaultAsync();
+
+    public Task<bool> AnyAsync() => Find().Limit(1).AnyAsync();
+
+    public Task<long> CountAsync()
+        => Collection.CountDocumentsAsync(Filter, new CountOptions { Skip = skip, Limit = limit });
+
+    public IQueryable<T> AsQueryable()
+        => filter == null ? Collection.AsQueryable() : Collection.AsQueryable().Where(_ => filter.Inject());
+
+    public Task InsertAsync(T entity) => Collection.InsertOneAsync(entity);
+
+    public Task<UpdateResult> UpdateAsync(Func<UpdateDefinitionBuilder<T>, UpdateDefinition<T>> update)
+        => Collection.UpdateManyAsync(Filter, update(Builders<T>.Update));
+
+    public Task<DeleteResult> DeleteAsync() => Collection.DeleteManyAsync(Filter);
+
+    public Task<DeleteResult> DeleteManyAsync() => DeleteAsync();
+
+    public Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false)
+    {
+        var id = entity.ToBsonDocument()["_id"];
+        return Collection.ReplaceOneAsync(new BsonDocument("_id", id), entity, new ReplaceOptions { IsUpsert = upsert });
+    }
+
+    private IFindFluent<T, T> Find()
+    {
+        var find = Collection.Find(Filter);
+        if (sort != null) find = find.Sort(sort);
+        if (skip != null) find = find.Skip(skip);
+        if (limit != null) find = find.Limit(limit);
+        return find;
+    }
+
+    private static FieldDefinition<T> Field<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new ExpressionFieldDefinition<T>(keySelector);
+}
