@@ -6,7 +6,7 @@ namespace TorroZo.Data.Platform
     /// <summary>
     /// Pure persistence boundary for <see cref="ShippingZone"/>: CRUD only.
     /// </summary>
-    public interface IShippingZoneRepository
+    public partial interface IShippingZoneRepository
     {
         Task<ShippingZone?> GetByIdAsync(string id);
 
@@ -14,7 +14,7 @@ namespace TorroZo.Data.Platform
         /// Tenant scoping is left to the implementation; a null isActive returns zones of both
         /// states.
         /// </summary>
-        Task<System.Collections.Generic.List<ShippingZone>> ListAsync(bool? isActive = null);
+        Task<global::System.Collections.Generic.List<ShippingZone>> ListAsync(bool? isActive = null);
 
         Task<ShippingZone> CreateAsync(ShippingZone zone);
 

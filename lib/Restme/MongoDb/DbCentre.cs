@@ -13,4 +13,7 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
     public IMongoQuery<Currency> Currencies => GetQuery<Currency>();
 
     public IMongoQuery<Language> Languages => GetQuery<Language>();
+
+    // Shipping (issue 6)
+    public IMongoQuery<TorroZo.Biz.Shipping.ShippingMethod> ShippingMethods => GetQuery<TorroZo.Biz.Shipping.ShippingMethod>();
 }

@@ -16,7 +16,7 @@ namespace TorroZo.Data.Platform.Biz.Shipping
     /// Idempotency for carrier webhook deliveries. Collection:
     /// <c>shipping_webhook_processed</c>. One row per <c>(carrierCode, signatureId)</c> pair.
     /// </summary>
-    public class ShippingWebhookSignatureRepository : PlatformDbRepository<PlatformDb>, IShippingWebhookSignatureRepository, IScopedService, IOEliteService
+    public class ShippingWebhookSignatureRepository : PlatformDbRepository<PlatformDb>, IShippingWebhookSignatureRepository, TorroZo.Data.Platform.IShippingWebhookSignatureRepository, IScopedService, IOEliteService
     {
         public ShippingWebhookSignatureRepository(PlatformDb dbCentre, IAppConfig appConfig)
             : base(dbCentre, appConfig)
