@@ -48,8 +48,11 @@ namespace TorroZo.Data.Platform.Biz.Shipping
             if (entry.ExpiresAt <= entry.CachedAt)
                 entry.ExpiresAt = entry.CachedAt.AddMinutes(5);
             var filter = Builders<ShippingRateCacheEntry>.Filter.Eq(e => e.CacheKey, entry.CacheKey);
-            // Upsert by CacheKey keeps one entry per key; a replaced entry takes the new Id only
-            // when the stored one matches.
+            // Upsert by CacheKey keeps one entry per key; a replaced entry keeps the stored Id, as
+            // the server refuses a replacement that changes _id.
+            var stored = await Collection.Find(filter).FirstOrDefaultAsync();
+            if (stored != null)
+                entry.Id = stored.Id;
             await Collection.ReplaceOneAsync(filter, entry, new ReplaceOptions { IsUpsert = true });
             return entry;
         }

@@ -78,12 +78,11 @@ namespace TorroZo.Data.Platform.Biz.Shipping
             {
                 zone.Id = DbObjectId.NewId();
             }
-            // A zone created without a tenant id and with no current tenant gets an empty
-            // TenantId, but ApplyTenantScope looks up "__no_tenant__", so that zone cannot be
-            // found, updated or deleted afterwards.
+            // A zone created without a tenant id takes the current tenant, or with none the
+            // "__no_tenant__" partition that ApplyTenantScope reads.
             if (string.IsNullOrEmpty(zone.TenantId))
             {
-                zone.TenantId = CurrentTenantId ?? string.Empty;
+                zone.TenantId = string.IsNullOrEmpty(CurrentTenantId) ? "__no_tenant__" : CurrentTenantId;
             }
             await Collection.InsertOneAsync(zone);
             return zone;
