@@ -13,4 +13,15 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
     public IMongoQuery<Currency> Currencies => GetQuery<Currency>();
 
     public IMongoQuery<Language> Languages => GetQuery<Language>();
+
+    // Product feeds
+    public IMongoQuery<Common.Platform.ProductFeeds.ProductFeed> ProductFeeds => GetQuery<Common.Platform.ProductFeeds.ProductFeed>();
+
+    public IMongoQuery<Common.Platform.ProductFeeds.MerchantProductFeed> MerchantProductFeeds => GetQuery<Common.Platform.ProductFeeds.MerchantProductFeed>();
+
+    public IMongoQuery<Common.Platform.ProductFeeds.ProductFeedProduct> ProductFeedProducts => GetQuery<Common.Platform.ProductFeeds.ProductFeedProduct>();
+
+    public IMongoQuery<Common.Platform.ProductFeeds.ProductFeedSync> ProductFeedSyncs => GetQuery<Common.Platform.ProductFeeds.ProductFeedSync>();
+
+    public IMongoQuery<Data.Platform.ProductFeeds.Taxonomy.PlatformTaxonomyData> PlatformTaxonomies => GetQuery<Data.Platform.ProductFeeds.Taxonomy.PlatformTaxonomyData>();
 }

@@ -1,4 +1,5 @@
 using TorroZo.Common.Platform.ProductFeeds;
+using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Platform.ProductFeeds.Taxonomy;
 
