@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.ProductFeeds;
 using TorroZo.Data.Platform.ProductFeeds.Taxonomy;
@@ -50,18 +51,19 @@ public class PlatformTaxonomyRepository : PlatformDbRepository, IPlatformTaxonom
     {
         try
         {
+            await EnsureIndexesAsync();
             var taxonomyData = MapFromProductFeedTaxonomy(taxonomy);
             
             // Check if taxonomy exists and update or insert
             var existing = await DbCentre.PlatformTaxonomies
-                .Where(t => t.Platform == taxonomy.Platform)
+                .Where(t => t.Platform == taxonomy.Platform && t.TaxonomyVersion == taxonomy.TaxonomyVersion)
                 .FirstOrDefaultAsync();
 
             if (existing != null)
             {
                 // The fresh id made by the mapper is overwritten with the stored document's id, so
                 // the replace targets that document instead of adding a second one for the same
-                // platform.
+                // platform and version; another version is inserted, so the history is kept.
                 taxonomyData.Id = existing.Id;
                 await DbCentre.PlatformTaxonomies.ReplaceAsync(taxonomyData, false);
             }
@@ -100,6 +102,26 @@ public class PlatformTaxonomyRepository : PlatformDbRepository, IPlatformTaxonom
             logger.LogError(ex, "Error getting taxonomy history for platform: {Platform}", platform);
             throw;
         }
+    }
+
+    /// <summary>
+    /// Creates the indexes that DbSchema names, on its fields; an index already there is kept.
+    /// </summary>
+    private async Task EnsureIndexesAsync()
+    {
+        var keys = Builders<PlatformTaxonomyData>.IndexKeys;
+        await DbCentre.GetCollection<PlatformTaxonomyData>(DbSchema.PlatformTaxonomies.Name).Indexes.CreateManyAsync(new[]
+        {
+            new CreateIndexModel<PlatformTaxonomyData>(keys.Ascending(DbSchema.PlatformTaxonomies.Fields.Platform),
+                new CreateIndexOptions { Name = DbSchema.PlatformTaxonomies.Indexes.PlatformIndex }),
+            new CreateIndexModel<PlatformTaxonomyData>(keys.Ascending(DbSchema.PlatformTaxonomies.Fields.Platform)
+                    .Ascending(DbSchema.PlatformTaxonomies.Fields.TaxonomyVersion),
+                new CreateIndexOptions { Name = DbSchema.PlatformTaxonomies.Indexes.PlatformVersionIndex }),
+            new CreateIndexModel<PlatformTaxonomyData>(keys.Text(DbSchema.PlatformTaxonomies.Fields.SearchKeywords),
+                new CreateIndexOptions { Name = DbSchema.PlatformTaxonomies.Indexes.SearchKeywordsIndex }),
+            new CreateIndexModel<PlatformTaxonomyData>(keys.Descending(DbSchema.PlatformTaxonomies.Fields.LastUpdatedUtc),
+                new CreateIndexOptions { Name = DbSchema.PlatformTaxonomies.Indexes.LastUpdatedIndex })
+        });
     }
 
     /// <summary>
