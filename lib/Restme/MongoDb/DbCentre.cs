@@ -14,7 +14,7 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
 
     public IMongoQuery<Language> Languages => GetQuery<Language>();
 
-    // Product feeds
+    // Product feeds (issue 10)
     public IMongoQuery<Common.Platform.ProductFeeds.ProductFeed> ProductFeeds => GetQuery<Common.Platform.ProductFeeds.ProductFeed>();
 
     public IMongoQuery<Common.Platform.ProductFeeds.MerchantProductFeed> MerchantProductFeeds => GetQuery<Common.Platform.ProductFeeds.MerchantProductFeed>();
