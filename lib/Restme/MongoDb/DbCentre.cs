@@ -16,4 +16,15 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
 
     // Shipping (issue 6)
     public IMongoQuery<TorroZo.Biz.Shipping.ShippingMethod> ShippingMethods => GetQuery<TorroZo.Biz.Shipping.ShippingMethod>();
+
+    // Product feeds (issue 10)
+    public IMongoQuery<Common.Platform.ProductFeeds.ProductFeed> ProductFeeds => GetQuery<Common.Platform.ProductFeeds.ProductFeed>();
+
+    public IMongoQuery<Common.Platform.ProductFeeds.MerchantProductFeed> MerchantProductFeeds => GetQuery<Common.Platform.ProductFeeds.MerchantProductFeed>();
+
+    public IMongoQuery<Common.Platform.ProductFeeds.ProductFeedProduct> ProductFeedProducts => GetQuery<Common.Platform.ProductFeeds.ProductFeedProduct>();
+
+    public IMongoQuery<Common.Platform.ProductFeeds.ProductFeedSync> ProductFeedSyncs => GetQuery<Common.Platform.ProductFeeds.ProductFeedSync>();
+
+    public IMongoQuery<Data.Platform.ProductFeeds.Taxonomy.PlatformTaxonomyData> PlatformTaxonomies => GetQuery<Data.Platform.ProductFeeds.Taxonomy.PlatformTaxonomyData>();
 }
