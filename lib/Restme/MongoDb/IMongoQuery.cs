@@ -14,18 +14,23 @@ public interface IMongoQuery<T>
 
     IMongoQuery<T> Where(Expression<Func<T, bool>> predicate);
 
-    IMongoQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector);
+    IMongoListQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector);
 
-    IMongoQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
+    IMongoListQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
 
     /// <summary>A further sort key, after those given before it.</summary>
-    IMongoQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector);
+    IMongoListQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector);
 
-    IMongoQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
+    IMongoListQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
 
     IMongoQuery<T> Skip(int count);
 
     IMongoQuery<T> Take(int count);
+
+    // Marketing (issue 7): the driver's names for a sort and a limit.
+    IMongoListQuery<T> SortByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
+
+    IMongoListQuery<T> Limit(int count);
 
     Task<List<T>> ToListAsync();
 
@@ -59,4 +64,13 @@ public interface IMongoQuery<T>
 
     /// <summary>Replaces the stored document that has the entity's id; with upsert, inserts it when none has.</summary>
     Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false);
+}
+
+/// <summary>
+/// A query that OrderBy, ThenBy, SortByDescending or Limit gave: its FetchAsync() returns every
+/// match as a list, where an unsorted query's returns the first match.
+/// </summary>
+public interface IMongoListQuery<T> : IMongoQuery<T>
+{
+    new Task<List<T>> FetchAsync();
 }

@@ -29,21 +29,26 @@ public class MongoQuery<T>(
         return new MongoQuery<T>(Collection, filter == null ? condition : filter & condition, sort, skip, limit);
     }
 
-    public IMongoQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Ascending(Field(keySelector)), skip, limit);
+    public IMongoListQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Ascending(Field(keySelector)), skip, limit);
 
-    public IMongoQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Descending(Field(keySelector)), skip, limit);
+    public IMongoListQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Descending(Field(keySelector)), skip, limit);
 
-    public IMongoQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Ascending(Field(keySelector))), skip, limit);
+    public IMongoListQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Ascending(Field(keySelector))), skip, limit);
 
-    public IMongoQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Descending(Field(keySelector))), skip, limit);
+    public IMongoListQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Descending(Field(keySelector))), skip, limit);
 
     public IMongoQuery<T> Skip(int count) => new MongoQuery<T>(Collection, filter, sort, count, limit);
 
     public IMongoQuery<T> Take(int count) => new MongoQuery<T>(Collection, filter, sort, skip, count);
+
+    // Marketing (issue 7)
+    public IMongoListQuery<T> SortByDescending<TKey>(Expression<Func<T, TKey>> keySelector) => OrderByDescending(keySelector);
+
+    public IMongoListQuery<T> Limit(int count) => new MongoListQuery<T>(Collection, filter, sort, skip, count);
 
     public Task<List<T>> ToListAsync() => Find().ToListAsync();
 
@@ -95,4 +100,17 @@ public class MongoQuery<T>(
 
     private static FieldDefinition<T> Field<TKey>(Expression<Func<T, TKey>> keySelector)
         => new ExpressionFieldDefinition<T>(keySelector);
+}
+
+/// <summary>A sorted or limited query: FetchAsync() returns every match, in order.</summary>
+public class MongoListQuery<T>(
+    IMongoCollection<T> collection,
+    FilterDefinition<T>? filter = null,
+    SortDefinition<T>? sort = null,
+    int? skip = null,
+    int? limit = null) : MongoQuery<T>(collection, filter, sort, skip, limit), IMongoListQuery<T>
+{
+    public new Task<List<T>> FetchAsync() => ToListAsync();
+
+    Task<T?> IMongoQuery<T>.FetchAsync() => base.FetchAsync();
 }
