@@ -1,4 +1,5 @@
 using TorroZo.Common.Infrastructure;
+using TorroZo.Common.Platform.Biz.Campaigns;
 using TorroZo.Common.Platform.Directory;
 
 namespace TorroZo.Restme.MongoDb;
@@ -13,4 +14,11 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
     public IMongoQuery<Currency> Currencies => GetQuery<Currency>();
 
     public IMongoQuery<Language> Languages => GetQuery<Language>();
+
+    // Marketing, campaigns, subscriptions, communications (issue 7)
+    public IMongoQuery<ABTest> ABTests => GetQuery<ABTest>();
+
+    public IMongoQuery<Promotion> Promotions => GetQuery<Promotion>();
+
+    public IMongoQuery<PromotionUsage> PromotionUsages => GetQuery<PromotionUsage>();
 }

@@ -1,3 +1,4 @@
+using MongoDB.Driver;
 using TorroZo.Biz.Campaigns;
 using TorroZo.Restme.MongoDb;
 

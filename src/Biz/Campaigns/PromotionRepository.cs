@@ -2,7 +2,7 @@ using MongoDB.Bson;
 using TorroZo;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Biz.Campaigns;
-using TorroZo.Data.Platform.MongoDB;
+using MongoDB.Driver;
 using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Platform.Biz.Campaigns;
