@@ -1,5 +1,6 @@
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Biz.Campaigns;
+using TorroZo.Common.Platform.Biz.Marketing;
 using TorroZo.Common.Platform.Directory;
 
 namespace TorroZo.Restme.MongoDb;
@@ -21,4 +22,22 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
     public IMongoQuery<Promotion> Promotions => GetQuery<Promotion>();
 
     public IMongoQuery<PromotionUsage> PromotionUsages => GetQuery<PromotionUsage>();
+
+    public IMongoQuery<CampaignAnalytics> CampaignAnalytics => GetQuery<CampaignAnalytics>();
+
+    public IMongoQuery<CustomerSegment> CustomerSegments => GetQuery<CustomerSegment>();
+
+    public IMongoQuery<EmailTemplate> EmailTemplates => GetQuery<EmailTemplate>();
+
+    public IMongoQuery<LeadScore> LeadScores => GetQuery<LeadScore>();
+
+    public IMongoQuery<LeadScoringRule> LeadScoringRules => GetQuery<LeadScoringRule>();
+
+    public IMongoQuery<LeadNurturingCampaign> LeadNurturingCampaigns => GetQuery<LeadNurturingCampaign>();
+
+    public IMongoQuery<MarketingAutomation> MarketingAutomations => GetQuery<MarketingAutomation>();
+
+    public IMongoQuery<SocialMediaPost> SocialMediaPosts => GetQuery<SocialMediaPost>();
+
+    public IMongoQuery<SocialMediaAccount> SocialMediaAccounts => GetQuery<SocialMediaAccount>();
 }

@@ -1,7 +1,6 @@
 using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Biz.Marketing;
-using TorroZo.Data.Platform.Db;
 using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Platform.Biz.Marketing;
