@@ -1,6 +1,7 @@
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Biz.Campaigns;
 using TorroZo.Common.Platform.Biz.Marketing;
+using TorroZo.Common.Platform.Biz.Subscriptions;
 using TorroZo.Common.Platform.Directory;
 
 namespace TorroZo.Restme.MongoDb;
@@ -40,4 +41,10 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
     public IMongoQuery<SocialMediaPost> SocialMediaPosts => GetQuery<SocialMediaPost>();
 
     public IMongoQuery<SocialMediaAccount> SocialMediaAccounts => GetQuery<SocialMediaAccount>();
+
+    public IMongoQuery<Subscription> Subscriptions => GetQuery<Subscription>();
+
+    public IMongoQuery<SubscriptionBillingRecord> SubscriptionBillingHistory => GetQuery<SubscriptionBillingRecord>();
+
+    public IMongoQuery<SubscriptionChangeRequest> SubscriptionChangeRequests => GetQuery<SubscriptionChangeRequest>();
 }
