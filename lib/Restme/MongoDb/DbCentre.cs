@@ -2,6 +2,7 @@ using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Biz.Campaigns;
 using TorroZo.Common.Platform.Biz.Marketing;
 using TorroZo.Common.Platform.Biz.Subscriptions;
+using TorroZo.Common.Platform.Communications;
 using TorroZo.Common.Platform.Directory;
 
 namespace TorroZo.Restme.MongoDb;
@@ -47,4 +48,6 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
     public IMongoQuery<SubscriptionBillingRecord> SubscriptionBillingHistory => GetQuery<SubscriptionBillingRecord>();
 
     public IMongoQuery<SubscriptionChangeRequest> SubscriptionChangeRequests => GetQuery<SubscriptionChangeRequest>();
+
+    public IMongoQuery<EmailAccount> EmailAccounts => GetQuery<EmailAccount>();
 }
