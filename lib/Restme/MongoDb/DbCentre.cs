@@ -1,4 +1,8 @@
 using TorroZo.Common.Infrastructure;
+using TorroZo.Common.Platform.Biz.Campaigns;
+using TorroZo.Common.Platform.Biz.Marketing;
+using TorroZo.Common.Platform.Biz.Subscriptions;
+using TorroZo.Common.Platform.Communications;
 using TorroZo.Common.Platform.Directory;
 
 namespace TorroZo.Restme.MongoDb;
@@ -27,4 +31,37 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
     public IMongoQuery<Common.Platform.ProductFeeds.ProductFeedSync> ProductFeedSyncs => GetQuery<Common.Platform.ProductFeeds.ProductFeedSync>();
 
     public IMongoQuery<Data.Platform.ProductFeeds.Taxonomy.PlatformTaxonomyData> PlatformTaxonomies => GetQuery<Data.Platform.ProductFeeds.Taxonomy.PlatformTaxonomyData>();
+
+    // Marketing, campaigns, subscriptions, communications (issue 7)
+    public IMongoQuery<ABTest> ABTests => GetQuery<ABTest>();
+
+    public IMongoQuery<Promotion> Promotions => GetQuery<Promotion>();
+
+    public IMongoQuery<PromotionUsage> PromotionUsages => GetQuery<PromotionUsage>();
+
+    public IMongoQuery<CampaignAnalytics> CampaignAnalytics => GetQuery<CampaignAnalytics>();
+
+    public IMongoQuery<CustomerSegment> CustomerSegments => GetQuery<CustomerSegment>();
+
+    public IMongoQuery<EmailTemplate> EmailTemplates => GetQuery<EmailTemplate>();
+
+    public IMongoQuery<LeadScore> LeadScores => GetQuery<LeadScore>();
+
+    public IMongoQuery<LeadScoringRule> LeadScoringRules => GetQuery<LeadScoringRule>();
+
+    public IMongoQuery<LeadNurturingCampaign> LeadNurturingCampaigns => GetQuery<LeadNurturingCampaign>();
+
+    public IMongoQuery<MarketingAutomation> MarketingAutomations => GetQuery<MarketingAutomation>();
+
+    public IMongoQuery<SocialMediaPost> SocialMediaPosts => GetQuery<SocialMediaPost>();
+
+    public IMongoQuery<SocialMediaAccount> SocialMediaAccounts => GetQuery<SocialMediaAccount>();
+
+    public IMongoQuery<Subscription> Subscriptions => GetQuery<Subscription>();
+
+    public IMongoQuery<SubscriptionBillingRecord> SubscriptionBillingHistory => GetQuery<SubscriptionBillingRecord>();
+
+    public IMongoQuery<SubscriptionChangeRequest> SubscriptionChangeRequests => GetQuery<SubscriptionChangeRequest>();
+
+    public IMongoQuery<EmailAccount> EmailAccounts => GetQuery<EmailAccount>();
 }
