@@ -213,8 +213,8 @@ public class MerchantRepository : PlatformDbRepository
         var response = new MerchantCollection();
         response.AddRange(merchants);
 
-        // Get total count for pagination
-        var countQuery = DbCentre.Merchants;
+        // Get total count for pagination: every filter above, without Skip and Take
+        var countQuery = filteredMerchants;
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
             var searchTerm = query.Search.ToLower();

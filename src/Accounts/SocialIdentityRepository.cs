@@ -53,7 +53,7 @@ public class SocialIdentityRepository : PlatformDbRepository
     {
         // Upsert: inserts when no document has this Id, otherwise replaces the whole stored
         // document, so fields left unset on the object are overwritten.
-        await DbCentre.SocialIdentities.ReplaceAsync(socialIdentity, isUpsert: true);
+        await DbCentre.SocialIdentities.ReplaceAsync(socialIdentity, upsert: true);
         return socialIdentity;
     }
 

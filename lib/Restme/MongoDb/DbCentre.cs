@@ -13,4 +13,21 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
     public IMongoQuery<Currency> Currencies => GetQuery<Currency>();
 
     public IMongoQuery<Language> Languages => GetQuery<Language>();
+
+    // Accounts (issue 3)
+    public IMongoQuery<TorroZo.Common.Platform.Security.AuthCredentials> AuthCredentials
+        => GetQuery<TorroZo.Common.Platform.Security.AuthCredentials>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Accounts.Contact> Contacts => GetQuery<TorroZo.Common.Platform.Accounts.Contact>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Customers.Customer> Customers
+        => GetQuery<TorroZo.Common.Platform.Biz.Customers.Customer>();
+
+    public IMongoQuery<Tag<TorroZo.Common.Platform.Biz.Customers.CustomerGroupData>> CustomerGroups
+        => GetQuery<Tag<TorroZo.Common.Platform.Biz.Customers.CustomerGroupData>>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Accounts.Merchant> Merchants => GetQuery<TorroZo.Common.Platform.Accounts.Merchant>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Accounts.SocialIdentity> SocialIdentities
+        => GetQuery<TorroZo.Common.Platform.Accounts.SocialIdentity>();
 }

@@ -59,4 +59,11 @@ public interface IMongoQuery<T>
 
     /// <summary>Replaces the stored document that has the entity's id; with upsert, inserts it when none has.</summary>
     Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false);
+
+    // Accounts (issue 3)
+    /// <summary>The first document that matches both this query and the filter, or null.</summary>
+    Task<T?> FirstOrDefaultAsync(FilterDefinition<T> filter);
+
+    /// <summary>Sets one field to the value on every match.</summary>
+    Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value);
 }

@@ -38,7 +38,9 @@ public class MongoDbCentre
 
     public static string CollectionName(Type type)
     {
-        var attribute = type.GetCustomAttribute<DbCollectionAttribute>();
+        var attribute = type.GetCustomAttribute<DbCollectionAttribute>()
+            // A generic entity (Tag<CustomerGroupData>) is kept where its type argument's [DbCollection] says.
+            ?? type.GetGenericArguments().Select(a => a.GetCustomAttribute<DbCollectionAttribute>()).FirstOrDefault(a => a != null);
         if (attribute != null) return attribute.Name;
         var name = Regex.Replace(type.Name.Split('`')[0], "(?<=[a-z0-9])([A-Z])", "_$1").ToLowerInvariant();
         if (Regex.IsMatch(name, "[^aeiou]y$")) return name[..^1] + "ies";

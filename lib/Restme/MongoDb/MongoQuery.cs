@@ -84,6 +84,13 @@ public class MongoQuery<T>(
         return Collection.ReplaceOneAsync(new BsonDocument("_id", id), entity, new ReplaceOptions { IsUpsert = upsert });
     }
 
+    // Accounts (issue 3)
+    public async Task<T?> FirstOrDefaultAsync(FilterDefinition<T> filter)
+        => await Collection.Find(Filter & filter).Sort(Sort).Skip(skip).Limit(1).FirstOrDefaultAsync();
+
+    public Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value)
+        => UpdateAsync(update => update.Set(field, value));
+
     private IFindFluent<T, T> Find()
     {
         var find = Collection.Find(Filter);
