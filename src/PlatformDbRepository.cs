@@ -12,4 +12,9 @@ public class PlatformDbRepository : DataRepository<PlatformDb>
     public PlatformDbRepository(PlatformDb dbCentre, IAppConfig appConfig) : base(dbCentre, appConfig)
     {
     }
+
+    /// <summary>For a repository built from the configuration alone: it opens its own PlatformDb.</summary>
+    public PlatformDbRepository(TorroZo.Common.Platform.Global.PlatformAppConfig appConfig) : this(new PlatformDb(appConfig), appConfig)
+    {
+    }
 }

@@ -1,5 +1,5 @@
 using MongoDB.Driver;
-using TorroZo.Common.Platform.Core.Accounts;
+using TorroZo.Common.Platform.Accounts;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Common.Platform.Security;
 using TorroZo.Restme.MongoDb;

@@ -1,7 +1,7 @@
 namespace TorroZo.Data.Platform.Core.Accounts;
 using MongoDB.Driver;
 using Common.Platform.Global;
-using Common.Platform.Core.Accounts;
+using Common.Platform.Accounts;
 using Restme.MongoDb;
 
 /// <summary>

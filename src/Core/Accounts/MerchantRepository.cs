@@ -1,7 +1,6 @@
-using TorroZo.Common.Platform.Core.Accounts;
+using TorroZo.Common.Platform.Accounts;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Restme.MongoDb;
-using TorroZo.Restme.MongoDb.IO;
 
 namespace TorroZo.Data.Platform.Core.Accounts;
 
@@ -149,8 +148,8 @@ public class MerchantRepository : PlatformDbRepository
         var collection = new MerchantCollection();
         collection.AddRange(merchants);
 
-        // Get total count
-        var countQuery = DbCentre.Merchants;
+        // Get total count: every filter above, without Skip and Take
+        var countQuery = merchantQuery;
 
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
@@ -166,7 +165,7 @@ public class MerchantRepository : PlatformDbRepository
 
         var totalCount = await countQuery.CountAsync();
 
-        // The count is narrowed only by the search text and the status filter.
+        // The count is narrowed by the same filters as the page.
         collection.TotalRecordsCount = (int)totalCount;
 
         return collection;

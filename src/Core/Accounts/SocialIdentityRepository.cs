@@ -1,5 +1,5 @@
 using MongoDB.Driver;
-using TorroZo.Common.Platform.Core.Accounts;
+using TorroZo.Common.Platform.Accounts;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Restme.MongoDb;
 
@@ -105,10 +105,10 @@ public class SocialIdentityRepository : PlatformDbRepository
 			Builders<SocialIdentity>.Filter.Eq(si => si.Provider,  provider));
 		var update     = Builders<SocialIdentity>.Update.Set(si => si.IsActive, false);
 
-		// UpdateOneAsync changes only the first matching document, and this filter ignores
-		// IsActive, so with several links for the same contact and provider it may hit an already
-		// inactive one and return false while an active link remains.
-		var result = await collection.UpdateOneAsync(filter, update);
+		// UpdateManyAsync changes every matching document; this filter ignores IsActive, so with
+		// several links for the same contact and provider every active one is deactivated, and
+		// the result is false only when none was active.
+		var result = await collection.UpdateManyAsync(filter, update);
 		return result.ModifiedCount > 0;
 	}
 
