@@ -3,6 +3,7 @@ namespace TorroZo.Data.Platform.Accounts;
 using Common;
 using Restme.MongoDb;
 using MongoDB.Bson;
+using MongoDB.Driver;
 using Common.Infrastructure;
 using Common.Platform.Security;
 

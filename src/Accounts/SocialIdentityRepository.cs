@@ -1,3 +1,4 @@
+using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Accounts;
 using TorroZo.Restme.MongoDb;
@@ -53,7 +54,7 @@ public class SocialIdentityRepository : PlatformDbRepository
     {
         // Upsert: inserts when no document has this Id, otherwise replaces the whole stored
         // document, so fields left unset on the object are overwritten.
-        await DbCentre.SocialIdentities.ReplaceAsync(socialIdentity, upsert: true);
+        await DbCentre.SocialIdentities.ReplaceAsync(socialIdentity, isUpsert: true);
         return socialIdentity;
     }
 

@@ -1,0 +1,16 @@
+namespace TorroZo.Restme.MongoDb;
+
+// IMongoQuery<T>.ReplaceAsync(entity, upsert) under the other names that callers give its flag
+// (ReplaceAsync(x, isUpsert: true)); one class for each name, as one class cannot hold two.
+
+public static class MongoQueryIsUpsertExtensions
+{
+    public static Task<MongoDB.Driver.ReplaceOneResult> ReplaceAsync<T>(this IMongoQuery<T> query, T entity, bool isUpsert)
+        => query.ReplaceAsync(entity, upsert: isUpsert);
+}
+
+public static class MongoQueryUseUpsertExtensions
+{
+    public static Task<MongoDB.Driver.ReplaceOneResult> ReplaceAsync<T>(this IMongoQuery<T> query, T entity, bool useUpsert)
+        => query.ReplaceAsync(entity, upsert: useUpsert);
+}
