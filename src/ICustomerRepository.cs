@@ -1,4 +1,4 @@
-using TorroZo.Biz.Customers;
+using TorroZo.Common.Platform.Biz.Customers;
 
 namespace TorroZo.Data.Platform;
 

@@ -2,7 +2,7 @@ using Microsoft.Extensions.Logging;
 using MongoDB.Driver;
 using TorroZo.Biz.Products;
 using TorroZo.Biz.Categories;
-using TorroZo.Biz.Customers;
+using TorroZo.Common.Platform.Biz.Customers;
 using TorroZo.Biz.Orders;
 using TorroZo.Biz.Merchants;
 using TorroZo.Biz.Inventory;
@@ -34,7 +34,7 @@ public class MongoIndexes
         
         // Timing covers all eight collections. If any step throws, the later collections are
         // skipped and this elapsed time is never logged.
-        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        var stopwatch = global::System.Diagnostics.Stopwatch.StartNew();
         
         // Steps run one after another, never in parallel. The order only decides which collections
         // already have their indexes when an earlier one fails.

@@ -81,4 +81,17 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
 
     public IMongoQuery<TorroZo.Common.Platform.Accounts.SocialIdentity> SocialIdentities
         => GetQuery<TorroZo.Common.Platform.Accounts.SocialIdentity>();
+
+    // Commerce: sales and search (issue 5)
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Sales.SalesChannel> SalesChannels => GetQuery<TorroZo.Common.Platform.Biz.Sales.SalesChannel>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Sales.SalesOrder> SalesOrders => GetQuery<TorroZo.Common.Platform.Biz.Sales.SalesOrder>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Search.SearchHistory> SearchHistory => GetQuery<TorroZo.Common.Platform.Biz.Search.SearchHistory>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Search.SearchSuggestion> SearchSuggestions
+        => GetQuery<TorroZo.Common.Platform.Biz.Search.SearchSuggestion>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Search.TrendingSearch> TrendingSearches
+        => GetQuery<TorroZo.Common.Platform.Biz.Search.TrendingSearch>();
 }

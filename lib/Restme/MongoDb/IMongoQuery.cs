@@ -71,6 +71,13 @@ public interface IMongoQuery<T>
 
     /// <summary>Sets one field to the value on every match.</summary>
     Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value);
+
+    // Commerce (issue 5)
+    /// <summary>
+    /// Runs the aggregation pipeline, each stage written as a dictionary, on this query's matches
+    /// and reads each resulting document as a TResult.
+    /// </summary>
+    Task<List<TResult>> AggregateAsync<TResult>(IEnumerable<IDictionary<string, object>> pipeline);
 }
 
 /// <summary>

@@ -96,6 +96,15 @@ public class MongoQuery<T>(
     public Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value)
         => UpdateAsync(update => update.Set(field, value));
 
+    // Commerce (issue 5)
+    public Task<List<TResult>> AggregateAsync<TResult>(IEnumerable<IDictionary<string, object>> pipeline)
+    {
+        var stages = pipeline.Select(stage => new BsonDocument(stage)).ToList();
+        if (filter != null)
+            stages.Insert(0, new BsonDocument("$match", Filter.Render(new RenderArgs<T>(Collection.DocumentSerializer, Collection.Settings.SerializerRegistry))));
+        return Collection.Aggregate(PipelineDefinition<T, TResult>.Create(stages)).ToListAsync();
+    }
+
     private IFindFluent<T, T> Find()
     {
         var find = Collection.Find(Filter);

@@ -1,6 +1,6 @@
 using TorroZo.Common.Infrastructure;
 using TorroZo.Data.Platform.Biz.Customers;
-using TorroZo.Biz.Customers;
+using TorroZo.Common.Platform.Biz.Customers;
 using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Platform.Biz.Customers;

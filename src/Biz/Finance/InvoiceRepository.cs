@@ -8,9 +8,7 @@ using MongoDB.Driver;
 using TorroZo;
 using TorroZo.Biz.Finance;
 using TorroZo.Common;
-using TorroZo.Common.Base;
 using TorroZo.Common.Infrastructure;
-using TorroZo.Domain.Platform.Biz;
 using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Platform.Biz.Finance;

@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Restme.MongoDb;
 using Microsoft.Extensions.Caching.Memory;

@@ -54,9 +54,9 @@ public class TaxProfileRepository(
         if (profile.Id.IsNullOrEmpty())
             profile.Id = TorroZo.DbObjectId.NewId();
         // An explicit TenantId on the profile is kept. Only an empty one is filled from the
-        // context, falling back to an empty string.
+        // context, falling back to the "__no_tenant__" partition that ApplyTenantScope reads.
         if (string.IsNullOrEmpty(profile.TenantId))
-            profile.TenantId = CurrentTenantId ?? string.Empty;
+            profile.TenantId = string.IsNullOrEmpty(CurrentTenantId) ? "__no_tenant__" : CurrentTenantId;
 
         await Collection.InsertOneAsync(profile);
         return profile;

@@ -63,10 +63,10 @@ public class TaxRateRepository(
             throw new ArgumentNullException(nameof(rate));
         if (rate.Id.IsNullOrEmpty())
             rate.Id = TorroZo.DbObjectId.NewId();
-        // Only an empty TenantId is taken from the context. A value already set on the rate is
-        // inserted as given.
+        // Only an empty TenantId is taken from the context (with no tenant, the "__no_tenant__"
+        // partition that ApplyTenantScope reads). A value already set on the rate is inserted as given.
         if (string.IsNullOrEmpty(rate.TenantId))
-            rate.TenantId = CurrentTenantId ?? string.Empty;
+            rate.TenantId = string.IsNullOrEmpty(CurrentTenantId) ? "__no_tenant__" : CurrentTenantId;
 
         await Collection.InsertOneAsync(rate);
         return rate;

@@ -1,9 +1,11 @@
+using MongoDB.Bson.Serialization.Attributes;
 using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Common.Platform.Accounts;
 
 /// <summary>A merchant account: the business that owns customers, products and sites.</summary>
 [DbCollection("merchants")]
+[BsonIgnoreExtraElements] // TorroZo.Biz.Merchants.Merchant keeps fields of its own in the same documents (issue 5)
 public class Merchant
 {
     public DbObjectId Id { get; set; }

@@ -23,6 +23,15 @@ public class Customer
     public EntityStatus Status { get; set; }
 
     public DateTime CreatedOnUtc { get; set; }
+
+    // The customer repository of TorroZo.Data.Platform.Biz.Customers and the indexes (issue 5)
+    public string? FirstName { get; set; }
+
+    public string? LastName { get; set; }
+
+    public string? Email { get; set; }
+
+    public string? Region { get; set; }
 }
 
 public enum CustomerBusinessType
