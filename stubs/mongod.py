@@ -126,10 +126,16 @@ def _array_end(index):
         return items[index] if isinstance(items, list) and items else None
     return pick
 
+def _any_element_true(parser, arg):
+    # $anyElementTrue (LINQ's list.Any(x => x == field) in a filter), which mongomock lacks;
+    # false, null and zero are the false values, as on a server.
+    items = parser.parse(arg[0] if isinstance(arg, list) and len(arg) == 1 else arg)
+    return any(v is not None and v is not False and v != 0 for v in items)
+
 EXTRA_EXPRESSIONS = {
     '$toDouble': _convert(float), '$toBool': _convert(bool),
     '$toDecimal': _convert(decimal.Decimal), '$sortArray': _sort_array,
-    '$first': _array_end(0), '$last': _array_end(-1)}
+    '$first': _array_end(0), '$last': _array_end(-1), '$anyElementTrue': _any_element_true}
 _parse = mm_aggregate._Parser.parse
 
 def _parse_more(self, expression):

@@ -58,9 +58,11 @@ public class MongoIndexes
         // fails; more fields go into idx_name_text instead.
         var indexes = new List<CreateIndexModel<Product>>
         {
+            // Each collection's own _id index, under the name it has: a server refuses the _id key
+            // under another name (IndexOptionsConflict), and with it the whole call.
             new(
                 Builders<Product>.IndexKeys.Ascending(p => p.Id),
-                new CreateIndexOptions { Name = "idx_id" }
+                new CreateIndexOptions { Name = "_id_" }
             ),
             new(
                 Builders<Product>.IndexKeys.Text(p => p.Name),
@@ -110,7 +112,7 @@ public class MongoIndexes
         {
             new(
                 Builders<Category>.IndexKeys.Ascending(c => c.Id),
-                new CreateIndexOptions { Name = "idx_id" }
+                new CreateIndexOptions { Name = "_id_" }
             ),
             new(
                 Builders<Category>.IndexKeys.Ascending(c => c.Name),
@@ -142,7 +144,7 @@ public class MongoIndexes
         {
             new(
                 Builders<Customer>.IndexKeys.Ascending(c => c.Id),
-                new CreateIndexOptions { Name = "idx_id" }
+                new CreateIndexOptions { Name = "_id_" }
             ),
             new(
                 Builders<Customer>.IndexKeys.Ascending(c => c.Email),
@@ -178,7 +180,7 @@ public class MongoIndexes
         {
             new(
                 Builders<Order>.IndexKeys.Ascending(o => o.Id),
-                new CreateIndexOptions { Name = "idx_id" }
+                new CreateIndexOptions { Name = "_id_" }
             ),
             new(
                 Builders<Order>.IndexKeys.Ascending(o => o.OrderNumber),
@@ -221,7 +223,7 @@ public class MongoIndexes
         {
             new(
                 Builders<Merchant>.IndexKeys.Ascending(m => m.Id),
-                new CreateIndexOptions { Name = "idx_id" }
+                new CreateIndexOptions { Name = "_id_" }
             ),
             new(
                 Builders<Merchant>.IndexKeys.Ascending(m => m.Name),
@@ -254,7 +256,7 @@ public class MongoIndexes
         {
             new(
                 Builders<InventoryItem>.IndexKeys.Ascending(i => i.Id),
-                new CreateIndexOptions { Name = "idx_id" }
+                new CreateIndexOptions { Name = "_id_" }
             ),
             new(
                 Builders<InventoryItem>.IndexKeys.Ascending(i => i.ProductId),
@@ -287,7 +289,7 @@ public class MongoIndexes
         {
             new(
                 Builders<Payment>.IndexKeys.Ascending(p => p.Id),
-                new CreateIndexOptions { Name = "idx_id" }
+                new CreateIndexOptions { Name = "_id_" }
             ),
             new(
                 Builders<Payment>.IndexKeys.Ascending(p => p.OrderId),
@@ -329,7 +331,7 @@ public class MongoIndexes
         {
             new(
                 Builders<AuditLog>.IndexKeys.Ascending(a => a.Id),
-                new CreateIndexOptions { Name = "idx_id" }
+                new CreateIndexOptions { Name = "_id_" }
             ),
             new(
                 Builders<AuditLog>.IndexKeys.Ascending(a => a.Region),
