@@ -51,6 +51,9 @@ public readonly struct DbObjectId : IEquatable<DbObjectId>, IComparable<DbObject
     public static bool operator !=(DbObjectId left, DbObjectId right) => !left.Equals(right);
 
     public static explicit operator DbObjectId(string id) => new(id);
+
+    // Catalog (issue 4): the id in string form, as a key of a document or of a dictionary.
+    public static explicit operator string(DbObjectId id) => id.ToString();
 }
 
 public static class DbObjectIdExtensions
@@ -68,6 +71,16 @@ public class DbObjectIdSerializer : StructSerializerBase<DbObjectId>
 
     public override void Serialize(BsonSerializationContext context, BsonSerializationArgs args, DbObjectId value)
         => context.Writer.WriteObjectId(value.ToObjectId());
+}
+
+/// <summary>Maps a DbObjectId in a hand-built document (an aggregation stage) to its ObjectId.</summary>
+public class DbObjectIdBsonTypeMapper : ICustomBsonTypeMapper
+{
+    public bool TryMapToBsonValue(object value, out BsonValue bsonValue)
+    {
+        bsonValue = value is DbObjectId id ? id.ToObjectId() : BsonNull.Value;
+        return value is DbObjectId;
+    }
 }
 
 /// <summary>Gives a document inserted with an empty DbObjectId a new one, as the server does for ObjectId.</summary>

@@ -81,4 +81,27 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
 
     public IMongoQuery<TorroZo.Common.Platform.Accounts.SocialIdentity> SocialIdentities
         => GetQuery<TorroZo.Common.Platform.Accounts.SocialIdentity>();
+
+    // Catalog and stock (issue 4)
+    public IMongoQuery<TorroZo.Biz.Products.Product> Products => GetQuery<TorroZo.Biz.Products.Product>();
+
+    public IMongoQuery<Tag<Common.Platform.Biz.Products.BrandData>> Brands => GetQuery<Tag<Common.Platform.Biz.Products.BrandData>>();
+
+    public IMongoQuery<Tag<Common.Platform.Biz.Products.ProductTagData>> ProductTags
+        => GetQuery<Tag<Common.Platform.Biz.Products.ProductTagData>>();
+
+    public IMongoQuery<Common.Platform.Biz.Products.Price> Prices => GetQuery<Common.Platform.Biz.Products.Price>();
+
+    public IMongoQuery<Common.Platform.Biz.Products.ProductTierPrice> ProductTierPrices
+        => GetQuery<Common.Platform.Biz.Products.ProductTierPrice>();
+
+    public IMongoQuery<Common.Platform.Biz.Products.ProductPerformance> ProductPerformances
+        => GetQuery<Common.Platform.Biz.Products.ProductPerformance>();
+
+    public IMongoQuery<Common.Platform.Biz.Suppliers.Manufacturer> Manufacturers => GetQuery<Common.Platform.Biz.Suppliers.Manufacturer>();
+
+    public IMongoQuery<Common.Platform.Biz.Inventory.ProductStock> ProductStock => GetQuery<Common.Platform.Biz.Inventory.ProductStock>();
+
+    public IMongoQuery<Common.Platform.Biz.Inventory.ProductStockOperationLog> ProductStockOperationLogs
+        => GetQuery<Common.Platform.Biz.Inventory.ProductStockOperationLog>();
 }

@@ -71,6 +71,13 @@ public interface IMongoQuery<T>
 
     /// <summary>Sets one field to the value on every match.</summary>
     Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value);
+
+    // Catalog (issue 4)
+    /// <summary>
+    /// Runs an aggregation pipeline: this query's filter as a first $match, then the stages, each a
+    /// document given as a dictionary; the results are read as TResult.
+    /// </summary>
+    Task<List<TResult>> AggregateAsync<TResult>(IEnumerable<IDictionary<string, object>> stages);
 }
 
 /// <summary>

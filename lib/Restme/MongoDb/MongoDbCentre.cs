@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.RegularExpressions;
+using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
@@ -18,6 +19,7 @@ public class MongoDbCentre
     static MongoDbCentre()
     {
         BsonSerializer.RegisterIdGenerator(typeof(DbObjectId), new DbObjectIdGenerator());
+        BsonTypeMapper.RegisterCustomTypeMapper(typeof(DbObjectId), new DbObjectIdBsonTypeMapper());
     }
 
     public MongoDbCentre(IAppConfig appConfig)

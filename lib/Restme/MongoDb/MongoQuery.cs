@@ -96,6 +96,15 @@ public class MongoQuery<T>(
     public Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value)
         => UpdateAsync(update => update.Set(field, value));
 
+    // Catalog (issue 4)
+    public Task<List<TResult>> AggregateAsync<TResult>(IEnumerable<IDictionary<string, object>> stages)
+    {
+        var pipeline = Collection.Aggregate();
+        if (filter != null) pipeline = pipeline.Match(filter);
+        return stages.Aggregate(pipeline.As<BsonDocument>(), (p, stage) => p.AppendStage<BsonDocument>(new BsonDocument(stage)))
+            .As<TResult>().ToListAsync();
+    }
+
     private IFindFluent<T, T> Find()
     {
         var find = Collection.Find(Filter);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using MongoDB.Driver;
 using TorroZo;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Biz.Products;

@@ -1,3 +1,4 @@
+using MongoDB.Driver;
 using TorroZo.Biz.Products;
 using TorroZo.Common.Infrastructure;
 
