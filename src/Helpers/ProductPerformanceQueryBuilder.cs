@@ -244,7 +244,7 @@ public partial class ProductPerformanceQueryBuilder
         // Category IDs filter
         if (query.CategoryIds?.Length > 0)
         {
-            matchFilters["product.ProductCategoryId"] = new Dictionary<string, object>
+            matchFilters["product.CategoryId"] = new Dictionary<string, object>
             {
                 ["$in"] = query.CategoryIds
             };
