@@ -43,7 +43,7 @@ public class ManufacturerRepository : PlatformDbRepository
         if (manufacturer.Id.IsNullOrEmpty())
             manufacturer.Id = DbObjectId.NewId();
         manufacturer.Status = EntityStatus.Active;
-        await DbCentre.Manufacturers.ReplaceAsync(manufacturer);
+        await DbCentre.Manufacturers.ReplaceAsync(manufacturer, true);
         return manufacturer;
     }
 
