@@ -36,6 +36,9 @@ public readonly struct DbObjectId : IEquatable<DbObjectId>, IComparable<DbObject
 
     public bool IsNotNullOrEmpty() => !IsNullOrEmpty();
 
+    // Platform services (issue 11)
+    public bool IsEmpty => IsNullOrEmpty();
+
     public bool Equals(DbObjectId other) => _value == other._value;
 
     public override bool Equals(object? obj) => obj is DbObjectId other && Equals(other);

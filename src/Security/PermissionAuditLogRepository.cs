@@ -39,7 +39,7 @@ public class PermissionAuditLogRepository : PlatformDbRepository
         auditLog.CreatedOnUtc = DateTime.UtcNow;
         // Because the id is freshly generated just above, this replace writes a new document
         // instead of overwriting an earlier log.
-        await DbCentre.PermissionAuditLogs.ReplaceAsync(auditLog);
+        await DbCentre.PermissionAuditLogs.ReplaceAsync(auditLog, true);
         return auditLog;
     }
 

@@ -261,8 +261,8 @@ public class PermissionRepository : PlatformDbRepository
 
     private async Task<Permission> SaveAsync(Permission permission)
     {
-        // saveNew lets this one call both insert new permissions and replace existing ones.
-        await DbCentre.Permissions.ReplaceAsync(permission, saveNew: true);
+        // upsert lets this one call both insert new permissions and replace existing ones.
+        await DbCentre.Permissions.ReplaceAsync(permission, upsert: true);
         return permission;
     }
 

@@ -3,7 +3,7 @@ namespace TorroZo.Data.Platform.Security;
 using TorroZo.Common.Platform.Security;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Restme.MongoDb;
-using TorroZo.Restme.MongoDb.AccessDb;
+using MongoDB.Driver;
 
 public class StaffImpersonationPermissionRepository : PlatformDbRepository
 {

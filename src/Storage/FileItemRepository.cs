@@ -1,9 +1,6 @@
 using TorroZo.Common.Platform.Storage;
 using TorroZo.Common.Platform.Old.Storage;
 using TorroZo.Common.Infrastructure;
-using TorroZo.Data.Platform.Storage.Interfaces;
-using TorroZo.Exceptions;
-using TorroZo.Logging;
 using TorroZo.Restme;
 using TorroZo.Restme.MongoDb;
 using TorroZo.Web;

@@ -1,9 +1,8 @@
-using TorroZo.Common.Extensions;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.System;
 using TorroZo.Restme.MongoDb;
 
-namespace TorroZo.Data.Platform.System;
+namespace TorroZo.Data.Platform.SystemSettings;
 
 public class SystemSettingRepository : PlatformDbRepository
 {
@@ -15,7 +14,7 @@ public class SystemSettingRepository : PlatformDbRepository
     {
         return await DbCentre.SystemSettings
                              .OrderBy(s => s.Key)
-                             .FetchAsync();
+                             .ToListAsync();
     }
 
     public async Task<SystemSetting?> GetSettingByKeyAsync(string key)
@@ -30,7 +29,7 @@ public class SystemSettingRepository : PlatformDbRepository
         return await DbCentre.SystemSettings
                              .Where(s => s.Category == category)
                              .OrderBy(s => s.Key)
-                             .FetchAsync();
+                             .ToListAsync();
     }
 
     public async Task<List<SystemSetting>> SearchSettingsAsync(string searchTerm)
@@ -38,7 +37,7 @@ public class SystemSettingRepository : PlatformDbRepository
         return await DbCentre.SystemSettings
                              .Where(s => s.Key.Contains(searchTerm))
                              .OrderBy(s => s.Key)
-                             .FetchAsync();
+                             .ToListAsync();
     }
 
     public async Task<SystemSetting> SaveAsync(SystemSetting setting)

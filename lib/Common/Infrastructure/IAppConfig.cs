@@ -1,3 +1,6 @@
+using TorroZo.Restme.Abstractions;
+using TorroZo.Web;
+
 namespace TorroZo.Common.Infrastructure;
 
 /// <summary>
@@ -14,4 +17,11 @@ public interface IAppConfig
     void LogError(Exception exception, string message, params object?[] args);
 
     void LogError(string message, Exception exception);
+
+    // Platform services (issue 11)
+    /// <summary>The caches repositories may read through; null when none is set up.</summary>
+    ICacheManager? Cache { get; }
+
+    /// <summary>Where file content is stored; null when none is set up.</summary>
+    IStorageClient? Storage { get; }
 }

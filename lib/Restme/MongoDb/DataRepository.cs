@@ -1,4 +1,5 @@
 using TorroZo.Common.Infrastructure;
+using TorroZo.Common.Platform.Directory;
 
 namespace TorroZo.Restme.MongoDb;
 
@@ -8,4 +9,30 @@ public abstract class DataRepository<TDbCentre>(TDbCentre dbCentre, IAppConfig a
     protected TDbCentre DbCentre { get; } = dbCentre;
 
     protected IAppConfig AppConfig { get; } = appConfig;
+
+    // Platform services (issue 11)
+    /// <summary>
+    /// The categories that the query picks (see CategoryQuery), each handed to the callback when
+    /// one is given, then turned into the answer by buildResponse.
+    /// </summary>
+    protected async Task<CategoryCollection<T>> GetCategoriesAsync<T>(CategoryQuery query,
+        Action<Category<T>>? callback, Func<List<Category<T>>, CategoryCollection<T>> buildResponse)
+        where T : CategoryData
+    {
+        var categories = DbCentre.GetQuery<Category<T>>();
+        if (query.OwnerMerchantId.HasValue)
+            categories = categories.Where(c => c.OwnerMerchantId == query.OwnerMerchantId);
+        if (!string.IsNullOrEmpty(query.Purpose))
+            categories = categories.Where(c => c.Purpose == query.Purpose);
+        if (query.ParentId.HasValue)
+            categories = categories.Where(c => c.ParentId == query.ParentId);
+        categories = categories.OrderBy(c => c.SortOrder);
+        if (query.PageSize > 0)
+            categories = categories.Skip(query.PageIndex * query.PageSize).Take(query.PageSize);
+
+        var found = await categories.ToListAsync();
+        if (callback != null)
+            found.ForEach(callback);
+        return buildResponse(found);
+    }
 }

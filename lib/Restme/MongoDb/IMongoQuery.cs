@@ -58,5 +58,40 @@ public interface IMongoQuery<T>
     Task<DeleteResult> DeleteManyAsync();
 
     /// <summary>Replaces the stored document that has the entity's id; with upsert, inserts it when none has.</summary>
-    Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false);
+    Task<ReplaceOneResult> ReplaceAsync(T item, bool upsert = false);
+
+    // Platform services (issue 11)
+    /// <summary>One page of the matches (PageIndex from zero), with TotalRecordsCount when asked for.</summary>
+    Task<TCollection> FetchAsync<TItem, TCollection>(int pageIndex, int pageSize, bool expectTotalCount = false)
+        where TCollection : EntityCollection<TItem>, new();
+
+    Task InsertOneAsync(T entity);
+
+    /// <summary>Deletes the first match.</summary>
+    Task<DeleteResult> DeleteOneAsync();
+
+    /// <summary>Adds amount to the field of every match, on the server ($inc).</summary>
+    Task<UpdateResult> IncrementAsync<TField>(Expression<Func<T, TField>> field, TField amount);
+
+    /// <summary>
+    /// Narrows by field values: each key names a member of T (case aside) and each value is
+    /// written as that member is stored.
+    /// </summary>
+    IMongoQuery<T> Query(IDictionary<string, object> fields);
+
+    /// <summary>This query's matches projected on the server to the selector's value.</summary>
+    IMongoSelection<TResult> Select<TResult>(Expression<Func<T, TResult>> selector);
+}
+
+/// <summary>A query's matches projected to one value each (see IMongoQuery.Select).</summary>
+public interface IMongoSelection<TResult>
+{
+    /// <summary>The first match's value, or the default.</summary>
+    Task<TResult?> FetchAsync();
+}
+
+public static class MongoQueryExtensions
+{
+    /// <summary>DeleteAsync with the entity type named at the call.</summary>
+    public static Task<DeleteResult> DeleteAsync<T>(this IMongoQuery<T> query) => query.DeleteAsync();
 }

@@ -1,5 +1,7 @@
 using System.Linq.Expressions;
 using MongoDB.Bson;
+using MongoDB.Bson.IO;
+using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using MongoDB.Driver.Linq;
 using TorroZo.Common;
@@ -78,10 +80,52 @@ public class MongoQuery<T>(
 
     public Task<DeleteResult> DeleteManyAsync() => DeleteAsync();
 
-    public Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false)
+    public Task<ReplaceOneResult> ReplaceAsync(T item, bool upsert = false)
     {
-        var id = entity.ToBsonDocument()["_id"];
-        return Collection.ReplaceOneAsync(new BsonDocument("_id", id), entity, new ReplaceOptions { IsUpsert = upsert });
+        var id = item.ToBsonDocument()["_id"];
+        return Collection.ReplaceOneAsync(new BsonDocument("_id", id), item, new ReplaceOptions { IsUpsert = upsert });
+    }
+
+    // Platform services (issue 11)
+    public async Task<TCollection> FetchAsync<TItem, TCollection>(int pageIndex, int pageSize, bool expectTotalCount = false)
+        where TCollection : EntityCollection<TItem>, new()
+        => await ((MongoQuery<T>)Skip(pageIndex * pageSize).Take(pageSize)).FetchAsync<TItem, TCollection>(expectTotalCount);
+
+    public Task InsertOneAsync(T entity) => InsertAsync(entity);
+
+    public Task<DeleteResult> DeleteOneAsync() => Collection.DeleteOneAsync(Filter);
+
+    public Task<UpdateResult> IncrementAsync<TField>(Expression<Func<T, TField>> field, TField amount)
+        => Collection.UpdateManyAsync(Filter, Builders<T>.Update.Inc(field, amount));
+
+    public IMongoQuery<T> Query(IDictionary<string, object> fields)
+    {
+        var classMap = BsonClassMap.LookupClassMap(typeof(T));
+        var document = new BsonDocument();
+        foreach (var (key, value) in fields)
+        {
+            var member = classMap.AllMemberMaps.FirstOrDefault(m => m.ElementName == key)
+                         ?? classMap.AllMemberMaps.Single(m => string.Equals(m.MemberName, key, StringComparison.OrdinalIgnoreCase));
+            var holder = new BsonDocument();
+            using (var writer = new BsonDocumentWriter(holder))
+            {
+                writer.WriteStartDocument();
+                writer.WriteName("v");
+                member.GetSerializer().Serialize(BsonSerializationContext.CreateRoot(writer), value);
+                writer.WriteEndDocument();
+            }
+            document[member.ElementName] = holder["v"];
+        }
+        FilterDefinition<T> condition = document;
+        return new MongoQuery<T>(Collection, filter == null ? condition : filter & condition, sort, skip, limit);
+    }
+
+    public IMongoSelection<TResult> Select<TResult>(Expression<Func<T, TResult>> selector)
+        => new MongoSelection<TResult>(Find().Project(selector));
+
+    private sealed class MongoSelection<TResult>(IFindFluent<T, TResult> find) : IMongoSelection<TResult>
+    {
+        public async Task<TResult?> FetchAsync() => await find.Limit(1).FirstOrDefaultAsync();
     }
 
     private IFindFluent<T, T> Find()

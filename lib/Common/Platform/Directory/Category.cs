@@ -25,3 +25,27 @@ public class Category<T> where T : CategoryData
 public class CategoryData
 {
 }
+
+/// <summary>
+/// Which categories to list: a merchant's, of one purpose, under one parent (each only when set),
+/// in SortOrder, a page at a time when PageSize is set.
+/// </summary>
+public class CategoryQuery : EntityQuery
+{
+    public DbObjectId? OwnerMerchantId { get; set; }
+
+    public string? Purpose { get; set; }
+
+    public DbObjectId? ParentId { get; set; }
+}
+
+/// <summary>A list of categories of one kind.</summary>
+public class CategoryCollection<T> : EntityCollection<Category<T>> where T : CategoryData
+{
+    /// <summary>Makes the collection hold these categories, in their order.</summary>
+    public void SetCategoryItems(IEnumerable<Category<T>> categories)
+    {
+        Clear();
+        AddRange(categories);
+    }
+}

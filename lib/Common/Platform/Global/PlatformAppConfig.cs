@@ -1,5 +1,7 @@
 using Microsoft.Extensions.Logging;
 using TorroZo.Common.Infrastructure;
+using TorroZo.Restme.Abstractions;
+using TorroZo.Web;
 
 namespace TorroZo.Common.Platform.Global;
 
@@ -15,4 +17,11 @@ public class PlatformAppConfig(string mongoDbConnectionString, string mongoDbDat
         => logger?.LogError(exception, message, args);
 
     public void LogError(string message, Exception exception) => logger?.LogError(exception, message);
+
+    // Platform services (issue 11)
+    /// <summary>The caches (a TorroZo.Restme.Caching.CacheManager, say); null for none.</summary>
+    public ICacheManager? Cache { get; set; }
+
+    /// <summary>The file store (a TorroZo.Web.FileSystemStorageClient, say); null for none.</summary>
+    public IStorageClient? Storage { get; set; }
 }
