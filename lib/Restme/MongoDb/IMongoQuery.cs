@@ -57,7 +57,10 @@ public interface IMongoQuery<T>
 
     Task<DeleteResult> DeleteManyAsync();
 
-    /// <summary>Replaces the stored document that has the entity's id; with upsert, inserts it when none has.</summary>
+    /// <summary>
+    /// Replaces the stored document that has the entity's id; with upsert, inserts it when none has
+    /// (an entity with an empty id gets a new one first).
+    /// </summary>
     Task<ReplaceOneResult> ReplaceAsync(T item, bool upsert = false);
 
     // Platform services (issue 11)

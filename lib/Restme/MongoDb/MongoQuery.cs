@@ -82,6 +82,10 @@ public class MongoQuery<T>(
 
     public Task<ReplaceOneResult> ReplaceAsync(T item, bool upsert = false)
     {
+        // An upsert saves a new entity: one with an empty id gets a new id first, as an insert gives it.
+        var idMap = BsonClassMap.LookupClassMap(typeof(T)).IdMemberMap;
+        if (upsert && idMap?.IdGenerator != null && idMap.IdGenerator.IsEmpty(idMap.Getter(item!)))
+            idMap.Setter(item!, idMap.IdGenerator.GenerateId(Collection, item!));
         var id = item.ToBsonDocument()["_id"];
         return Collection.ReplaceOneAsync(new BsonDocument("_id", id), item, new ReplaceOptions { IsUpsert = upsert });
     }

@@ -1,0 +1,99 @@
+using TorroZo.Common.Platform.Documents;
+using TorroZo.Data.Platform.Documents;
+
+namespace TorroZo.Data.Platform.Tests.Documents;
+
+public class DocumentTemplateRepositoryTests(StandIn standIn) : DbTest(standIn)
+{
+    private readonly DbObjectId _merchant = DbObjectId.NewId();
+
+    [Fact]
+    public async Task Finds_a_merchants_own_and_shared_templates_and_keeps_system_ones()
+    {
+        var repository = new DocumentTemplateRepository(Db, Config);
+        var system = await repository.CreateAsync(new DocumentTemplate
+        {
+            Name = "Invoice", DocumentType = PdfDocumentType.Invoice, IsSystemTemplate = true, Status = DocumentTemplateStatus.Active
+        });
+        var own = await repository.CreateAsync(new DocumentTemplate
+        {
+            Name = "My invoice", OwnerMerchantId = _merchant, DocumentType = PdfDocumentType.Invoice, Status = DocumentTemplateStatus.Active
+        });
+        await repository.CreateAsync(new DocumentTemplate { Name = "Draft", OwnerMerchantId = _merchant, DocumentType = PdfDocumentType.Invoice });
+        await repository.CreateAsync(new DocumentTemplate
+        {
+            Name = "Theirs", OwnerMerchantId = DbObjectId.NewId(), DocumentType = PdfDocumentType.Invoice, Status = DocumentTemplateStatus.Active
+        });
+
+        Assert.Equal(new[] { system.Id, own.Id }, (await repository.GetByDocumentTypeAsync(PdfDocumentType.Invoice, _merchant)).Select(t => t.Id));
+        Assert.Equal(system.Id, Assert.Single(await repository.GetByDocumentTypeAsync(PdfDocumentType.Invoice)).Id);
+        Assert.Equal(own.Id, (await repository.GetByNameAsync("My invoice", _merchant)).Id);
+        Assert.Null(await repository.GetByNameAsync("My invoice"));
+        Assert.Equal(system.Id, (await repository.GetByNameAsync("Invoice", _merchant)).Id);
+        Assert.Equal(2, (await repository.GetByMerchantIdAsync(_merchant)).Count);
+        Assert.Single(await repository.GetSystemTemplatesAsync());
+
+        await repository.IncrementUsageAsync(own.Id);
+        await repository.IncrementUsageAsync(own.Id);
+        Assert.Equal(2, (await repository.GetByIdAsync(own.Id)).UsageCount);
+        Assert.False(await repository.DeleteAsync(system.Id));
+        Assert.True(await repository.DeleteAsync(own.Id));
+        Assert.False(await repository.DeleteAsync(own.Id));
+    }
+}
+
+public class PdfGenerationResultRepositoryTests(StandIn standIn) : DbTest(standIn)
+{
+    private static PdfGenerationResult Job(PdfGenerationStatus status, DateTime started, long durationMs = 0, long? size = null,
+        DateTime? completed = null)
+        => new() { JobId = Guid.NewGuid().ToString(), Status = status, StartedAtUtc = started, DurationMs = durationMs, FileSizeBytes = size,
+                   CompletedAtUtc = completed };
+
+    [Fact]
+    public async Task Counts_statistics_from_the_stored_results_of_a_period()
+    {
+        var repository = new PdfGenerationResultRepository(Db, Config);
+        var now = DateTime.UtcNow;
+        await repository.CreateAsync(Job(PdfGenerationStatus.Completed, now.AddMinutes(-5), 100, 1000));
+        await repository.CreateAsync(Job(PdfGenerationStatus.Completed, now.AddMinutes(-4), 300, 3000));
+        await repository.CreateAsync(Job(PdfGenerationStatus.Failed, now.AddMinutes(-3), 999, 5));
+        await repository.CreateAsync(Job(PdfGenerationStatus.DeadLettered, now.AddMinutes(-2)));
+        await repository.CreateAsync(Job(PdfGenerationStatus.Pending, now.AddMinutes(-1)));
+        await repository.CreateAsync(Job(PdfGenerationStatus.Completed, now.AddDays(-2), 5000, 50000));
+
+        var statistics = await repository.GetStatisticsAsync(now.AddHours(-1), now);
+        Assert.Equal((5, 2, 1, 1), (statistics.TotalJobs, statistics.CompletedJobs, statistics.FailedJobs, statistics.DeadLetteredJobs));
+        Assert.Equal(200, statistics.AverageDurationMs);
+        Assert.Equal(4000, statistics.TotalFileSizeBytes);
+        Assert.Equal(0, (await repository.GetStatisticsAsync(now.AddHours(1), now.AddHours(2))).AverageDurationMs);
+    }
+
+    [Fact]
+    public async Task Tracks_jobs_by_status_merchant_and_correlation_and_cleans_up_completed_ones()
+    {
+        var repository = new PdfGenerationResultRepository(Db, Config);
+        var merchant = DbObjectId.NewId();
+        var now = DateTime.UtcNow;
+        var late = await repository.CreateAsync(Job(PdfGenerationStatus.Processing, now));
+        var early = await repository.CreateAsync(Job(PdfGenerationStatus.Pending, now.AddMinutes(-1)));
+        var failed = Job(PdfGenerationStatus.Failed, now);
+        failed.OwnerMerchantId = merchant;
+        failed.CorrelationId = "order-1";
+        await repository.CreateAsync(failed);
+        var old = await repository.CreateAsync(Job(PdfGenerationStatus.Completed, now.AddDays(-9), completed: now.AddDays(-9)));
+        await repository.CreateAsync(Job(PdfGenerationStatus.Completed, now, completed: now));
+
+        Assert.Equal(new[] { early.Id, late.Id }, (await repository.GetPendingJobsAsync()).Select(r => r.Id));
+        Assert.Equal(failed.Id, Assert.Single(await repository.GetFailedJobsAsync(merchant)).Id);
+        Assert.Empty(await repository.GetFailedJobsAsync(DbObjectId.NewId()));
+        Assert.Single(await repository.GetByMerchantIdAsync(merchant, PdfGenerationStatus.Failed));
+        Assert.Single(await repository.GetByCorrelationIdAsync("order-1"));
+        Assert.Equal(late.Id, (await repository.GetByJobIdAsync(late.JobId))!.Id);
+
+        late.Status = PdfGenerationStatus.Completed;
+        await repository.UpdateAsync(late);
+        Assert.Equal(PdfGenerationStatus.Completed, (await repository.GetByIdAsync(late.Id))!.Status);
+        Assert.Equal(1, await repository.CleanupOldResultsAsync(now.AddDays(-1)));
+        Assert.Null(await repository.GetByIdAsync(old.Id));
+    }
+}
