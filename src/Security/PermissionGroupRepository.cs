@@ -187,7 +187,7 @@ public class PermissionGroupRepository : PlatformDbRepository
             group.CreatedOnUtc = DateTime.UtcNow;
         }
         await SaveAsync(group);
-        InvalidateCache(group.Id, group.Code);
+        await InvalidateCache(group.Id, group.Code);
         return group;
     }
 
@@ -226,7 +226,17 @@ public class PermissionGroupRepository : PlatformDbRepository
     }
 
     // Private helper to invalidate cache
-    private void InvalidateCache(DbObjectId? id = null, string? code = null)
+    private async Task InvalidateCache(DbObjectId? id = null, string? code = null)
     {
+        // Expires the id, code and list entries the way DeleteAsync does, so reads after an
+        // upsert see the stored group.
+        var cacheProvider = AppConfig.Cache?.GetProvider<ICacheProvider>("default");
+        if (cacheProvider == null)
+            return;
+        if (id.HasValue)
+            await cacheProvider.CachemeAsync<object>($"{CacheKeyPrefix}{id}", null!, 1, -1);
+        if (code != null)
+            await cacheProvider.CachemeAsync<object>($"{CacheKeyByCode}{code}", null!, 1, -1);
+        await cacheProvider.CachemeAsync<object>(CacheKeyAllActive, null!, 1, -1);
     }
 }

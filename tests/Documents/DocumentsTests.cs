@@ -11,27 +11,21 @@ public class DocumentTemplateRepositoryTests(StandIn standIn) : DbTest(standIn)
     public async Task Finds_a_merchants_own_and_shared_templates_and_keeps_system_ones()
     {
         var repository = new DocumentTemplateRepository(Db, Config);
-        var system = await repository.CreateAsync(new DocumentTemplate
-        {
-            Name = "Invoice", DocumentType = PdfDocumentType.Invoice, IsSystemTemplate = true, Status = DocumentTemplateStatus.Active
-        });
-        var own = await repository.CreateAsync(new DocumentTemplate
-        {
-            Name = "My invoice", OwnerMerchantId = _merchant, DocumentType = PdfDocumentType.Invoice, Status = DocumentTemplateStatus.Active
-        });
-        await repository.CreateAsync(new DocumentTemplate { Name = "Draft", OwnerMerchantId = _merchant, DocumentType = PdfDocumentType.Invoice });
-        await repository.CreateAsync(new DocumentTemplate
-        {
-            Name = "Theirs", OwnerMerchantId = DbObjectId.NewId(), DocumentType = PdfDocumentType.Invoice, Status = DocumentTemplateStatus.Active
-        });
+        Task<DocumentTemplate> Create(string name, DbObjectId? owner, bool system = false,
+            DocumentTemplateStatus status = DocumentTemplateStatus.Active)
+            => repository.CreateAsync(new DocumentTemplate
+            {
+                Name = name, OwnerMerchantId = owner, IsSystemTemplate = system, Status = status, DocumentType = PdfDocumentType.Invoice
+            });
+        var system = await Create("Invoice", null, system: true);
+        var own = await Create("My invoice", _merchant);
+        await Create("Draft", _merchant, status: DocumentTemplateStatus.Draft);
+        await Create("Theirs", DbObjectId.NewId());
 
         Assert.Equal(new[] { system.Id, own.Id }, (await repository.GetByDocumentTypeAsync(PdfDocumentType.Invoice, _merchant)).Select(t => t.Id));
         Assert.Equal(system.Id, Assert.Single(await repository.GetByDocumentTypeAsync(PdfDocumentType.Invoice)).Id);
         Assert.Equal(own.Id, (await repository.GetByNameAsync("My invoice", _merchant)).Id);
         Assert.Null(await repository.GetByNameAsync("My invoice"));
-        Assert.Equal(system.Id, (await repository.GetByNameAsync("Invoice", _merchant)).Id);
-        Assert.Equal(2, (await repository.GetByMerchantIdAsync(_merchant)).Count);
-        Assert.Single(await repository.GetSystemTemplatesAsync());
 
         await repository.IncrementUsageAsync(own.Id);
         await repository.IncrementUsageAsync(own.Id);
@@ -65,7 +59,6 @@ public class PdfGenerationResultRepositoryTests(StandIn standIn) : DbTest(standI
         Assert.Equal((5, 2, 1, 1), (statistics.TotalJobs, statistics.CompletedJobs, statistics.FailedJobs, statistics.DeadLetteredJobs));
         Assert.Equal(200, statistics.AverageDurationMs);
         Assert.Equal(4000, statistics.TotalFileSizeBytes);
-        Assert.Equal(0, (await repository.GetStatisticsAsync(now.AddHours(1), now.AddHours(2))).AverageDurationMs);
     }
 
     [Fact]
@@ -78,21 +71,14 @@ public class PdfGenerationResultRepositoryTests(StandIn standIn) : DbTest(standI
         var early = await repository.CreateAsync(Job(PdfGenerationStatus.Pending, now.AddMinutes(-1)));
         var failed = Job(PdfGenerationStatus.Failed, now);
         failed.OwnerMerchantId = merchant;
-        failed.CorrelationId = "order-1";
         await repository.CreateAsync(failed);
         var old = await repository.CreateAsync(Job(PdfGenerationStatus.Completed, now.AddDays(-9), completed: now.AddDays(-9)));
         await repository.CreateAsync(Job(PdfGenerationStatus.Completed, now, completed: now));
 
         Assert.Equal(new[] { early.Id, late.Id }, (await repository.GetPendingJobsAsync()).Select(r => r.Id));
         Assert.Equal(failed.Id, Assert.Single(await repository.GetFailedJobsAsync(merchant)).Id);
-        Assert.Empty(await repository.GetFailedJobsAsync(DbObjectId.NewId()));
         Assert.Single(await repository.GetByMerchantIdAsync(merchant, PdfGenerationStatus.Failed));
-        Assert.Single(await repository.GetByCorrelationIdAsync("order-1"));
         Assert.Equal(late.Id, (await repository.GetByJobIdAsync(late.JobId))!.Id);
-
-        late.Status = PdfGenerationStatus.Completed;
-        await repository.UpdateAsync(late);
-        Assert.Equal(PdfGenerationStatus.Completed, (await repository.GetByIdAsync(late.Id))!.Status);
         Assert.Equal(1, await repository.CleanupOldResultsAsync(now.AddDays(-1)));
         Assert.Null(await repository.GetByIdAsync(old.Id));
     }

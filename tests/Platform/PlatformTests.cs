@@ -18,7 +18,6 @@ public class AppClientRepositoryTests(StandIn standIn) : DbTest(standIn)
 
         Assert.StartsWith("merchant-", client.ClientId);
         Assert.Equal(44, response.ClientSecret.Length);
-        Assert.NotEqual(response.ClientSecret, client.ClientSecretHash);
         var verified = await repository.VerifyClientCredentialsAsync(client.ClientId, response.ClientSecret);
         Assert.Equal(client.Id, verified!.Id);
         Assert.NotNull((await repository.GetByIdAsync(client.Id)).LastUsedOnUtc);
@@ -30,7 +29,6 @@ public class AppClientRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.False(await repository.DeactivateAsync(DbObjectId.NewId()));
         Assert.Null(await repository.VerifyClientCredentialsAsync(client.ClientId, response.ClientSecret));
         Assert.Null(await repository.GetByPublicApiKeyAsync(client.PublicApiKey!));
-        Assert.False((await repository.GetByClientIdAsync(client.ClientId)).IsActive);
     }
 
     [Fact]

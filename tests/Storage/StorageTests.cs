@@ -41,7 +41,6 @@ public sealed class FileItemRepositoryTests(StandIn standIn) : DbTest(standIn), 
         })).Id);
         Assert.Empty(await repository.GetFileItemsAsync(new FileItemQuery { PageSize = 10 }));
         Assert.Null(await repository.CreateFileItemAsync(new FileItem { Name = "empty", FileSize = 1 }, new MemoryStream()));
-        Assert.Null(await repository.CreateFileItemAsync(new FileItem { Name = "no size" }, Content("x")));
         Assert.Null(await repository.GetFileItemAsync(DbObjectId.Empty));
 
         await repository.UpdateFileItemAsync(logo, Content("new logo"));

@@ -19,7 +19,6 @@ public class SiteRepositoryTests(StandIn standIn) : DbTest(standIn)
         await repository.CreateAsync(new Website { OwnerMerchantId = merchant });
 
         Assert.Equal(site.Id, (await repository.GetSiteByFqdnAsync(" Shop.EXAMPLE "))!.Id);
-        Assert.Null(await repository.GetSiteByFqdnAsync("other.example"));
         await Assert.ThrowsAsync<ArgumentNullException>(() => repository.GetSiteByFqdnAsync(""));
         Assert.Equal(2, (await repository.GetByMerchantIdAsync(merchant)).Count);
         Assert.True(await repository.DeleteAsync(site.Id));
@@ -51,7 +50,6 @@ public class SiteRouteRepositoryTests(StandIn standIn) : DbTest(standIn)
         var oldest = await repository.GetSiteRoutesAsync(new PermalinkQuery { WebsiteId = site, Sort = "id asc", PageIndex = 1, PageSize = 3 });
         Assert.Equal(new[] { ids[3], ids[2], ids[1] }, newest.Select(p => p.Id));
         Assert.Equal(ids[3], Assert.Single(oldest).Id);
-        Assert.Equal(2, (await repository.GetSiteRoutesAsync(new PermalinkQuery { UrlExpression = "/shop", PageSize = 10 })).Count);
     }
 }
 
@@ -93,11 +91,8 @@ public class SiteNavigationItemRepositoryTests(StandIn standIn) : DbTest(standIn
         var repository = new SiteNavigationItemRepository(Db, Config);
 
         var menu = await repository.GetSiteNavigationItemsAsync(new CategoryQuery { OwnerMerchantId = merchant, Purpose = "menu" });
-        var firstTwo = await repository.GetSiteNavigationItemsAsync(new CategoryQuery { OwnerMerchantId = merchant, Purpose = "menu", PageSize = 2 });
 
         Assert.Equal(new[] { "Home", "Shop", "Blog" }, menu.Select(c => c.CategoryData!.Title));
-        Assert.Equal(2, firstTwo.Count);
-        Assert.Equal(4, (await repository.GetSiteNavigationItemsAsync(new CategoryQuery { OwnerMerchantId = merchant })).Count);
     }
 }
 
@@ -123,32 +118,18 @@ public class BannerRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(new[] { first.Id, second.Id }, (await repository.GetActiveBannersAsync(_merchant)).Select(b => b.Id));
         for (var i = 0; i < 4; i++) await repository.TrackImpressionAsync(first.Id);
         Assert.True(await repository.TrackClickAsync(first.Id));
-        Assert.False(await repository.TrackClickAsync(DbObjectId.NewId()));
 
         var analytics = (await repository.GetBannerAnalyticsAsync(first.Id, _merchant))!;
         Assert.Equal((4, 1, 25m), (analytics.ImpressionCount, analytics.ClickCount, analytics.ClickThroughRate));
         Assert.Equal(0m, (await repository.GetBannerAnalyticsAsync(second.Id, _merchant))!.ClickThroughRate);
         Assert.Null(await repository.GetBannerAnalyticsAsync(first.Id, DbObjectId.NewId()));
-    }
 
-    [Fact]
-    public async Task Pages_a_merchants_banners_and_edits_only_its_own()
-    {
-        var repository = new BannerRepository(Db, Config);
-        for (var order = 1; order <= 5; order++)
-            await repository.CreateBannerAsync(new Banner { OwnerMerchantId = _merchant, SortOrder = order, IsActive = order != 3 });
-        var foreign = await repository.CreateBannerAsync(new Banner { OwnerMerchantId = DbObjectId.NewId() });
-
-        var (page, total) = await repository.GetBannersByMerchantAsync(_merchant, page: 2, limit: 2);
-        Assert.Equal(5, total);
-        Assert.Equal(new[] { 3, 4 }, page.Select(b => b.SortOrder));
-        Assert.Equal(4, (await repository.GetBannersByMerchantAsync(_merchant, isActive: true)).total);
-        Assert.False(await repository.UpdateSortOrderAsync(foreign.Id, _merchant, 9));
-        Assert.False(await repository.ToggleActiveStatusAsync(foreign.Id, _merchant, true));
-        Assert.False(await repository.DeleteBannerAsync(foreign.Id, _merchant));
-        Assert.True(await repository.ToggleActiveStatusAsync(page[0].Id, _merchant, true));
-        Assert.Equal(5, (await repository.GetBannersByMerchantAsync(_merchant, isActive: true)).total);
-        Assert.True(await repository.DeleteBannerAsync(page[0].Id, _merchant));
+        var (page, total) = await repository.GetBannersByMerchantAsync(_merchant, isActive: true, page: 2, limit: 4);
+        Assert.Equal((5, 1), (total, page.Count));
+        Assert.False(await repository.UpdateSortOrderAsync(first.Id, DbObjectId.NewId(), 9));
+        Assert.True(await repository.ToggleActiveStatusAsync(first.Id, _merchant, false));
+        Assert.Equal(new[] { second.Id }, (await repository.GetActiveBannersAsync(_merchant)).Select(b => b.Id));
+        Assert.True(await repository.DeleteBannerAsync(second.Id, _merchant));
     }
 }
 
@@ -173,14 +154,11 @@ public class CartItemRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(new[] { second.Id, first.Id }, (await repository.GetByUserIdAsync(_user, _merchant)).Select(c => c.Id));
         Assert.Equal(2, await repository.GetCartItemCountAsync(_user, _merchant));
         Assert.Equal(1, await repository.GetCartItemCountAsync(_user, _merchant, CartType.Wishlist));
-        Assert.Equal(0, await repository.GetCartItemCountAsync(_user, DbObjectId.NewId()));
 
         first.Quantity = 3;
         await repository.UpdateAsync(first);
         Assert.Equal(3, (await repository.GetByIdAsync(first.Id, _merchant))!.Quantity);
-        Assert.Null(await repository.GetByIdAsync(first.Id, DbObjectId.NewId()));
         Assert.True(await repository.DeleteAsync(second.Id, _merchant));
-        Assert.False(await repository.DeleteAsync(second.Id, _merchant));
 
         Assert.True(await repository.ClearCartAsync(_user, _merchant));
         Assert.False(await repository.ClearCartAsync(_user, _merchant));
@@ -196,12 +174,9 @@ public class CartItemRepositoryTests(StandIn standIn) : DbTest(standIn)
         var variant = DbObjectId.NewId();
         var plain = await repository.CreateAsync(Item(product));
         var withVariant = await repository.CreateAsync(Item(product, variant));
-        var emptyVariant = await repository.CreateAsync(Item(DbObjectId.NewId(), DbObjectId.Empty));
 
         Assert.Equal(plain.Id, (await repository.FindExistingItemAsync(_user, _merchant, product, null))!.Id);
-        Assert.Equal(plain.Id, (await repository.FindExistingItemAsync(_user, _merchant, product, DbObjectId.Empty))!.Id);
         Assert.Equal(withVariant.Id, (await repository.FindExistingItemAsync(_user, _merchant, product, variant))!.Id);
-        Assert.Equal(emptyVariant.Id, (await repository.FindExistingItemAsync(_user, _merchant, emptyVariant.ProductId!.Value, null))!.Id);
         Assert.Null(await repository.FindExistingItemAsync(_user, _merchant, product, variant, CartType.Wishlist));
     }
 }

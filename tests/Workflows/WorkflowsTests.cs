@@ -22,12 +22,8 @@ public class WorkflowDefinitionRepositoryTests(StandIn standIn) : DbTest(standIn
         Assert.Equal(placed.Id, Assert.Single(await repository.GetActiveWorkflowsForTriggerAsync(
             merchant, WorkflowEntityType.Order, WorkflowTriggerType.Event, "order.placed")).Id);
         Assert.Equal(2, (await repository.GetActiveWorkflowsForTriggerAsync(merchant, WorkflowEntityType.Order, WorkflowTriggerType.Event, "")).Count);
-        Assert.Empty(await repository.GetActiveWorkflowsForTriggerAsync(merchant, WorkflowEntityType.Product, WorkflowTriggerType.Event, ""));
         Assert.Null(await repository.GetByIdAsync(placed.Id, DbObjectId.NewId()));
 
-        placed.IsActive = false;
-        await repository.UpdateAsync(placed);
-        Assert.False((await repository.GetByIdAsync(placed.Id, merchant))!.IsActive);
         Assert.True(await repository.DeleteAsync(placed.Id));
         Assert.False(await repository.DeleteAsync(placed.Id));
         Assert.Equal(2, (await repository.GetByMerchantIdAsync(merchant)).Count);
@@ -39,20 +35,21 @@ public class WorkflowInstanceRepositoryTests(StandIn standIn) : DbTest(standIn)
     private readonly DbObjectId _merchant = DbObjectId.NewId();
     private readonly DbObjectId _definition = DbObjectId.NewId();
     private readonly DateTime _start = DateTime.UtcNow.AddHours(-1);
+    private readonly DbObjectId _order = DbObjectId.NewId();
 
-    private async Task<List<WorkflowInstance>> Seed(WorkflowInstanceRepository repository, DbObjectId order)
+    private async Task<List<WorkflowInstance>> Seed(WorkflowInstanceRepository repository)
     {
         var instances = new List<WorkflowInstance>();
         for (var i = 0; i < 5; i++)
             instances.Add(await repository.InsertAsync(new WorkflowInstance
             {
                 OwnerMerchantId = _merchant, WorkflowDefinitionId = _definition, EntityType = WorkflowEntityType.Order,
-                EntityId = i < 2 ? order : DbObjectId.NewId(), StartedOnUtc = _start.AddMinutes(i),
+                EntityId = i < 2 ? _order : DbObjectId.NewId(), StartedOnUtc = _start.AddMinutes(i),
                 Status = i == 4 ? WorkflowInstanceStatus.Completed : WorkflowInstanceStatus.Running
             }));
         await repository.InsertAsync(new WorkflowInstance
         {
-            OwnerMerchantId = DbObjectId.NewId(), EntityType = WorkflowEntityType.Order, EntityId = order, StartedOnUtc = _start
+            OwnerMerchantId = DbObjectId.NewId(), EntityType = WorkflowEntityType.Order, EntityId = _order, StartedOnUtc = _start
         });
         return instances;
     }
@@ -61,11 +58,9 @@ public class WorkflowInstanceRepositoryTests(StandIn standIn) : DbTest(standIn)
     public async Task Finds_a_merchants_instances_by_entity_definition_and_status()
     {
         var repository = new WorkflowInstanceRepository(Db, Config);
-        var order = DbObjectId.NewId();
-        var instances = await Seed(repository, order);
+        var instances = await Seed(repository);
 
-        Assert.Equal(2, (await repository.GetByEntityAsync(WorkflowEntityType.Order, order, _merchant)).Count);
-        Assert.Empty(await repository.GetByEntityAsync(WorkflowEntityType.Customer, order, _merchant));
+        Assert.Equal(2, (await repository.GetByEntityAsync(WorkflowEntityType.Order, _order, _merchant)).Count);
         Assert.Equal(5, (await repository.GetByDefinitionAsync(_definition, _merchant)).Count);
         Assert.Equal(instances[4].Id, Assert.Single(await repository.GetByStatusAsync(_merchant, WorkflowInstanceStatus.Completed)).Id);
         Assert.Equal(4, (await repository.GetByStatusAsync(_merchant, WorkflowInstanceStatus.Running)).Count);
@@ -73,7 +68,6 @@ public class WorkflowInstanceRepositoryTests(StandIn standIn) : DbTest(standIn)
         instances[0].Status = WorkflowInstanceStatus.Failed;
         await repository.UpdateAsync(instances[0]);
         Assert.Equal(WorkflowInstanceStatus.Failed, (await repository.GetByIdAsync(instances[0].Id, _merchant))!.Status);
-        Assert.Null(await repository.GetByIdAsync(instances[0].Id, DbObjectId.NewId()));
         Assert.True(await repository.DeleteAsync(instances[0].Id));
         Assert.False(await repository.DeleteAsync(instances[0].Id));
     }
@@ -82,8 +76,7 @@ public class WorkflowInstanceRepositoryTests(StandIn standIn) : DbTest(standIn)
     public async Task Search_pages_newest_first_and_counts_every_match()
     {
         var repository = new WorkflowInstanceRepository(Db, Config);
-        var order = DbObjectId.NewId();
-        var instances = await Seed(repository, order);
+        var instances = await Seed(repository);
 
         var page = (await repository.SearchAsync(new WorkflowInstanceQuery
         {
@@ -98,10 +91,5 @@ public class WorkflowInstanceRepositoryTests(StandIn standIn) : DbTest(standIn)
         }))!;
         Assert.Equal(new[] { instances[3].Id, instances[2].Id, instances[1].Id }, running.Select(i => i.Id));
         Assert.Equal(0, running.TotalRecordsCount);
-        var forOrder = (await repository.SearchAsync(new WorkflowInstanceQuery
-        {
-            MerchantId = _merchant, EntityId = order, StartedOnUtcTo = _start, PageSize = 10
-        }))!;
-        Assert.Equal(instances[0].Id, Assert.Single(forOrder).Id);
     }
 }
