@@ -62,6 +62,6 @@ public sealed class FileItemRepositoryTests(StandIn standIn) : DbTest(standIn), 
         Assert.Equal(legacy.Id, await repository.GetFileItemIdAsync(42));
         Assert.Null(await repository.GetFileItemAsync(0));
         Assert.Null(await repository.GetFileItemIdAsync(-1));
-        Assert.Null(await repository.GetFileItemAsync(7));
+        Assert.Null(await repository.GetFileItemIdAsync(7));
     }
 }

@@ -63,6 +63,7 @@ public class SiteContentRepositoryTests(StandIn standIn) : DbTest(standIn)
         var page = await repository.CreateAsync(new SiteContent { SiteId = site, Title = "About" });
         await repository.CreateAsync(new SiteContent { SiteId = site, Title = "Terms" });
         page.Title = "About us";
+        await Task.Delay(5);
         await repository.UpdateAsync(page);
 
         Assert.Equal("About us", (await repository.GetSiteContentByIdAsync(page.Id)).Title);
@@ -147,6 +148,7 @@ public class CartItemRepositoryTests(StandIn standIn) : DbTest(standIn)
         var repository = new CartItemRepository(Db, Config);
         var product = DbObjectId.NewId();
         var first = await repository.CreateAsync(Item(product));
+        await Task.Delay(5); // newest first: apart by more than a stored date's millisecond
         var second = await repository.CreateAsync(Item(DbObjectId.NewId()));
         await repository.CreateAsync(Item(product, type: CartType.Wishlist));
         await repository.CreateAsync(new CartItem { UserId = DbObjectId.NewId(), MerchantId = _merchant, ProductId = product });

@@ -89,8 +89,21 @@ public interface IMongoQuery<T>
 /// <summary>A query's matches projected to one value each (see IMongoQuery.Select).</summary>
 public interface IMongoSelection<TResult>
 {
-    /// <summary>The first match's value, or the default.</summary>
-    Task<TResult?> FetchAsync();
+    /// <summary>The first match's value, if there is one.</summary>
+    Task<List<TResult>> FirstAsync();
+}
+
+/// <summary>FetchAsync on a selection: the first match's value, or null when nothing matches.</summary>
+public static class MongoSelectionOfValues
+{
+    public static async Task<TResult?> FetchAsync<TResult>(this IMongoSelection<TResult> selection) where TResult : struct
+        => (await selection.FirstAsync()) is [var value] ? value : null;
+}
+
+public static class MongoSelectionOfObjects
+{
+    public static async Task<TResult?> FetchAsync<TResult>(this IMongoSelection<TResult> selection) where TResult : class
+        => (await selection.FirstAsync()).FirstOrDefault();
 }
 
 public static class MongoQueryExtensions

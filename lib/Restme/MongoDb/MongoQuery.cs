@@ -129,7 +129,7 @@ public class MongoQuery<T>(
 
     private sealed class MongoSelection<TResult>(IFindFluent<T, TResult> find) : IMongoSelection<TResult>
     {
-        public async Task<TResult?> FetchAsync() => await find.Limit(1).FirstOrDefaultAsync();
+        public Task<List<TResult>> FirstAsync() => find.Limit(1).ToListAsync();
     }
 
     private IFindFluent<T, T> Find()
