@@ -261,8 +261,8 @@ public class PermissionRepository : PlatformDbRepository
 
     private async Task<Permission> SaveAsync(Permission permission)
     {
-        // upsert lets this one call both insert new permissions and replace existing ones.
-        await DbCentre.Permissions.ReplaceAsync(permission, upsert: true);
+        // saveNew lets this one call both insert new permissions and replace existing ones.
+        await DbCentre.Permissions.ReplaceAsync(permission, saveNew: true);
         return permission;
     }
 

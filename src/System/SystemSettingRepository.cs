@@ -14,7 +14,7 @@ public class SystemSettingRepository : PlatformDbRepository
     {
         return await DbCentre.SystemSettings
                              .OrderBy(s => s.Key)
-                             .ToListAsync();
+                             .FetchAsync();
     }
 
     public async Task<SystemSetting?> GetSettingByKeyAsync(string key)
@@ -29,7 +29,7 @@ public class SystemSettingRepository : PlatformDbRepository
         return await DbCentre.SystemSettings
                              .Where(s => s.Category == category)
                              .OrderBy(s => s.Key)
-                             .ToListAsync();
+                             .FetchAsync();
     }
 
     public async Task<List<SystemSetting>> SearchSettingsAsync(string searchTerm)
@@ -37,7 +37,7 @@ public class SystemSettingRepository : PlatformDbRepository
         return await DbCentre.SystemSettings
                              .Where(s => s.Key.Contains(searchTerm))
                              .OrderBy(s => s.Key)
-                             .ToListAsync();
+                             .FetchAsync();
     }
 
     public async Task<SystemSetting> SaveAsync(SystemSetting setting)

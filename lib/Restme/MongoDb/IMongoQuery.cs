@@ -14,18 +14,23 @@ public interface IMongoQuery<T>
 
     IMongoQuery<T> Where(Expression<Func<T, bool>> predicate);
 
-    IMongoQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector);
+    IMongoListQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector);
 
-    IMongoQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
+    IMongoListQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
 
     /// <summary>A further sort key, after those given before it.</summary>
-    IMongoQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector);
+    IMongoListQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector);
 
-    IMongoQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
+    IMongoListQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
 
     IMongoQuery<T> Skip(int count);
 
     IMongoQuery<T> Take(int count);
+
+    // Marketing (issue 7): the driver's names for a sort and a limit.
+    IMongoListQuery<T> SortByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
+
+    IMongoListQuery<T> Limit(int count);
 
     Task<List<T>> ToListAsync();
 
@@ -61,7 +66,14 @@ public interface IMongoQuery<T>
     /// Replaces the stored document that has the entity's id; with upsert, inserts it when none has
     /// (an entity with an empty id gets a new one first).
     /// </summary>
-    Task<ReplaceOneResult> ReplaceAsync(T item, bool upsert = false);
+    Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false);
+
+    // Accounts (issue 3)
+    /// <summary>The first document that matches both this query and the filter, or null.</summary>
+    Task<T?> FirstOrDefaultAsync(FilterDefinition<T> filter);
+
+    /// <summary>Sets one field to the value on every match.</summary>
+    Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value);
 
     // Platform services (issue 11)
     /// <summary>One page of the matches (PageIndex from zero), with TotalRecordsCount when asked for.</summary>
@@ -84,6 +96,15 @@ public interface IMongoQuery<T>
 
     /// <summary>This query's matches projected on the server to the selector's value.</summary>
     IMongoSelection<TResult> Select<TResult>(Expression<Func<T, TResult>> selector);
+}
+
+/// <summary>
+/// A query that OrderBy, ThenBy, SortByDescending or Limit gave: its FetchAsync() returns every
+/// match as a list, where an unsorted query's returns the first match.
+/// </summary>
+public interface IMongoListQuery<T> : IMongoQuery<T>
+{
+    new Task<List<T>> FetchAsync();
 }
 
 /// <summary>A query's matches projected to one value each (see IMongoQuery.Select).</summary>

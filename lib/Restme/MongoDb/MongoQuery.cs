@@ -31,21 +31,26 @@ public class MongoQuery<T>(
         return new MongoQuery<T>(Collection, filter == null ? condition : filter & condition, sort, skip, limit);
     }
 
-    public IMongoQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Ascending(Field(keySelector)), skip, limit);
+    public IMongoListQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Ascending(Field(keySelector)), skip, limit);
 
-    public IMongoQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Descending(Field(keySelector)), skip, limit);
+    public IMongoListQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Descending(Field(keySelector)), skip, limit);
 
-    public IMongoQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Ascending(Field(keySelector))), skip, limit);
+    public IMongoListQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Ascending(Field(keySelector))), skip, limit);
 
-    public IMongoQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Descending(Field(keySelector))), skip, limit);
+    public IMongoListQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Descending(Field(keySelector))), skip, limit);
 
     public IMongoQuery<T> Skip(int count) => new MongoQuery<T>(Collection, filter, sort, count, limit);
 
     public IMongoQuery<T> Take(int count) => new MongoQuery<T>(Collection, filter, sort, skip, count);
+
+    // Marketing (issue 7)
+    public IMongoListQuery<T> SortByDescending<TKey>(Expression<Func<T, TKey>> keySelector) => OrderByDescending(keySelector);
+
+    public IMongoListQuery<T> Limit(int count) => new MongoListQuery<T>(Collection, filter, sort, skip, count);
 
     public Task<List<T>> ToListAsync() => Find().ToListAsync();
 
@@ -80,14 +85,14 @@ public class MongoQuery<T>(
 
     public Task<DeleteResult> DeleteManyAsync() => DeleteAsync();
 
-    public Task<ReplaceOneResult> ReplaceAsync(T item, bool upsert = false)
+    public Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false)
     {
         // An upsert saves a new entity: one with an empty id gets a new id first, as an insert gives it.
         var idMap = BsonClassMap.LookupClassMap(typeof(T)).IdMemberMap;
-        if (upsert && idMap?.IdGenerator != null && idMap.IdGenerator.IsEmpty(idMap.Getter(item!)))
-            idMap.Setter(item!, idMap.IdGenerator.GenerateId(Collection, item!));
-        var id = item.ToBsonDocument()["_id"];
-        return Collection.ReplaceOneAsync(new BsonDocument("_id", id), item, new ReplaceOptions { IsUpsert = upsert });
+        if (upsert && idMap?.IdGenerator != null && idMap.IdGenerator.IsEmpty(idMap.Getter(entity!)))
+            idMap.Setter(entity!, idMap.IdGenerator.GenerateId(Collection, entity!));
+        var id = entity.ToBsonDocument()["_id"];
+        return Collection.ReplaceOneAsync(new BsonDocument("_id", id), entity, new ReplaceOptions { IsUpsert = upsert });
     }
 
     // Platform services (issue 11)
@@ -132,6 +137,13 @@ public class MongoQuery<T>(
         public Task<List<TResult>> FirstAsync() => find.Limit(1).ToListAsync();
     }
 
+    // Accounts (issue 3)
+    public async Task<T?> FirstOrDefaultAsync(FilterDefinition<T> filter)
+        => await Collection.Find(Filter & filter).Sort(Sort).Skip(skip).Limit(1).FirstOrDefaultAsync();
+
+    public Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value)
+        => UpdateAsync(update => update.Set(field, value));
+
     private IFindFluent<T, T> Find()
     {
         var find = Collection.Find(Filter);
@@ -143,4 +155,17 @@ public class MongoQuery<T>(
 
     private static FieldDefinition<T> Field<TKey>(Expression<Func<T, TKey>> keySelector)
         => new ExpressionFieldDefinition<T>(keySelector);
+}
+
+/// <summary>A sorted or limited query: FetchAsync() returns every match, in order.</summary>
+public class MongoListQuery<T>(
+    IMongoCollection<T> collection,
+    FilterDefinition<T>? filter = null,
+    SortDefinition<T>? sort = null,
+    int? skip = null,
+    int? limit = null) : MongoQuery<T>(collection, filter, sort, skip, limit), IMongoListQuery<T>
+{
+    public new Task<List<T>> FetchAsync() => ToListAsync();
+
+    Task<T?> IMongoQuery<T>.FetchAsync() => base.FetchAsync();
 }
