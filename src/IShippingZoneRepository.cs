@@ -14,7 +14,7 @@ namespace TorroZo.Data.Platform
         /// Tenant scoping is left to the implementation; a null isActive returns zones of both
         /// states.
         /// </summary>
-        Task<global::System.Collections.Generic.List<ShippingZone>> ListAsync(bool? isActive = null);
+        Task<System.Collections.Generic.List<ShippingZone>> ListAsync(bool? isActive = null);
 
         Task<ShippingZone> CreateAsync(ShippingZone zone);
 
