@@ -9,4 +9,41 @@ public static class MongoCollectionExtensions
     /// <summary>The first document that matches, or null.</summary>
     public static async Task<T?> FindOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter)
         => await collection.Find(filter).Limit(1).FirstOrDefaultAsync();
+
+    // OmniChannel (issue 8): the driver's filter-expression calls for files that do not import
+    // MongoDB.Driver, with the driver's own results.
+
+    /// <summary>The driver's FindAsync(filter): a cursor over the matches.</summary>
+    public static Task<IAsyncCursor<T>> FindAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter)
+        => IMongoCollectionExtensions.FindAsync(collection, filter);
+
+    /// <summary>Reads the rest of a cursor into a list.</summary>
+    public static List<T> ToList<T>(this IAsyncCursor<T> cursor) => IAsyncCursorExtensions.ToList(cursor);
+
+    public static Task<DeleteResult> DeleteOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter)
+        => IMongoCollectionExtensions.DeleteOneAsync(collection, filter);
+
+    /// <summary>The driver's ReplaceOneAsync(filter, replacement); its result also reads as a bool.</summary>
+    public static async Task<ReplaceOneOutcome> ReplaceOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter, T replacement)
+        => new(await IMongoCollectionExtensions.ReplaceOneAsync(collection, filter, replacement));
+}
+
+/// <summary>
+/// A replace's result, which callers may also take as a bool: true when the server acknowledged
+/// the replace and a stored document matched the filter.
+/// </summary>
+public sealed class ReplaceOneOutcome(ReplaceOneResult result) : ReplaceOneResult
+{
+    public override bool IsAcknowledged => result.IsAcknowledged;
+
+    public override bool IsModifiedCountAvailable => result.IsModifiedCountAvailable;
+
+    public override long MatchedCount => result.MatchedCount;
+
+    public override long ModifiedCount => result.ModifiedCount;
+
+    public override MongoDB.Bson.BsonValue UpsertedId => result.UpsertedId;
+
+    public static implicit operator bool(ReplaceOneOutcome outcome)
+        => outcome.IsAcknowledged && outcome.MatchedCount > 0;
 }

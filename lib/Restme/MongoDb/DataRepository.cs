@@ -1,3 +1,4 @@
+using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
 
 namespace TorroZo.Restme.MongoDb;
@@ -8,4 +9,17 @@ public abstract class DataRepository<TDbCentre>(TDbCentre dbCentre, IAppConfig a
     protected TDbCentre DbCentre { get; } = dbCentre;
 
     protected IAppConfig AppConfig { get; } = appConfig;
+
+    // OmniChannel (issue 8)
+    /// <summary>
+    /// The entities of T's collection that match the filter, in the order sortBy gives (when
+    /// given), at most limit of them (when given).
+    /// </summary>
+    protected Task<List<T>> GetCollectionAsync<T>(FilterDefinition<T> filter, Func<SortDefinition<T>>? sortBy = null, int? limit = null)
+    {
+        var find = DbCentre.GetCollection<T>().Find(filter);
+        if (sortBy != null) find = find.Sort(sortBy());
+        if (limit != null) find = find.Limit(limit);
+        return find.ToListAsync();
+    }
 }

@@ -59,9 +59,9 @@ public class MongoQuery<T>(
         return result;
     }
 
-    public async Task<T?> FirstOrDefaultAsync() => await Find().Limit(1).FirstOrDefaultAsync();
+    public async Task<T?> FirstOrDefaultAsync() => await Find(1).FirstOrDefaultAsync();
 
-    public Task<bool> AnyAsync() => Find().Limit(1).AnyAsync();
+    public Task<bool> AnyAsync() => Find(1).AnyAsync();
 
     public Task<long> CountAsync()
         => Collection.CountDocumentsAsync(Filter, new CountOptions { Skip = skip, Limit = limit });
@@ -84,15 +84,76 @@ public class MongoQuery<T>(
         return Collection.ReplaceOneAsync(new BsonDocument("_id", id), entity, new ReplaceOptions { IsUpsert = upsert });
     }
 
-    private IFindFluent<T, T> Find()
+    /// <summary>The matches in order, after skip, at most take of them (else at most the query's limit).</summary>
+    private IAsyncCursorSource<T> Find(int? take = null)
     {
+        take ??= limit;
+        var order = sort?.Render(new RenderArgs<T>(Collection.DocumentSerializer, Collection.Settings.SerializerRegistry));
+        if (order != null && order.Names.Any(ComputedKey.Is))
+            return Aggregate(order, take);
         var find = Collection.Find(Filter);
-        if (sort != null) find = find.Sort(sort);
+        if (order != null) find = find.Sort(order);
         if (skip != null) find = find.Skip(skip);
-        if (limit != null) find = find.Limit(limit);
+        if (take != null) find = find.Limit(take);
         return find;
     }
 
+    /// <summary>
+    /// A sort on computed keys, which a find cannot do, runs as an aggregation: each key's value
+    /// is added to the matches under a field of its own, sorted on, and projected away again.
+    /// </summary>
+    private IAsyncCursorSource<T> Aggregate(BsonDocument order, int? take)
+    {
+        var keys = new BsonDocument();
+        var sortBy = new BsonDocument();
+        foreach (var element in order)
+        {
+            var name = element.Name;
+            if (ComputedKey.Is(name))
+            {
+                keys.Add("_sortKey" + keys.ElementCount, ComputedKey.Value(name));
+                name = keys.GetElement(keys.ElementCount - 1).Name;
+            }
+            sortBy.Add(name, element.Value);
+        }
+        var pipeline = Collection.Aggregate().Match(Filter).AppendStage<T>(new BsonDocument("$addFields", keys)).Sort(sortBy);
+        if (skip != null) pipeline = pipeline.Skip(skip.Value);
+        if (take != null) pipeline = pipeline.Limit(take.Value);
+        return pipeline.AppendStage<T>(new BsonDocument("$project", new BsonDocument(keys.Names.Select(n => new BsonElement(n, 0)))));
+    }
+
+    /// <summary>A sort key: the stored field it names, or else a key computed from the document.</summary>
     private static FieldDefinition<T> Field<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new ExpressionFieldDefinition<T>(keySelector);
+        => ComputedKey.IsStoredField(keySelector.Body)
+            ? new ExpressionFieldDefinition<T>(keySelector)
+            : new ComputedKey.Of<TKey>(keySelector);
+
+    /// <summary>
+    /// A sort key computed from the document, such as a => a.Threshold - a.Balance. It renders as
+    /// a field name that carries the aggregation expression for its value, which Find turns into
+    /// an aggregation; it never reaches the server as a name.
+    /// </summary>
+    private static class ComputedKey
+    {
+        private const string Prefix = "\u0001computed:";
+
+        public static bool Is(string name) => name.StartsWith(Prefix, StringComparison.Ordinal);
+
+        public static BsonValue Value(string name) => BsonDocument.Parse("{ v: " + name[Prefix.Length..] + " }")["v"];
+
+        public static bool IsStoredField(Expression body)
+        {
+            while (body is UnaryExpression { NodeType: ExpressionType.Convert or ExpressionType.ConvertChecked } convert)
+                body = convert.Operand;
+            while (body is MemberExpression member)
+                body = member.Expression!;
+            return body is ParameterExpression;
+        }
+
+        public sealed class Of<TKey>(Expression<Func<T, TKey>> key) : FieldDefinition<T>
+        {
+            public override RenderedFieldDefinition Render(RenderArgs<T> args)
+                => new(Prefix + new ExpressionAggregateExpressionDefinition<T, TKey>(key).Render(args).ToJson());
+        }
+    }
 }
