@@ -1,5 +1,6 @@
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Directory;
+using TorroZo.Common.Platform.OmniChannel;
 
 namespace TorroZo.Restme.MongoDb;
 
@@ -13,4 +14,9 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
     public IMongoQuery<Currency> Currencies => GetQuery<Currency>();
 
     public IMongoQuery<Language> Languages => GetQuery<Language>();
+
+    // OmniChannel: TalvoRo accounts and usage events (issue 8)
+    public IMongoQuery<TalvoRoAccount> TalvoRoAccounts => GetQuery<TalvoRoAccount>();
+
+    public IMongoQuery<TalvoRoUsageEvent> TalvoRoUsageEvents => GetQuery<TalvoRoUsageEvent>();
 }
