@@ -32,71 +32,6 @@ public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAc
         }
     }
 
-    public async Task<AccountBalanceStatistics> GetAccountBalanceStatisticsAsync(DbObjectId? merchantId = null)
-    {
-        try
-        {
-            var query = DbCentre.TalvoRoAccounts.AsQueryable();
-            if (merchantId != null)
-            {
-                query = query.Where(a => a.MerchantId == merchantId.Value);
-            }
-
-            // Every matching account is loaded into memory and all figures are computed
-            // client-side.
-            var accounts = await query.ToListAsync();
-            
-            // Total is the sum of all three balances per account, e.g. available 50 + pending 20 +
-            // reserved 5 gives 75; the other figures use available balance only.
-            var totalBalance = accounts.Sum(a => a.AvailableBalance + a.PendingBalance + a.ReservedBalance);
-            var availableBalance = accounts.Sum(a => a.AvailableBalance);
-            var pendingBalance = accounts.Sum(a => a.PendingBalance);
-            var reservedBalance = accounts.Sum(a => a.ReservedBalance);
-            
-            // Per-type totals use available balance only, but only the counts per type reach the
-            // returned dictionary.
-            var accountsByType = accounts
-                .GroupBy(a => a.AccountType)
-                .Select(g => new { Type = g.Key, Count = g.Count(), TotalBalance = g.Sum(a => a.AvailableBalance) })
-                .ToList();
-            
-            // Average, Min and Max throw on an empty sequence, so an empty result reports 0 for
-            // each instead.
-            var averageBalance = accounts.Any() ? accounts.Average(a => a.AvailableBalance) : 0;
-            var minBalance = accounts.Any() ? accounts.Min(a => a.AvailableBalance) : 0;
-            var maxBalance = accounts.Any() ? accounts.Max(a => a.AvailableBalance) : 0;
-            
-            var activeAccounts = accounts.Count(a => a.IsActive);
-            // Equality counts as low: an account with available 10 and threshold 10 is included.
-            var lowBalanceAccounts = accounts.Count(a => a.AvailableBalance <= a.LowBalanceThreshold);
-            // High balance here means 1000 or more, while the billing analytics counts only
-            // balances above 1000.
-            var highBalanceAccounts = accounts.Count(a => a.AvailableBalance >= 1000);
-            
-            return new AccountBalanceStatistics
-            {
-                Id = DbObjectId.Generate(),
-                TotalAccounts = accounts.Count,
-                ActiveAccounts = activeAccounts,
-                TotalBalance = totalBalance,
-                AvailableBalance = availableBalance,
-                PendingBalance = pendingBalance,
-                ReservedBalance = reservedBalance,
-                AverageBalance = averageBalance,
-                MinBalance = minBalance,
-                MaxBalance = maxBalance,
-                LowBalanceAccounts = lowBalanceAccounts,
-                HighBalanceAccounts = highBalanceAccounts,
-                AccountsByType = accountsByType.ToDictionary(a => a.Type.ToString(), a => a.Count),
-                CalculatedOnUtc = DateTime.UtcNow
-            };
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get account balance statistics: {ex.Message}", ex);
-        }
-    }
-
     public async Task<bool> BulkUpdateLowBalanceThresholdsAsync(List<DbObjectId> accountIds, decimal threshold)
     {
         try
@@ -320,36 +255,6 @@ public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAc
         catch (Exception ex)
         {
             throw new InvalidOperationException($"Failed to get top spending accounts: {ex.Message}", ex);
-        }
-    }
-
-    public async Task<TalvoRoAccountCollection> GetAccountsWithRecentActivityAsync(DateTime sinceDate, DbObjectId? merchantId = null)
-    {
-        try
-        {
-            // Activity is judged by last update time, so any write to an account, including the
-            // unchanged saves above, marks it as recent.
-            var query = DbCentre.TalvoRoAccounts
-                .Where(a => a.UpdatedOnUtc >= sinceDate);
-
-            if (merchantId != null)
-            {
-                query = query.Where(a => a.MerchantId == merchantId.Value);
-            }
-
-            var accounts = await query.ToListAsync();
-            
-            var result = new TalvoRoAccountCollection();
-            if (accounts?.Any() == true)
-            {
-                result.AddRange(accounts);
-            }
-            
-            return result;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get accounts with recent activity: {ex.Message}", ex);
         }
     }
 

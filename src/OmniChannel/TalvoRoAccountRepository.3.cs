@@ -46,11 +46,11 @@ public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAc
                 query = query.Where<TalvoRoAccount>(a => a.AvailableBalance <= maxBalance.Value);
 
             if (autoRechargeEnabled.HasValue)
-                query = query.Where<TalvoRoAccount>(a => a.AutoRechargeEnabled == autoRechargeEnabled.Value);
+                query = query.Where<TalvoRoAccount>(a => a.AutoTopUpEnabled == autoRechargeEnabled.Value);
 
-            // Accounts never used (null LastUsedAt) count as last used before the cutoff.
+            // Accounts never used (null LastTransactionUtc) count as last used before the cutoff.
             if (lastUsedBefore.HasValue)
-                query = query.Where<TalvoRoAccount>(a => a.LastUsedAt == null || a.LastUsedAt < lastUsedBefore.Value);
+                query = query.Where<TalvoRoAccount>(a => a.LastTransactionUtc == null || a.LastTransactionUtc < lastUsedBefore.Value);
 
             // Only true filters; false behaves like null and applies no filter. An account exactly
             // at its threshold counts as low.
@@ -75,6 +75,23 @@ public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAc
             // Any failure is rethrown with the original exception kept as the inner exception.
             throw new InvalidOperationException($"Failed to get account collection: {ex.Message}", ex);
         }
+    }
+
+    /// <summary>
+    /// Orders by the keys GetAccountsAsync knows: "balance", "name", "lastused", else creation date.
+    /// Only "asc" (any letter case) sorts ascending.
+    /// </summary>
+    private static IMongoQuery<TalvoRoAccount> ApplySortingToAccountQuery(
+        IMongoQuery<TalvoRoAccount> query, string? sortBy, string? sortDirection)
+    {
+        var ascending = sortDirection?.ToLowerInvariant() == "asc";
+        return sortBy?.ToLowerInvariant() switch
+        {
+            "balance" => ascending ? query.OrderBy(a => a.AvailableBalance) : query.OrderByDescending(a => a.AvailableBalance),
+            "name" => ascending ? query.OrderBy(a => a.AccountName) : query.OrderByDescending(a => a.AccountName),
+            "lastused" => ascending ? query.OrderBy(a => a.LastTransactionUtc) : query.OrderByDescending(a => a.LastTransactionUtc),
+            _ => ascending ? query.OrderBy(a => a.CreatedOnUtc) : query.OrderByDescending(a => a.CreatedOnUtc)
+        };
     }
 
     public async Task<AccountBalanceStatistics> GetAccountBalanceStatisticsAsync(DbObjectId? merchantId = null)

@@ -1,6 +1,4 @@
 using TorroZo;
-using TorroZo.Data.Platform.Repository;
-using TorroZo.Common.Platform.Logs;
 using TorroZo.Common.Platform.OmniChannel;
 using TorroZo.Restme.MongoDb;
 
@@ -8,32 +6,6 @@ namespace TorroZo.Data.Platform.OmniChannel;
 
 public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAccountRepository
 {
-    public async Task<TalvoRoAccount?> GetByMerchantAndTypeAsync(
-        DbObjectId merchantId,
-        TalvoRoAccountType accountType)
-    {
-        try
-        {
-            // An empty id returns null before any query, so callers cannot tell it apart from an
-            // account that was not found.
-            if (merchantId.IsNullOrEmpty())
-                return null;
-
-            return await DbCentre.TalvoRoAccounts
-                .Where(a => 
-                    a.MerchantId == merchantId && 
-                    a.AccountType == accountType)
-                .FetchAsync();
-        }
-        catch (Exception ex)
-        {
-            // Every failure, including one from the database, is rewrapped here with the original
-            // kept as the inner exception.
-            throw new InvalidOperationException(
-                $"Failed to get TalvoRo account: {ex.Message}", ex);
-        }
-    }
-
     public async Task<TalvoRoAccount?> GetByIdAsync(DbObjectId accountId)
     {
         try

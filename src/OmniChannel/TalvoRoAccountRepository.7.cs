@@ -14,34 +14,6 @@ namespace TorroZo.Data.Platform.OmniChannel
     /// </summary>
     public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAccountRepository
     {
-        /// <summary>Gets sterling account for a specific merchant by account type.</summary>
-        public async Task<TalvoRoAccount?> GetByMerchantAndTypeAsync(DbObjectId merchantId, TalvoRoAccountType accountType)
-        {
-            try
-            {
-                // An empty merchant id returns null without querying, so callers cannot tell it
-                // apart from "not found".
-                if (merchantId.IsNullOrEmpty())
-                {
-                    return null;
-                }
-
-                // Only one account is returned, and null comes back when the merchant has no
-                // account of this type.
-                var account = await DbCentre.TalvoRoAccounts
-                    .Where(a => a.MerchantId == merchantId && (int)a.AccountType == (int)accountType)
-                    .FetchAsync();
-
-                return account;
-            }
-            catch (Exception ex)
-            {
-                // Every failure, including the query's own, is rethrown as
-                // InvalidOperationException with the cause kept as the inner exception.
-                throw new InvalidOperationException($"Failed to get account by merchant and type: {ex.Message}", ex);
-            }
-        }
-
         /// <summary>Gets all sterling accounts for a specific merchant.</summary>
         public async Task<TalvoRoAccountCollection> GetByMerchantAsync(DbObjectId merchantId)
         {

@@ -16,7 +16,7 @@ public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAc
             var query = DbCentre.TalvoRoAccounts.Where(_ => true);
 
             // A null, valueless or empty id leaves the query unfiltered, totalling all merchants.
-            if (merchantId is { HasValue: true } && !merchantId.Value.IsNullOrEmpty())
+            if (merchantId.HasValue && !merchantId.Value.IsNullOrEmpty())
                 query = query.Where(a => a.MerchantId == merchantId.Value);
             
             var accounts = await query.ToListAsync();

@@ -12,7 +12,7 @@ namespace TorroZo.Data.Platform.OmniChannel
     /// <summary>
     /// Repository for OmniChannel Account operations
     /// </summary>
-    public class TalvoRoAccountRepository : 
+    public partial class TalvoRoAccountRepository : 
         PlatformDbRepository,
         ITalvoRoAccountRepository
     {
@@ -78,41 +78,6 @@ namespace TorroZo.Data.Platform.OmniChannel
         }
         
         /// <summary>
-        /// This is a soft delete. The document stays stored with Deleted status and a deletion
-        /// time, so GetByIdAsync still returns it afterwards.
-        /// </summary>
-        public async Task<bool> DeleteAsync(DbObjectId accountId)
-        {
-            try
-            {
-                var account = await GetByIdAsync(accountId);
-                // An unknown id returns false rather than throwing.
-                if(account is null) return false;
-                account.Status = EntityStatus.Deleted;
-                account.DeletedOnUtc = DateTime.UtcNow;
-                await DbCentre.TalvoRoAccounts.ReplaceAsync(account);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to delete TalvoRo account: {ex.Message}", ex);
-            }
-        }
-        
-        public async Task<TalvoRoAccount?> GetByIdAsync(DbObjectId accountId)
-        {
-            try
-            {
-                var account = await DbCentre.TalvoRoAccounts.FirstOrDefaultAsync(a => a.Id == accountId);
-                return account;
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to get TalvoRo account by ID: {ex.Message}", ex);
-            }
-        }
-        
-        /// <summary>
         /// Returns accounts of every status, deleted ones included, newest first.
         /// </summary>
         public async Task<TalvoRoAccountCollection> GetAllAsync()
@@ -163,7 +128,7 @@ namespace TorroZo.Data.Platform.OmniChannel
                 // Apply filters
                 if (merchantId.HasValue)
                 {
-                    filteredAccounts = filteredAccounts.Where(a => a.LinkedMerchantId == merchantId.Value);
+                    filteredAccounts = filteredAccounts.Where(a => a.MerchantId == merchantId.Value);
                 }
                 
                 if (accountType.HasValue)
@@ -183,12 +148,12 @@ namespace TorroZo.Data.Platform.OmniChannel
                 
                 if (minBalance.HasValue)
                 {
-                    filteredAccounts = filteredAccounts.Where(a => a.FundingBalance >= minBalance.Value);
+                    filteredAccounts = filteredAccounts.Where(a => a.AvailableBalance >= minBalance.Value);
                 }
                 
                 if (maxBalance.HasValue)
                 {
-                    filteredAccounts = filteredAccounts.Where(a => a.FundingBalance <= maxBalance.Value);
+                    filteredAccounts = filteredAccounts.Where(a => a.AvailableBalance <= maxBalance.Value);
                 }
                 
                 if (autoRechargeEnabled.HasValue)
@@ -212,8 +177,8 @@ namespace TorroZo.Data.Platform.OmniChannel
                     sortedAccounts = sortBy.ToLowerInvariant() switch
                     {
                         "balance" => sortDirection?.ToLowerInvariant() == "asc" 
-                            ? sortedAccounts.OrderBy(a => a.FundingBalance)
-                            : sortedAccounts.OrderByDescending(a => a.FundingBalance),
+                            ? sortedAccounts.OrderBy(a => a.AvailableBalance)
+                            : sortedAccounts.OrderByDescending(a => a.AvailableBalance),
                         "name" => sortDirection?.ToLowerInvariant() == "asc"
                             ? sortedAccounts.OrderBy(a => a.AccountName)
                             : sortedAccounts.OrderByDescending(a => a.AccountName),
@@ -254,29 +219,6 @@ namespace TorroZo.Data.Platform.OmniChannel
         
         #region Specialized Query Methods
         
-        public async Task<TalvoRoAccountCollection> GetByMerchantAsync(DbObjectId merchantId)
-        {
-            try
-            {
-                var accounts = await DbCentre.TalvoRoAccounts
-                    .Where(a => a.LinkedMerchantId == merchantId)
-                    .OrderByDescending(a => a.CreatedOnUtc)
-                    .ToListAsync();
-                
-                var collection = new TalvoRoAccountCollection();
-                if (accounts != null && accounts.Any())
-                {
-                    collection.AddRange(accounts);
-                }
-                
-                return collection;
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to get accounts by merchant: {ex.Message}", ex);
-            }
-        }
-        
         /// <summary>
         /// When a merchant has several accounts of the same type, the most recently created one is
         /// returned.
@@ -286,7 +228,7 @@ namespace TorroZo.Data.Platform.OmniChannel
             try
             {
                 var account = await DbCentre.TalvoRoAccounts
-                    .Where(a => a.LinkedMerchantId == merchantId && a.AccountType == accountType)
+                    .Where(a => a.MerchantId == merchantId && a.AccountType == accountType)
                     .OrderByDescending(a => a.CreatedOnUtc)
                     .FirstOrDefaultAsync();
                 
@@ -344,180 +286,9 @@ namespace TorroZo.Data.Platform.OmniChannel
             }
         }
         
-        public async Task<TalvoRoAccountCollection> GetLowBalanceAccountsAsync(DbObjectId? merchantId = null)
-        {
-            try
-            {
-                // Loads every account, then narrows by merchant in memory when a merchant is
-                // given.
-                var accounts = await DbCentre.TalvoRoAccounts.ToListAsync();
-                
-                if (merchantId.HasValue)
-                {
-                    accounts = accounts.Where(a => a.LinkedMerchantId == merchantId.Value).ToList();
-                }
-                
-                var lowBalanceAccounts = accounts
-                    .Where(a => a.IsActive == true && 
-                              a.Status == EntityStatus.Active && 
-                              a.FundingBalance < 1000m) // Default threshold
-                    .OrderByDescending(a => a.CreatedOnUtc)
-                    .ToList();
-                
-                var collection = new TalvoRoAccountCollection();
-                if (lowBalanceAccounts.Any())
-                {
-                    collection.AddRange(lowBalanceAccounts);
-                }
-                
-                return collection;
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to get low balance accounts: {ex.Message}", ex);
-            }
-        }
-        
-        public async Task<TalvoRoAccountCollection> GetAccountsRequiringAttentionAsync(DbObjectId? merchantId = null)
-        {
-            try
-            {
-                var accounts = await DbCentre.TalvoRoAccounts.ToListAsync();
-                
-                if (merchantId.HasValue)
-                {
-                    accounts = accounts.Where(a => a.LinkedMerchantId == merchantId.Value).ToList();
-                }
-                
-                // Accounts requiring attention: low balance or high usage
-                var attentionRequired = accounts
-                    .Where(a => a.IsActive == true && 
-                              a.Status == EntityStatus.Active && 
-                              (a.FundingBalance < 1000m || a.CurrentMonthUsage > 50000m))
-                    .OrderByDescending(a => a.CreatedOnUtc)
-                    .ToList();
-                
-                var collection = new TalvoRoAccountCollection();
-                if (attentionRequired.Any())
-                {
-                    collection.AddRange(attentionRequired);
-                }
-                
-                return collection;
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to get accounts requiring attention: {ex.Message}", ex);
-            }
-        }
-        
-        public async Task<TalvoRoAccountCollection> GetAccountsEligibleForAutoRechargeAsync()
-        {
-            try
-            {
-                var accounts = await DbCentre.TalvoRoAccounts.ToListAsync();
-                
-                var eligibleAccounts = accounts
-                    .Where(a => a.IsActive == true && 
-                              a.Status == EntityStatus.Active && 
-                              a.AutoTopUpEnabled && 
-                              a.AutoTopUpThreshold.HasValue &&
-                              a.FundingBalance <= a.AutoTopUpThreshold.Value)
-                    .OrderByDescending(a => a.CreatedOnUtc)
-                    .ToList();
-                
-                var collection = new TalvoRoAccountCollection();
-                if (eligibleAccounts.Any())
-                {
-                    collection.AddRange(eligibleAccounts);
-                }
-                
-                return collection;
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to get accounts eligible for auto-recharge: {ex.Message}", ex);
-            }
-        }
-        
-        public async Task<TalvoRoAccountCollection> GetAccountsByBalanceRangeAsync(
-            decimal minBalance, 
-            decimal maxBalance, 
-            DbObjectId? merchantId = null)
-        {
-            try
-            {
-                var accounts = await DbCentre.TalvoRoAccounts.ToListAsync();
-                
-                var filteredAccounts = accounts
-                    .Where(a => a.FundingBalance >= minBalance && 
-                              a.FundingBalance <= maxBalance);
-                
-                if (merchantId.HasValue)
-                {
-                    filteredAccounts = filteredAccounts.Where(a => a.LinkedMerchantId == merchantId.Value);
-                }
-                
-                // Ordering is deferred. Any and AddRange each enumerate the filtered sequence, so
-                // the filtering and sorting run twice.
-                filteredAccounts = filteredAccounts.OrderByDescending(a => a.CreatedOnUtc);
-                
-                var collection = new TalvoRoAccountCollection();
-                if (filteredAccounts.Any())
-                {
-                    collection.AddRange(filteredAccounts);
-                }
-                
-                return collection;
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to get accounts by balance range: {ex.Message}", ex);
-            }
-        }
         #endregion
 
         #region Financial Operations
-        
-        public async Task<decimal> GetTotalBalanceAsync(DbObjectId? merchantId = null)
-        {
-            try
-            {
-                var accounts = await DbCentre.TalvoRoAccounts.ToListAsync();
-                
-                if (merchantId.HasValue)
-                {
-                    accounts = accounts.Where(a => a.LinkedMerchantId == merchantId.Value).ToList();
-                }
-                
-                return accounts.Where(a => a.IsActive == true && a.Status == EntityStatus.Active)
-                              .Sum(a => a.FundingBalance);
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to get total balance: {ex.Message}", ex);
-            }
-        }
-        
-        public async Task<decimal> GetTotalAvailableBalanceAsync(DbObjectId? merchantId = null)
-        {
-            try
-            {
-                var accounts = await DbCentre.TalvoRoAccounts.ToListAsync();
-                
-                if (merchantId.HasValue)
-                {
-                    accounts = accounts.Where(a => a.LinkedMerchantId == merchantId.Value).ToList();
-                }
-                
-                return accounts.Where(a => a.IsActive == true && a.Status == EntityStatus.Active)
-                              .Sum(a => a.FundingBalance);
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to get total available balance: {ex.Message}", ex);
-            }
-        }
         
         public async Task<long> GetTotalAccountsCountAsync()
         {
@@ -546,20 +317,6 @@ namespace TorroZo.Data.Platform.OmniChannel
             }
         }
         
-        public async Task<long> GetAccountsCountByMerchantAsync(DbObjectId merchantId)
-        {
-            try
-            {
-                return await DbCentre.TalvoRoAccounts
-                    .Where(a => a.LinkedMerchantId == merchantId)
-                    .CountAsync();
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to get accounts count by merchant: {ex.Message}", ex);
-            }
-        }
-        
         public async Task<Dictionary<TalvoRoAccountType, int>> GetAccountsCountByTypeAsync()
         {
             try
@@ -580,38 +337,6 @@ namespace TorroZo.Data.Platform.OmniChannel
         #endregion
 
         #region Analytics & Reporting
-        
-        public async Task<AccountBalanceStatistics> GetAccountBalanceStatisticsAsync(DbObjectId? merchantId = null)
-        {
-            try
-            {
-                var accounts = await DbCentre.TalvoRoAccounts.ToListAsync();
-                
-                if (merchantId.HasValue)
-                {
-                    accounts = accounts.Where(a => a.LinkedMerchantId == merchantId.Value).ToList();
-                }
-                
-                // Only accounts that are both flagged active and in Active status are counted.
-                var filteredAccounts = accounts?.Where(a => a.IsActive == true && a.Status == EntityStatus.Active).ToList() ?? new List<TalvoRoAccount>();
-                
-                return new AccountBalanceStatistics
-                {
-                    TotalBalance = filteredAccounts.Sum(a => a.FundingBalance),
-                    AvailableBalance = filteredAccounts.Sum(a => a.FundingBalance),
-                    PendingBalance = 0m,
-                    ReservedBalance = 0m,
-                    TotalAccounts = (long)filteredAccounts.Count,
-                    AverageBalance = filteredAccounts.Any() ? filteredAccounts.Average(a => a.FundingBalance) : 0m,
-                    LowBalanceAccounts = filteredAccounts.Count(a => a.FundingBalance < 1000m),
-                    EmptyAccounts = filteredAccounts.Count(a => a.FundingBalance <= 0m)
-                };
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to get account balance statistics: {ex.Message}", ex);
-            }
-        }
         
         public async Task<AccountUsageAnalytics> GetAccountUsageAnalyticsAsync(DbObjectId accountId, DateTime? fromDate = null, DateTime? toDate = null)
         {

@@ -12,46 +12,6 @@ namespace TorroZo.Data.Platform.OmniChannel;
 
 public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoRoUsageEventRepository
 {
-    public async Task<Dictionary<DateTime, List<TalvoRoUsageEvent>>> GetEventsGroupedByDateAsync(
-        TorroZo.DbObjectId accountId,
-        DateTime? fromDate = null,
-        DateTime? toDate = null)
-    {
-        // Events share a group only when their EventTimestamp values are exactly equal, since the
-        // full timestamp is the key.
-        var pendingEvents = await GetUnprocessedUsageEventsAsync(accountId, null, fromDate, toDate, null);
-        var grouped = pendingEvents
-            .GroupBy(e => e.EventTimestamp)
-            .ToDictionary(g => g.Key, g => g.ToList());
-        return grouped;
-    }
-
-    public async Task<TalvoRoUsageEventCollection> SearchUsageEventsAsync(string searchTerm,
-        TorroZo.DbObjectId? accountId = null)
-    {
-        // Regex.Escape makes the term match literally, and "i" makes the match case-insensitive. A
-        // null term is treated as empty, and a missing accountId leaves the account unrestricted.
-        var searchFilter = Builders<TalvoRoUsageEvent>.Filter.And(
-            Builders<TalvoRoUsageEvent>.Filter.Regex(x => x.Description, new MongoDB.Bson.BsonRegularExpression(Regex.Escape(searchTerm ?? string.Empty), "i")),
-            accountId.HasValue ? Builders<TalvoRoUsageEvent>.Filter.Eq(x => x.AccountId, accountId.Value) : Builders<TalvoRoUsageEvent>.Filter.Empty
-        );
-
-        // Documents without an IsProcessed field count as pending, as do those where it is false.
-        var pendingFilter = Builders<TalvoRoUsageEvent>.Filter.Or(
-            Builders<TalvoRoUsageEvent>.Filter.Exists(x => x.IsProcessed, false),
-            Builders<TalvoRoUsageEvent>.Filter.Eq(x => x.IsProcessed, false)
-        );
-
-        var filter = Builders<TalvoRoUsageEvent>.Filter.And(
-            searchFilter,
-            pendingFilter
-        );
-
-        // Newest first, capped at 100 matches.
-        var result = await this.GetCollectionAsync<TalvoRoUsageEvent>(filter, sortBy: () => Builders<TalvoRoUsageEvent>.Sort.Descending(x => x.EventTimestamp), limit: 100);
-        return new TalvoRoUsageEventCollection(result);
-    }
-
     public async Task<TalvoRoUsageEventCollection> GetHighAmountEventsAsync(decimal threshold, TorroZo.DbObjectId? accountId = null,
         DateTime? fromDate = null, DateTime? toDate = null)
     {
@@ -125,7 +85,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
             TopUsageType = analytics.UsageByType.OrderByDescending(kv => kv.Value).FirstOrDefault().Key.ToString(),
             UsageByType = analytics.UsageByType,
             ProjectedMonthlyUsage = analytics.ProjectedMonthlyUsage,
-            TrendDirection = totalCost > previousCost ? "INCREASING" : totalCost < previousCost ? "DECREASING" : "STABLE"
+            TrendLabel = totalCost > previousCost ? "INCREASING" : totalCost < previousCost ? "DECREASING" : "STABLE"
         };
     }
 }

@@ -24,10 +24,9 @@ namespace TorroZo.Data.Platform.OmniChannel
                 if (accountId.IsNullOrEmpty())
                     return new TalvoRoUsageEventCollection();
 
-                // The account id is compared against MerchantId, so this returns the same events
-                // as GetUsageEventsByMerchantAsync; newest events come first.
+                // Newest events come first.
                 var events = await DbCentre.TalvoRoUsageEvents
-                    .Where(e => e.MerchantId == accountId)
+                    .Where(e => e.AccountId == accountId)
                     .OrderByDescending(e => e.EventTimestamp)
                     .ToListAsync();
 
@@ -102,34 +101,6 @@ namespace TorroZo.Data.Platform.OmniChannel
         }
 
         /// <summary>
-        /// Deletes usage event
-        /// </summary>
-        /// <param name="usageEventId">Usage event ID</param>
-        /// <returns>True if deleted successfully</returns>
-        public async Task<bool> DeleteAsync(TorroZo.DbObjectId usageEventId)
-        {
-            try
-            {
-                // Unlike the lookups, delete rejects an empty id; this ArgumentException is caught
-                // below and reaches callers wrapped in InvalidOperationException.
-                if (usageEventId.IsNullOrEmpty())
-                    throw new ArgumentException("Usage event ID cannot be null or empty", nameof(usageEventId));
-
-                var result = await DbCentre.TalvoRoUsageEvents
-                    .Where(e => e.Id == usageEventId)
-                    .DeleteAsync();
-
-                // False means no event matched the id; deleting an already removed event is not an
-                // error.
-                return result.DeletedCount > 0;
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Failed to delete usage event: {ex.Message}", ex);
-            }
-        }
-
-        /// <summary>
         /// Gets total usage amount for an account within a date range
         /// </summary>
         /// <param name="accountId">Account ID</param>
@@ -150,7 +121,7 @@ namespace TorroZo.Data.Platform.OmniChannel
                     return 0;
 
                 var query = DbCentre.TalvoRoUsageEvents
-                    .Where(e => e.MerchantId == accountId);
+                    .Where(e => e.AccountId == accountId);
 
                 // Both date bounds are inclusive, so an event stamped exactly at fromDate or
                 // toDate is counted. Each omitted bound leaves that side open.

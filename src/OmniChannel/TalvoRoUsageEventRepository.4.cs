@@ -48,7 +48,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
             // Both bounds are inclusive, so an event stamped exactly at endDate is returned here
             // and again by a period that starts at that same instant.
             var events = await DbCentre.TalvoRoUsageEvents
-                .Where(e => e.MerchantId == accountId &&
+                .Where(e => e.AccountId == accountId &&
                             e.EventTimestamp >= startDate &&
                             e.EventTimestamp <= endDate)
                 .OrderBy(e => e.EventTimestamp)
@@ -80,7 +80,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
                 return new Dictionary<DateTime, List<TalvoRoUsageEvent>>();
 
             var queryable = DbCentre.TalvoRoUsageEvents
-                .Where(e => e.MerchantId == accountId);
+                .Where(e => e.AccountId == accountId);
 
             if (fromDate.HasValue)
                 queryable = queryable.Where(e => e.EventTimestamp >= fromDate.Value);
@@ -113,7 +113,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
             IMongoQuery<TalvoRoUsageEvent> queryable = DbCentre.TalvoRoUsageEvents;
 
             if (accountId.HasValue && !accountId.Value.IsNullOrEmpty())
-                queryable = queryable.Where(e => e.MerchantId == accountId.Value);
+                queryable = queryable.Where(e => e.AccountId == accountId.Value);
 
             if (fromDate.HasValue)
                 queryable = queryable.Where(e => e.EventTimestamp >= fromDate.Value);
@@ -125,7 +125,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
 
             // Keys are only the usage types that occur; a type with no events gets no entry rather
             // than an empty list.
-            return events?.GroupBy(e => e.EventType)
+            return events?.GroupBy(e => e.UsageType)
                 .ToDictionary(g => g.Key, g => g.ToList()) ?? new Dictionary<TalvoRoUsageType, List<TalvoRoUsageEvent>>();
         }
         catch (Exception ex)

@@ -21,7 +21,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
 
             // Account-specific filter
             if (accountId.HasValue && !accountId.Value.IsNullOrEmpty())
-                query = query.Where(e => e.MerchantId == accountId.Value);
+                query = query.Where(e => e.AccountId == accountId.Value);
 
             // Oldest first, so events are returned in the order they occurred.
             var events = await query.OrderBy(e => e.EventTimestamp).ToListAsync();
@@ -54,9 +54,9 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
                 throw new ArgumentException("Account ID cannot be null or empty", nameof(accountId));
 
             var summary = await GetUsageSummaryAsync(accountId, fromDate, toDate);
-            var analytics = new UsageAnalytics { Summary = summary };
+            var analytics = new UsageAnalytics { Summary = summary, TotalUsage = summary.TotalCost, UsageByType = summary.CostByType };
 
-            var query = DbCentre.TalvoRoUsageEvents.Where(e => e.MerchantId == accountId);
+            var query = DbCentre.TalvoRoUsageEvents.Where(e => e.AccountId == accountId);
             if (fromDate.HasValue)
                 query = query.Where(e => e.EventTimestamp >= fromDate.Value);
             if (toDate.HasValue)
@@ -98,7 +98,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
                 // Scales the summary total to a 30-day month. For example, 600 over 60 days gives
                 // 600 * 30 / 60 = 300. A missing toDate uses the current UTC time, and a missing
                 // fromDate uses the earliest event.
-                analytics.AverageMonthlyUsage = totalDays > 0 ? summary.TotalUsageAmount * 30 / (decimal)totalDays : 0;
+                analytics.AverageMonthlyUsage = totalDays > 0 ? summary.TotalCost * 30 / (decimal)totalDays : 0;
 
                 // Calculate growth rate (simple comparison of first and second half of the period)
                 if (analytics.DailyUsage.Count > 2)

@@ -26,11 +26,11 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
             // conditionally; with no account and no dates this loads every usage event.
             var mongoQuery = DbCentre.TalvoRoUsageEvents.Where(_ => true);
             
-            // A null or empty account id applies no merchant filter, so counts span all merchants
+            // A null or empty account id applies no account filter, so counts span all accounts
             // instead of failing.
             if (accountId.HasValue && !accountId.Value.IsNullOrEmpty())
             {
-                mongoQuery = mongoQuery.Where(e => e.MerchantId == accountId.Value);
+                mongoQuery = mongoQuery.Where(e => e.AccountId == accountId.Value);
             }
             
             if (fromDate.HasValue)
@@ -78,7 +78,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
                 throw new ArgumentException("Account ID cannot be null or empty", nameof(accountId));
             
             var mongoQuery = DbCentre.TalvoRoUsageEvents
-                .Where(e => e.MerchantId == accountId);
+                .Where(e => e.AccountId == accountId);
             
             if (fromDate.HasValue)
             {
@@ -141,7 +141,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
             // Both dates are required and inclusive; if fromDate is later than toDate the result
             // simply has no data points.
             var mongoQuery = DbCentre.TalvoRoUsageEvents
-                .Where(e => e.MerchantId == accountId 
+                .Where(e => e.AccountId == accountId 
                         && e.EventTimestamp >= fromDate 
                         && e.EventTimestamp <= toDate);
             
@@ -177,4 +177,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
             throw new InvalidOperationException($"Failed to get usage trends: {ex.Message}", ex);
         }
     }
+
+    /// <summary>The start of the period that a timestamp falls in: its day, for Daily.</summary>
+    private static DateTime GetTimePeriodKey(DateTime timestamp, TimePeriod period) => timestamp.Date;
 }

@@ -34,13 +34,11 @@ namespace TorroZo.Data.Platform.OmniChannel
                 // Both ends of the range are inclusive, so an event stamped exactly at toDate is
                 // counted.
                 var events = await DbCentre.TalvoRoUsageEvents
-                    .Where(e => e.MerchantId == accountId && 
+                    .Where(e => e.AccountId == accountId && 
                                e.EventTimestamp >= fromDate && 
                                e.EventTimestamp <= toDate)
                     .ToListAsync();
 
-                // AccountId and MerchantId both carry the same account, because events are matched
-                // on MerchantId.
                 var trends = new UsageTrends
                 {
                     AccountId = accountId,
@@ -88,10 +86,10 @@ namespace TorroZo.Data.Platform.OmniChannel
                         // instead of dividing by zero.
                         var ssTot = orderedData.Sum(kv => Math.Pow((double)kv.Value - yMean, 2));
                         var ssRes = Enumerable.Range(0, firstValue)
-                            .Select(i => Math.Pow((double)orderedData[i].Value - (yMean + slope * i), 2))
+                            .Select(i => Math.Pow((double)orderedData[i].Value - (yMean + slope * (i - (double)sum / firstValue)), 2))
                             .Sum();
                         
-                        // This is 1 - ssRes/ssTot, measured around the line yMean + slope*i.
+                        // This is 1 - ssRes/ssTot, measured around the fitted line yMean + slope*(i - mean i).
                         trends.TrendStrength = ssTot > 0 ? (decimal)(1 - (ssRes / ssTot)) : 0;
                     }
 
@@ -158,7 +156,7 @@ namespace TorroZo.Data.Platform.OmniChannel
                 // A null account or an empty account searches across all accounts.
                 if (accountId.HasValue && !accountId.Value.IsNullOrEmpty())
                 {
-                    query = query.Where(e => e.MerchantId == accountId.Value);
+                    query = query.Where(e => e.AccountId == accountId.Value);
                 }
 
                 // Newest events come first.

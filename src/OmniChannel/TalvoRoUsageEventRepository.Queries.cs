@@ -18,10 +18,10 @@ public partial class TalvoRoUsageEventRepository
         {
             var query = DbCentre.TalvoRoUsageEvents.Where(e => e.IsProcessed == false);
 
-            // A null or empty id means no merchant filter, so events for all merchants are
+            // A null or empty id means no account filter, so events for all accounts are
             // returned.
             if (accountId.HasValue && !accountId.Value.IsNullOrEmpty())
-                query = query.Where(e => e.MerchantId == accountId.Value);
+                query = query.Where(e => e.AccountId == accountId.Value);
 
             var events = await query.OrderBy(e => e.EventTimestamp).ToListAsync();
 
@@ -56,7 +56,7 @@ public partial class TalvoRoUsageEventRepository
             var query = DbCentre.TalvoRoUsageEvents.Where(e => e.TotalCost >= threshold);
 
             if (accountId.HasValue && !accountId.Value.IsNullOrEmpty())
-                query = query.Where(e => e.MerchantId == accountId.Value);
+                query = query.Where(e => e.AccountId == accountId.Value);
 
             // Both date bounds are inclusive, and either may be omitted to leave that side of the
             // range open.
@@ -90,13 +90,13 @@ public partial class TalvoRoUsageEventRepository
     {
         try
         {
-            // Starts from a match-all filter so the optional merchant and date filters can be
+            // Starts from a match-all filter so the optional account and date filters can be
             // chained onto one query; with no filters given, every event in the collection is
             // loaded.
             var query = DbCentre.TalvoRoUsageEvents.Where(e => true);
 
             if (accountId.HasValue && !accountId.Value.IsNullOrEmpty())
-                query = query.Where(e => e.MerchantId == accountId.Value);
+                query = query.Where(e => e.AccountId == accountId.Value);
 
             if (fromDate.HasValue)
                 query = query.Where(e => e.EventTimestamp >= fromDate.Value);

@@ -37,7 +37,7 @@ public partial class TalvoRoUsageEventRepository
 
             if (accountId.HasValue && !accountId.Value.IsNullOrEmpty())
             {
-                query = query.Where(e => e.MerchantId == accountId.Value);
+                query = query.Where(e => e.AccountId == accountId.Value);
             }
 
             if (merchantId.HasValue && !merchantId.Value.IsNullOrEmpty())
@@ -129,7 +129,7 @@ public partial class TalvoRoUsageEventRepository
             if (accountId.IsNullOrEmpty())
                 return 0;
 
-            return await DbCentre.TalvoRoUsageEvents.Where(e => e.MerchantId == accountId).CountAsync();
+            return await DbCentre.TalvoRoUsageEvents.Where(e => e.AccountId == accountId).CountAsync();
         }
         catch (Exception ex)
         {
@@ -152,7 +152,7 @@ public partial class TalvoRoUsageEventRepository
 
             if (accountId.HasValue && !accountId.Value.IsNullOrEmpty())
             {
-                query = query.Where(e => e.MerchantId == accountId.Value);
+                query = query.Where(e => e.AccountId == accountId.Value);
             }
 
             if (fromDate.HasValue)

@@ -99,25 +99,6 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
     }
 
     /// <summary>
-    /// Gets an TalvoRo Usage Event by ID
-    /// </summary>
-    public async Task<TalvoRoUsageEvent> GetByIdAsync(DbObjectId usageEventId)
-    {
-        try
-        {
-            // An empty id returns null without querying.
-            if (usageEventId.IsNullOrEmpty())
-                return null;
-
-            return await DbCentre.TalvoRoUsageEvents.FindByIdAsync(usageEventId);
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get usage event by ID: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
     /// Gets all TalvoRo Usage Event records
     /// </summary>
     public async Task<TalvoRoUsageEventCollection> GetAllAsync()
@@ -265,30 +246,6 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
     }
 
     /// <summary>
-    /// Gets TalvoRo Usage Events by merchant ID
-    /// </summary>
-    public async Task<TalvoRoUsageEventCollection> GetByMerchantAsync(DbObjectId merchantId)
-    {
-        try
-        {
-            var events = await DbCentre.TalvoRoUsageEvents
-                .Where(e => e.MerchantId == merchantId)
-                .OrderByDescending(e => e.EventTimestamp)
-                .ToListAsync();
-            
-            var collection = new TalvoRoUsageEventCollection();
-            if (events != null && events.Any())
-                collection.AddRange(events);
-                
-            return collection;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get usage events by merchant: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
     /// Gets TalvoRo Usage Events by usage type
     /// </summary>
     public async Task<TalvoRoUsageEventCollection> GetByUsageTypeAsync(TalvoRoUsageType usageType)
@@ -309,34 +266,6 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
         catch (Exception ex)
         {
             throw new InvalidOperationException($"Failed to get usage events by type: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
-    /// Gets unprocessed usage events
-    /// </summary>
-    public async Task<TalvoRoUsageEventCollection> GetUnprocessedEventsAsync(DbObjectId? accountId = null)
-    {
-        try
-        {
-            var query = DbCentre.TalvoRoUsageEvents
-                .Where(e => !e.IsProcessed);
-
-            if (accountId.HasValue)
-                query = query.Where(e => e.AccountId == accountId.Value);
-
-            // Oldest first by CreatedUtc, so the list runs in creation order.
-            var events = await query.OrderBy(e => e.CreatedUtc).ToListAsync();
-            
-            var collection = new TalvoRoUsageEventCollection();
-            if (events != null && events.Any())
-                collection.AddRange(events);
-                
-            return collection;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get unprocessed events: {ex.Message}", ex);
         }
     }
 
@@ -550,23 +479,6 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
     }
 
     /// <summary>
-    /// Gets count of usage events by account
-    /// </summary>
-    public async Task<long> GetUsageEventsCountByAccountAsync(DbObjectId accountId)
-    {
-        try
-        {
-            return await DbCentre.TalvoRoUsageEvents
-                .Where(e => e.AccountId == accountId)
-                .CountAsync();
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get usage events count by account: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
     /// Gets count of usage events by type
     /// </summary>
     public async Task<Dictionary<TalvoRoUsageType, int>> GetUsageEventsCountByTypeAsync(DbObjectId? accountId = null, DateTime? fromDate = null, DateTime? toDate = null)
@@ -594,59 +506,6 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
         catch (Exception ex)
         {
             throw new InvalidOperationException($"Failed to get usage events count by type: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
-    /// Gets usage analytics
-    /// </summary>
-    public async Task<UsageAnalytics> GetUsageAnalyticsAsync(DbObjectId accountId, DateTime? fromDate = null, DateTime? toDate = null)
-    {
-        try
-        {
-            // AverageEventAmount below is guarded against zero events. TotalCost 30 over 4 events
-            // gives 7.5.
-            var summary = await GetUsageSummaryAsync(accountId, fromDate, toDate);
-            
-            // UsageByType holds event counts converted to decimal, keyed by the enum name.
-            // CostByType holds summed cost under the same keys.
-            var analytics = new UsageAnalytics
-            {
-                AccountId = accountId,
-                TotalUsage = summary.TotalCost,
-                TotalEvents = summary.TotalEvents,
-                AverageEventAmount = summary.TotalEvents > 0 ? summary.TotalCost / summary.TotalEvents : 0,
-                UsageByType = summary.EventsByType.ToDictionary(kv => kv.Key.ToString(), kv => (decimal)kv.Value),
-                CostByType = summary.CostByType.ToDictionary(kv => kv.Key.ToString(), kv => kv.Value)
-            };
-
-            // Calculate daily usage if needed
-            if (fromDate.HasValue && toDate.HasValue)
-            {
-                // Daily totals are built only when both bounds are given, from a second query over
-                // the same range. Otherwise DailyUsage is an empty dictionary.
-                var events = await DbCentre.TalvoRoUsageEvents
-                    .Where(e => e.AccountId == accountId && 
-                               e.EventTimestamp >= fromDate.Value && 
-                               e.EventTimestamp <= toDate.Value)
-                    .ToListAsync();
-
-                // Grouping uses the calendar date of the stored timestamp with no time-zone
-                // conversion. Events at 09:00 and 23:30 on one day add into a single entry keyed
-                // at midnight.
-                analytics.DailyUsage = events?.GroupBy(e => e.EventTimestamp.Date)
-                    .ToDictionary(g => g.Key, g => g.Sum(e => e.TotalCost)) ?? new Dictionary<DateTime, decimal>();
-            }
-            else
-            {
-                analytics.DailyUsage = new Dictionary<DateTime, decimal>();
-            }
-
-            return analytics;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get usage analytics: {ex.Message}", ex);
         }
     }
 
@@ -810,36 +669,6 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
         catch (Exception ex)
         {
             throw new InvalidOperationException($"Failed to delete old processed events: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
-    /// Gets events grouped by type
-    /// </summary>
-    public async Task<Dictionary<TalvoRoUsageType, List<TalvoRoUsageEvent>>> GetEventsGroupedByTypeAsync(DbObjectId? accountId = null, DateTime? fromDate = null, DateTime? toDate = null)
-    {
-        try
-        {
-            var query = DbCentre.TalvoRoUsageEvents.Where(_ => true);
-
-            if (accountId.HasValue)
-                query = query.Where(e => e.AccountId == accountId.Value);
-
-            if (fromDate.HasValue)
-                query = query.Where(e => e.EventTimestamp >= fromDate.Value);
-
-            if (toDate.HasValue)
-                query = query.Where(e => e.EventTimestamp <= toDate.Value);
-
-            var events = await query.ToListAsync();
-            
-            // Every matching event is loaded into memory, and types with no events get no key.
-            return events?.GroupBy(e => e.UsageType)
-                .ToDictionary(g => g.Key, g => g.ToList()) ?? new Dictionary<TalvoRoUsageType, List<TalvoRoUsageEvent>>();
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get events grouped by type: {ex.Message}", ex);
         }
     }
 }

@@ -1,10 +1,6 @@
 using System.Linq.Expressions;
-using TorroZo.Biz.OmniChannel;
-using TorroZo.Common.Enums;
-using TorroZo.Common.Guards;
 using TorroZo.Common.Infrastructure;
-using TorroZo.Data.Platform.Dsl.TalvoRo;
-using TorroZo.Json;
+using TorroZo.Common.Platform.OmniChannel;
 using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Platform.Biz.OmniChannel;
@@ -144,7 +140,7 @@ public class TalvoRoAccountRepository : PlatformDbRepository<PlatformDb>, ITalvo
 
             // The amount is added as given; the sign of the amount is not checked.
             account.Wallets[walletName] += amount;
-            account.LastTransactionAt = DateTime.UtcNow;
+            account.LastTransactionUtc = DateTime.UtcNow;
 
             return await collection
                   .ReplaceOneAsync(e => e.Id == account.Id, account);
@@ -172,7 +168,7 @@ public class TalvoRoAccountRepository : PlatformDbRepository<PlatformDb>, ITalvo
             }
 
             account.Wallets[walletName] -= amount;
-            account.LastTransactionAt = DateTime.UtcNow;
+            account.LastTransactionUtc = DateTime.UtcNow;
 
             return await collection
                   .ReplaceOneAsync(e => e.Id == account.Id, account);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using TorroZo.Biz.OmniChannel;
+using TorroZo.Common.Platform.OmniChannel;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Restme.MongoDb;
 
