@@ -1,3 +1,4 @@
+using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Accounts;
 using TorroZo.Restme.MongoDb;

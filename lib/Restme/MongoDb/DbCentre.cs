@@ -1,6 +1,9 @@
 using TorroZo.Common.Infrastructure;
+using TorroZo.Common.Platform.Biz.Campaigns;
+using TorroZo.Common.Platform.Biz.Marketing;
+using TorroZo.Common.Platform.Biz.Subscriptions;
+using TorroZo.Common.Platform.Communications;
 using TorroZo.Common.Platform.Directory;
-using TorroZo.Common.Platform.OmniChannel;
 
 namespace TorroZo.Restme.MongoDb;
 
@@ -15,8 +18,74 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
 
     public IMongoQuery<Language> Languages => GetQuery<Language>();
 
-    // OmniChannel: TalvoRo accounts and usage events (issue 8)
-    public IMongoQuery<TalvoRoAccount> TalvoRoAccounts => GetQuery<TalvoRoAccount>();
+    // Shipping (issue 6)
+    public IMongoQuery<TorroZo.Biz.Shipping.ShippingMethod> ShippingMethods => GetQuery<TorroZo.Biz.Shipping.ShippingMethod>();
 
-    public IMongoQuery<TalvoRoUsageEvent> TalvoRoUsageEvents => GetQuery<TalvoRoUsageEvent>();
+    // Product feeds (issue 10)
+    public IMongoQuery<Common.Platform.ProductFeeds.ProductFeed> ProductFeeds => GetQuery<Common.Platform.ProductFeeds.ProductFeed>();
+
+    public IMongoQuery<Common.Platform.ProductFeeds.MerchantProductFeed> MerchantProductFeeds => GetQuery<Common.Platform.ProductFeeds.MerchantProductFeed>();
+
+    public IMongoQuery<Common.Platform.ProductFeeds.ProductFeedProduct> ProductFeedProducts => GetQuery<Common.Platform.ProductFeeds.ProductFeedProduct>();
+
+    public IMongoQuery<Common.Platform.ProductFeeds.ProductFeedSync> ProductFeedSyncs => GetQuery<Common.Platform.ProductFeeds.ProductFeedSync>();
+
+    public IMongoQuery<Data.Platform.ProductFeeds.Taxonomy.PlatformTaxonomyData> PlatformTaxonomies => GetQuery<Data.Platform.ProductFeeds.Taxonomy.PlatformTaxonomyData>();
+
+    // Marketing, campaigns, subscriptions, communications (issue 7)
+    public IMongoQuery<ABTest> ABTests => GetQuery<ABTest>();
+
+    public IMongoQuery<Promotion> Promotions => GetQuery<Promotion>();
+
+    public IMongoQuery<PromotionUsage> PromotionUsages => GetQuery<PromotionUsage>();
+
+    public IMongoQuery<CampaignAnalytics> CampaignAnalytics => GetQuery<CampaignAnalytics>();
+
+    public IMongoQuery<CustomerSegment> CustomerSegments => GetQuery<CustomerSegment>();
+
+    public IMongoQuery<EmailTemplate> EmailTemplates => GetQuery<EmailTemplate>();
+
+    public IMongoQuery<LeadScore> LeadScores => GetQuery<LeadScore>();
+
+    public IMongoQuery<LeadScoringRule> LeadScoringRules => GetQuery<LeadScoringRule>();
+
+    public IMongoQuery<LeadNurturingCampaign> LeadNurturingCampaigns => GetQuery<LeadNurturingCampaign>();
+
+    public IMongoQuery<MarketingAutomation> MarketingAutomations => GetQuery<MarketingAutomation>();
+
+    public IMongoQuery<SocialMediaPost> SocialMediaPosts => GetQuery<SocialMediaPost>();
+
+    public IMongoQuery<SocialMediaAccount> SocialMediaAccounts => GetQuery<SocialMediaAccount>();
+
+    public IMongoQuery<Subscription> Subscriptions => GetQuery<Subscription>();
+
+    public IMongoQuery<SubscriptionBillingRecord> SubscriptionBillingHistory => GetQuery<SubscriptionBillingRecord>();
+
+    public IMongoQuery<SubscriptionChangeRequest> SubscriptionChangeRequests => GetQuery<SubscriptionChangeRequest>();
+
+    public IMongoQuery<EmailAccount> EmailAccounts => GetQuery<EmailAccount>();
+
+    // Accounts (issue 3)
+    public IMongoQuery<TorroZo.Common.Platform.Security.AuthCredentials> AuthCredentials
+        => GetQuery<TorroZo.Common.Platform.Security.AuthCredentials>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Accounts.Contact> Contacts => GetQuery<TorroZo.Common.Platform.Accounts.Contact>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Customers.Customer> Customers
+        => GetQuery<TorroZo.Common.Platform.Biz.Customers.Customer>();
+
+    public IMongoQuery<Tag<TorroZo.Common.Platform.Biz.Customers.CustomerGroupData>> CustomerGroups
+        => GetQuery<Tag<TorroZo.Common.Platform.Biz.Customers.CustomerGroupData>>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Accounts.Merchant> Merchants => GetQuery<TorroZo.Common.Platform.Accounts.Merchant>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Accounts.SocialIdentity> SocialIdentities
+        => GetQuery<TorroZo.Common.Platform.Accounts.SocialIdentity>();
+
+    // OmniChannel: TalvoRo accounts and usage events (issue 8)
+    public IMongoQuery<TorroZo.Common.Platform.OmniChannel.TalvoRoAccount> TalvoRoAccounts
+        => GetQuery<TorroZo.Common.Platform.OmniChannel.TalvoRoAccount>();
+
+    public IMongoQuery<TorroZo.Common.Platform.OmniChannel.TalvoRoUsageEvent> TalvoRoUsageEvents
+        => GetQuery<TorroZo.Common.Platform.OmniChannel.TalvoRoUsageEvent>();
 }

@@ -29,21 +29,26 @@ public class MongoQuery<T>(
         return new MongoQuery<T>(Collection, filter == null ? condition : filter & condition, sort, skip, limit);
     }
 
-    public IMongoQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Ascending(Field(keySelector)), skip, limit);
+    public IMongoListQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Ascending(Field(keySelector)), skip, limit);
 
-    public IMongoQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Descending(Field(keySelector)), skip, limit);
+    public IMongoListQuery<T> OrderByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Descending(Field(keySelector)), skip, limit);
 
-    public IMongoQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Ascending(Field(keySelector))), skip, limit);
+    public IMongoListQuery<T> ThenBy<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Ascending(Field(keySelector))), skip, limit);
 
-    public IMongoQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
-        => new MongoQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Descending(Field(keySelector))), skip, limit);
+    public IMongoListQuery<T> ThenByDescending<TKey>(Expression<Func<T, TKey>> keySelector)
+        => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Combine(Sort, Builders<T>.Sort.Descending(Field(keySelector))), skip, limit);
 
     public IMongoQuery<T> Skip(int count) => new MongoQuery<T>(Collection, filter, sort, count, limit);
 
     public IMongoQuery<T> Take(int count) => new MongoQuery<T>(Collection, filter, sort, skip, count);
+
+    // Marketing (issue 7)
+    public IMongoListQuery<T> SortByDescending<TKey>(Expression<Func<T, TKey>> keySelector) => OrderByDescending(keySelector);
+
+    public IMongoListQuery<T> Limit(int count) => new MongoListQuery<T>(Collection, filter, sort, skip, count);
 
     public Task<List<T>> ToListAsync() => Find().ToListAsync();
 
@@ -83,6 +88,13 @@ public class MongoQuery<T>(
         var id = entity.ToBsonDocument()["_id"];
         return Collection.ReplaceOneAsync(new BsonDocument("_id", id), entity, new ReplaceOptions { IsUpsert = upsert });
     }
+
+    // Accounts (issue 3)
+    public async Task<T?> FirstOrDefaultAsync(FilterDefinition<T> filter)
+        => await Collection.Find(Filter & filter).Sort(Sort).Skip(skip).Limit(1).FirstOrDefaultAsync();
+
+    public Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value)
+        => UpdateAsync(update => update.Set(field, value));
 
     /// <summary>The matches in order, after skip, at most take of them (else at most the query's limit).</summary>
     private IAsyncCursorSource<T> Find(int? take = null)
@@ -156,4 +168,17 @@ public class MongoQuery<T>(
                 => new(Prefix + new ExpressionAggregateExpressionDefinition<T, TKey>(key).Render(args).ToJson());
         }
     }
+}
+
+/// <summary>A sorted or limited query: FetchAsync() returns every match, in order.</summary>
+public class MongoListQuery<T>(
+    IMongoCollection<T> collection,
+    FilterDefinition<T>? filter = null,
+    SortDefinition<T>? sort = null,
+    int? skip = null,
+    int? limit = null) : MongoQuery<T>(collection, filter, sort, skip, limit), IMongoListQuery<T>
+{
+    public new Task<List<T>> FetchAsync() => ToListAsync();
+
+    Task<T?> IMongoQuery<T>.FetchAsync() => base.FetchAsync();
 }
