@@ -1,3 +1,4 @@
+using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Directory;
 
@@ -34,5 +35,18 @@ public abstract class DataRepository<TDbCentre>(TDbCentre dbCentre, IAppConfig a
         if (callback != null)
             found.ForEach(callback);
         return buildResponse(found);
+    }
+
+    // OmniChannel (issue 8)
+    /// <summary>
+    /// The entities of T's collection that match the filter, in the order sortBy gives (when
+    /// given), at most limit of them (when given).
+    /// </summary>
+    protected Task<List<T>> GetCollectionAsync<T>(FilterDefinition<T> filter, Func<SortDefinition<T>>? sortBy = null, int? limit = null)
+    {
+        var find = DbCentre.GetCollection<T>().Find(filter);
+        if (sortBy != null) find = find.Sort(sortBy());
+        if (limit != null) find = find.Limit(limit);
+        return find.ToListAsync();
     }
 }

@@ -132,4 +132,11 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
     public IMongoQuery<SystemSetting> SystemSettings => GetQuery<SystemSetting>();
 
     public IMongoQuery<PaymentSolution> PaymentSolutions => GetQuery<PaymentSolution>();
+
+    // OmniChannel: TalvoRo accounts and usage events (issue 8)
+    public IMongoQuery<TorroZo.Common.Platform.OmniChannel.TalvoRoAccount> TalvoRoAccounts
+        => GetQuery<TorroZo.Common.Platform.OmniChannel.TalvoRoAccount>();
+
+    public IMongoQuery<TorroZo.Common.Platform.OmniChannel.TalvoRoUsageEvent> TalvoRoUsageEvents
+        => GetQuery<TorroZo.Common.Platform.OmniChannel.TalvoRoUsageEvent>();
 }
