@@ -1,9 +1,8 @@
-using TorroZo.Common.Extensions;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.System;
 using TorroZo.Restme.MongoDb;
 
-namespace TorroZo.Data.Platform.System;
+namespace TorroZo.Data.Platform.SystemSettings;
 
 public class SystemSettingRepository : PlatformDbRepository
 {

@@ -14,3 +14,16 @@ public static class MongoQueryUseUpsertExtensions
     public static Task<MongoDB.Driver.ReplaceOneResult> ReplaceAsync<T>(this IMongoQuery<T> query, T entity, bool useUpsert)
         => query.ReplaceAsync(entity, upsert: useUpsert);
 }
+
+// Platform services (issue 11): ReplaceAsync(item: x, upsert: true) and ReplaceAsync(x, saveNew: true)
+public static class MongoQueryItemExtensions
+{
+    public static Task<MongoDB.Driver.ReplaceOneResult> ReplaceAsync<T>(this IMongoQuery<T> query, T item, bool upsert)
+        => query.ReplaceAsync(item, upsert);
+}
+
+public static class MongoQuerySaveNewExtensions
+{
+    public static Task<MongoDB.Driver.ReplaceOneResult> ReplaceAsync<T>(this IMongoQuery<T> query, T entity, bool saveNew)
+        => query.ReplaceAsync(entity, upsert: saveNew);
+}
