@@ -5,6 +5,7 @@ using TorroZo.Common.Infrastructure;
 using TorroZo.Data;
 using TorroZo.Data.Platform;
 using TorroZo.Data.Platform.Biz.Products;
+using TorroZo.Data.Platform.Storage;
 using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Platform.Biz.Products;
