@@ -1,4 +1,5 @@
 using TorroZo.Biz.Categories;
+using TorroZo.Common.Platform.Directory;
 using TorroZo.Data.Platform.Biz.Categories;
 
 namespace TorroZo.Data.Platform.Tests.Categories;
@@ -27,6 +28,8 @@ public class CategoryRepositoryTests(StandIn standIn) : DbTest(standIn)
         var repository = new CategoryRepository(Db, Config);
         foreach (var name in new[] { "Toys", "Board games", "Video Games", "Books", "Garden games" })
             await repository.CreateAsync(new Category { Name = name });
+        // A merchant's category tree (Directory) is kept apart from the product categories.
+        await Db.GetQuery<Category<CategoryData>>().InsertAsync(new Category<CategoryData> { Purpose = "menu" });
 
         Assert.Equal(new[] { "Books", "Garden games" }, (await repository.ListAsync(2, 3)).Select(c => c.Name));
         Assert.Equal(5, await repository.CountAsync("  "));
