@@ -96,6 +96,13 @@ public interface IMongoQuery<T>
 
     /// <summary>This query's matches projected on the server to the selector's value.</summary>
     IMongoSelection<TResult> Select<TResult>(Expression<Func<T, TResult>> selector);
+
+    // Catalog (issue 4)
+    /// <summary>
+    /// Runs an aggregation pipeline: this query's filter as a first $match, then the stages, each a
+    /// document given as a dictionary; the results are read as TResult.
+    /// </summary>
+    Task<List<TResult>> AggregateAsync<TResult>(IEnumerable<IDictionary<string, object>> stages);
 }
 
 /// <summary>
