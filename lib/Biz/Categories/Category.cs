@@ -1,14 +1,11 @@
-using TorroZo.Restme.MongoDb;
-
 namespace TorroZo.Biz.Categories;
 
-/// <summary>A category of the catalogue, under its parent (none for a top category).</summary>
-[DbCollection("categories")]
+/// <summary>A product category, kept in "categories"; ParentId points at the parent category.</summary>
 public class Category
 {
     public DbObjectId Id { get; set; }
 
-    public string? Name { get; set; }
+    public string Name { get; set; } = "";
 
     public DbObjectId? ParentId { get; set; }
 

@@ -3,8 +3,8 @@ using TorroZo.Restme.MongoDb;
 namespace TorroZo.Biz.Inventory;
 
 /// <summary>
-/// The stock of one product in a warehouse: Quantity on hand, of which ReservedQuantity is held
-/// for orders. Low stock is at or below the reorder level.
+/// The stock of one product in a warehouse. Reserved units are held for orders; what is left of
+/// Quantity is available.
 /// </summary>
 [DbCollection("inventory")]
 public class InventoryItem
@@ -17,17 +17,18 @@ public class InventoryItem
 
     public DbObjectId? WarehouseId { get; set; }
 
+    public string? Region { get; set; }
+
     public int Quantity { get; set; }
 
     public int ReservedQuantity { get; set; }
 
-    public int ReorderLevel { get; set; }
-
-    public string? Region { get; set; }
+    /// <summary>At or below this many available units (and above none) the item is low on stock.</summary>
+    public int LowStockThreshold { get; set; }
 
     public int AvailableQuantity => Quantity - ReservedQuantity;
 
     public bool IsOutOfStock => AvailableQuantity <= 0;
 
-    public bool IsLowStock => !IsOutOfStock && AvailableQuantity <= ReorderLevel;
+    public bool IsLowStock => !IsOutOfStock && AvailableQuantity <= LowStockThreshold;
 }

@@ -62,7 +62,10 @@ public interface IMongoQuery<T>
 
     Task<DeleteResult> DeleteManyAsync();
 
-    /// <summary>Replaces the stored document that has the entity's id; with upsert, inserts it when none has.</summary>
+    /// <summary>
+    /// Replaces the stored document that has the entity's id; with upsert, inserts it when none has
+    /// (an entity with an empty id gets a new one first).
+    /// </summary>
     Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false);
 
     // Accounts (issue 3)
@@ -72,12 +75,34 @@ public interface IMongoQuery<T>
     /// <summary>Sets one field to the value on every match.</summary>
     Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value);
 
-    // Commerce (issue 5)
+    // Platform services (issue 11)
+    /// <summary>One page of the matches (PageIndex from zero), with TotalRecordsCount when asked for.</summary>
+    Task<TCollection> FetchAsync<TItem, TCollection>(int pageIndex, int pageSize, bool expectTotalCount = false)
+        where TCollection : EntityCollection<TItem>, new();
+
+    Task InsertOneAsync(T entity);
+
+    /// <summary>Deletes the first match.</summary>
+    Task<DeleteResult> DeleteOneAsync();
+
+    /// <summary>Adds amount to the field of every match, on the server ($inc).</summary>
+    Task<UpdateResult> IncrementAsync<TField>(Expression<Func<T, TField>> field, TField amount);
+
     /// <summary>
-    /// Runs the aggregation pipeline, each stage written as a dictionary, on this query's matches
-    /// and reads each resulting document as a TResult.
+    /// Narrows by field values: each key names a member of T (case aside) and each value is
+    /// written as that member is stored.
     /// </summary>
-    Task<List<TResult>> AggregateAsync<TResult>(IEnumerable<IDictionary<string, object>> pipeline);
+    IMongoQuery<T> Query(IDictionary<string, object> fields);
+
+    /// <summary>This query's matches projected on the server to the selector's value.</summary>
+    IMongoSelection<TResult> Select<TResult>(Expression<Func<T, TResult>> selector);
+
+    // Catalog (issue 4)
+    /// <summary>
+    /// Runs an aggregation pipeline: this query's filter as a first $match, then the stages, each a
+    /// document given as a dictionary; the results are read as TResult.
+    /// </summary>
+    Task<List<TResult>> AggregateAsync<TResult>(IEnumerable<IDictionary<string, object>> stages);
 }
 
 /// <summary>
@@ -87,4 +112,30 @@ public interface IMongoQuery<T>
 public interface IMongoListQuery<T> : IMongoQuery<T>
 {
     new Task<List<T>> FetchAsync();
+}
+
+/// <summary>A query's matches projected to one value each (see IMongoQuery.Select).</summary>
+public interface IMongoSelection<TResult>
+{
+    /// <summary>The first match's value, if there is one.</summary>
+    Task<List<TResult>> FirstAsync();
+}
+
+/// <summary>FetchAsync on a selection: the first match's value, or null when nothing matches.</summary>
+public static class MongoSelectionOfValues
+{
+    public static async Task<TResult?> FetchAsync<TResult>(this IMongoSelection<TResult> selection) where TResult : struct
+        => (await selection.FirstAsync()) is [var value] ? value : null;
+}
+
+public static class MongoSelectionOfObjects
+{
+    public static async Task<TResult?> FetchAsync<TResult>(this IMongoSelection<TResult> selection) where TResult : class
+        => (await selection.FirstAsync()).FirstOrDefault();
+}
+
+public static class MongoQueryExtensions
+{
+    /// <summary>DeleteAsync with the entity type named at the call.</summary>
+    public static Task<DeleteResult> DeleteAsync<T>(this IMongoQuery<T> query) => query.DeleteAsync();
 }
