@@ -20,12 +20,28 @@ public static class MongoCollectionExtensions
     /// <summary>Reads the rest of a cursor into a list.</summary>
     public static List<T> ToList<T>(this IAsyncCursor<T> cursor) => IAsyncCursorExtensions.ToList(cursor);
 
-    public static Task<DeleteResult> DeleteOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter)
-        => IMongoCollectionExtensions.DeleteOneAsync(collection, filter);
+    /// <summary>The driver's DeleteOneAsync(filter); its result also reads as the count deleted (issue 5).</summary>
+    public static async Task<DeleteOneOutcome> DeleteOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter)
+        => new(await IMongoCollectionExtensions.DeleteOneAsync(collection, filter));
 
     /// <summary>The driver's ReplaceOneAsync(filter, replacement); its result also reads as a bool.</summary>
     public static async Task<ReplaceOneOutcome> ReplaceOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter, T replacement)
         => new(await IMongoCollectionExtensions.ReplaceOneAsync(collection, filter, replacement));
+
+    // Commerce (issue 5)
+    /// <summary>The driver's FindAsync(filter) with a cancellation token: a cursor over the matches.</summary>
+    public static Task<IAsyncCursor<T>> FindAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter, CancellationToken cancellationToken)
+        => IMongoCollectionExtensions.FindAsync(collection, filter, cancellationToken: cancellationToken);
+}
+
+/// <summary>A delete's result, which callers may also take as the number of documents deleted (issue 5).</summary>
+public sealed class DeleteOneOutcome(DeleteResult result) : DeleteResult
+{
+    public override bool IsAcknowledged => result.IsAcknowledged;
+
+    public override long DeletedCount => result.DeletedCount;
+
+    public static implicit operator long(DeleteOneOutcome outcome) => outcome.DeletedCount;
 }
 
 /// <summary>

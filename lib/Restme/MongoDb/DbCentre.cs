@@ -162,4 +162,17 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
 
     public IMongoQuery<Common.Platform.Biz.Inventory.ProductStockOperationLog> ProductStockOperationLogs
         => GetQuery<Common.Platform.Biz.Inventory.ProductStockOperationLog>();
+
+    // Commerce: sales and search (issue 5)
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Sales.SalesChannel> SalesChannels => GetQuery<TorroZo.Common.Platform.Biz.Sales.SalesChannel>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Sales.SalesOrder> SalesOrders => GetQuery<TorroZo.Common.Platform.Biz.Sales.SalesOrder>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Search.SearchHistory> SearchHistory => GetQuery<TorroZo.Common.Platform.Biz.Search.SearchHistory>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Search.SearchSuggestion> SearchSuggestions
+        => GetQuery<TorroZo.Common.Platform.Biz.Search.SearchSuggestion>();
+
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Search.TrendingSearch> TrendingSearches
+        => GetQuery<TorroZo.Common.Platform.Biz.Search.TrendingSearch>();
 }
