@@ -34,7 +34,7 @@ public class MongoIndexes
         
         // Timing covers all eight collections. If any step throws, the later collections are
         // skipped and this elapsed time is never logged.
-        var stopwatch = global::System.Diagnostics.Stopwatch.StartNew();
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
         
         // Steps run one after another, never in parallel. The order only decides which collections
         // already have their indexes when an earlier one fails.

@@ -21,7 +21,7 @@ public class MerchantRepository : PlatformDbRepository<PlatformDb>, IMerchantRep
     /// <summary>
     /// Get merchant by MongoDB ID
     /// </summary>
-    public async global::System.Threading.Tasks.Task<Merchant> GetByIdAsync(string id)
+    public async System.Threading.Tasks.Task<Merchant> GetByIdAsync(string id)
     {
         try
         {
@@ -39,7 +39,7 @@ public class MerchantRepository : PlatformDbRepository<PlatformDb>, IMerchantRep
     /// <summary>
     /// Get merchant by email
     /// </summary>
-    public async global::System.Threading.Tasks.Task<Merchant> GetByEmailAsync(string email)
+    public async System.Threading.Tasks.Task<Merchant> GetByEmailAsync(string email)
     {
         try
         {
@@ -59,7 +59,7 @@ public class MerchantRepository : PlatformDbRepository<PlatformDb>, IMerchantRep
     /// <param name="pageSize">Number of items per page</param>
     /// <param name="search">Optional search term for merchant name</param>
     /// <param name="status">Optional status filter</param>
-    public async global::System.Threading.Tasks.Task<List<Merchant>> ListAsync(int page = 1, int pageSize = 20, string search = null, TorroZo.MerchantStatus? status = null)
+    public async System.Threading.Tasks.Task<List<Merchant>> ListAsync(int page = 1, int pageSize = 20, string search = null, TorroZo.MerchantStatus? status = null)
     {
         try
         {
@@ -99,7 +99,7 @@ public class MerchantRepository : PlatformDbRepository<PlatformDb>, IMerchantRep
     /// <summary>
     /// Create new merchant
     /// </summary>
-    public async global::System.Threading.Tasks.Task<Merchant> CreateAsync(Merchant merchant)
+    public async System.Threading.Tasks.Task<Merchant> CreateAsync(Merchant merchant)
     {
         try
         {
@@ -117,7 +117,7 @@ public class MerchantRepository : PlatformDbRepository<PlatformDb>, IMerchantRep
     /// <summary>
     /// Update merchant
     /// </summary>
-    public async global::System.Threading.Tasks.Task<bool> UpdateAsync(Merchant merchant)
+    public async System.Threading.Tasks.Task<bool> UpdateAsync(Merchant merchant)
     {
         try
         {
@@ -136,7 +136,7 @@ public class MerchantRepository : PlatformDbRepository<PlatformDb>, IMerchantRep
     /// <summary>
     /// Delete merchant by ID
     /// </summary>
-    public async global::System.Threading.Tasks.Task<bool> DeleteAsync(string id)
+    public async System.Threading.Tasks.Task<bool> DeleteAsync(string id)
     {
         try
         {

@@ -45,7 +45,7 @@ public class OrderRepository : PlatformDbRepository<PlatformDb>, IOrderRepositor
         }
     }
 
-    public async Task<global::System.Collections.Generic.List<TorroZo.Biz.Orders.Order>> ListAsync(int page = 1, int pageSize = 20, string customerId = null, TorroZo.OrderStatus? status = null)
+    public async Task<System.Collections.Generic.List<TorroZo.Biz.Orders.Order>> ListAsync(int page = 1, int pageSize = 20, string customerId = null, TorroZo.OrderStatus? status = null)
     {
         try
         {
@@ -75,7 +75,7 @@ public class OrderRepository : PlatformDbRepository<PlatformDb>, IOrderRepositor
         {
             AppConfig.LogError(ex, "Error listing orders: page={Page}, customerId={CustomerId}, status={Status}",
                 new object[] { page, customerId, status });
-            return new global::System.Collections.Generic.List<TorroZo.Biz.Orders.Order>();
+            return new System.Collections.Generic.List<TorroZo.Biz.Orders.Order>();
         }
     }
 

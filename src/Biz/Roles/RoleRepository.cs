@@ -70,7 +70,7 @@ public class RoleRepository : PlatformDbRepository<PlatformDb>, IRoleRepository
         try
         {
             var collection = DbCentre.GetMongoDbCollection<Role>("roles");
-            global::System.Linq.Expressions.Expression<Func<Role, bool>> filter = r => true;
+            System.Linq.Expressions.Expression<Func<Role, bool>> filter = r => true;
 
             if (!string.IsNullOrWhiteSpace(search))
             {
