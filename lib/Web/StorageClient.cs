@@ -1,3 +1,5 @@
+// Stand-in: FileSystemStorageClient below replaces the file-storage service that IAppConfig.Storage
+// names, keeping posted files in a folder on this machine.
 namespace TorroZo.Web;
 
 /// <summary>Where file content is posted, by a path such as "merchant/images/logo.png".</summary>
