@@ -7,8 +7,8 @@ namespace TorroZo;
 public static class MongoCollectionExtensions
 {
     /// <summary>The first document that matches, or null.</summary>
-    public static async Task<T?> FindOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter)
-        => await collection.Find(filter).Limit(1).FirstOrDefaultAsync();
+    public static async Task<T?> FindOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> predicate)
+        => await collection.Find(predicate).Limit(1).FirstOrDefaultAsync();
 
     // OmniChannel (issue 8): the driver's filter-expression calls for files that do not import
     // MongoDB.Driver, with the driver's own results.

@@ -1,5 +1,6 @@
 using TorroZo.Restme;
-using TorroZo.Biz.OmniChannel;
+using TorroZo.Common.Platform.Biz.Sales;
+using TorroZo.Common.Platform.OmniChannel;
 
 namespace TorroZo.Data.Platform;
 
@@ -8,10 +9,10 @@ namespace TorroZo.Data.Platform;
 /// </summary>
 public interface IEnhancedSalesChannelRepository
 {
-    Task<EnhancedSalesChannel> GetByIdAsync(string id);
-    Task<List<EnhancedSalesChannel>> ListAsync(int page = 1, int pageSize = 20, SalesChannelType? type = null, bool? isActive = null);
-    Task<EnhancedSalesChannel> CreateAsync(EnhancedSalesChannel channel);
-    Task<bool> UpdateAsync(EnhancedSalesChannel channel);
+    Task<SalesChannel> GetByIdAsync(string id);
+    Task<List<SalesChannel>> ListAsync(int page = 1, int pageSize = 20, SalesChannelType? type = null, bool? isActive = null);
+    Task<SalesChannel> CreateAsync(SalesChannel channel);
+    Task<bool> UpdateAsync(SalesChannel channel);
     Task<bool> DeleteAsync(string id);
     Task<int> CountAsync();
     /// <summary>

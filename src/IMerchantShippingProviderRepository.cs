@@ -1,5 +1,5 @@
 using TorroZo.Restme;
-using TorroZo.Biz.OmniChannel;
+using TorroZo.Common.Platform.OmniChannel;
 
 namespace TorroZo.Data.Platform;
 

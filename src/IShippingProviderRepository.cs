@@ -1,4 +1,4 @@
-using TorroZo.Biz.OmniChannel;
+using TorroZo.Common.Platform.OmniChannel;
 
 namespace TorroZo.Data.Platform;
 

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using TorroZo.Common.Platform.Biz.Sales;
 using TorroZo.Common.Platform.ProductFeeds;
 using TorroZo.Common.Platform.OmniChannel;
-using TorroZo.Restme.Linq;
 
 namespace TorroZo.Data.Platform.OmniChannel;
 

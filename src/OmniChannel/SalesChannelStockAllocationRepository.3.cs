@@ -1,7 +1,5 @@
 using System.Text.Json;
 using TorroZo.Common.Platform.OmniChannel;
-using TorroZo.Common.Platform.Constants;
-using TorroZo.Common.Platform.Helpers;
 using TorroZo.Data.Platform;
 using TorroZo.Restme.MongoDb;
 

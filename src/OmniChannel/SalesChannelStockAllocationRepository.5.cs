@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using MongoDB.Driver;
 using TorroZo.Common.Platform.OmniChannel;
-using TorroZo.Common.Platform.Interfaces.OmniChannel;
 using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Platform.OmniChannel

@@ -56,7 +56,7 @@ public partial class SalesChannelStockAllocationRepository: PlatformDbRepository
             // flag alone is enough to make an allocation a candidate.
             var query = DbCentre.SalesChannelStockAllocations
                 .Where(a => a.CurrentAllocatedQuantity <= a.MinimumStockThreshold 
-                            || a.StockStatus == StockAllocationStatus.LowStock
+                            || a.StockStatus == SalesChannelStockStatus.LowStock
                             || a.AlertsEnabled && a.Alerts.Any());
             
             // Apply filters

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.OmniChannel;
-using TorroZo.Data.Platform.Generic;
+using MongoDB.Driver.Linq;
 using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Platform.OmniChannel;
@@ -81,45 +81,9 @@ public partial class SalesChannelStockAllocationRepository : PlatformDbRepositor
         }
     }
 
-    /// <summary>
-    /// Deletes a sales channel stock allocation by ID
-    /// </summary>
-    public async Task<bool> DeleteAsync(DbObjectId allocationId)
-    {
-        try
-        {
-            // Removes at most one document and returns false when none matched.
-            var result = await DbCentre.SalesChannelStockAllocations.DeleteOneAsync(a => a.Id == allocationId);
-            return result.DeletedCount > 0;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to delete stock allocation {allocationId}: {ex.Message}", ex);
-        }
-    }
-
     #endregion
 
     #region Query Operations
-
-    /// <summary>
-    /// Gets a sales channel stock allocation by its unique ID
-    /// </summary>
-    public async Task<SalesChannelStockAllocation> GetByIdAsync(DbObjectId allocationId)
-    {
-        try
-        {
-            // Returns null rather than throwing when no document matches. The bulk methods rely on
-            // this to skip unknown ids.
-            return await DbCentre.SalesChannelStockAllocations
-                .Where(a => a.Id == allocationId)
-                .FirstOrDefaultAsync();
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get stock allocation by ID {allocationId}: {ex.Message}", ex);
-        }
-    }
 
     /// <summary>
     /// Gets all sales channel stock allocations
@@ -216,8 +180,8 @@ public partial class SalesChannelStockAllocationRepository : PlatformDbRepositor
                 var isDescending = (sortDirection ?? "").ToLower() == "desc";
                 
                 // Keys are matched case-insensitively. "availablequantity" sorts by
-                // CurrentAllocatedQuantity and "allocatedquantity" by AllocationQuantity, matching
-                // the totals methods. An unknown key falls back to newest first, even when
+                // CurrentAllocatedQuantity and "allocatedquantity" by AllocationQuantity, the other
+                // way round from the totals methods. An unknown key falls back to newest first, even when
                 // ascending was asked for.
                 baseQuery = sortBy.ToLower() switch
                 {
@@ -403,33 +367,6 @@ public partial class SalesChannelStockAllocationRepository : PlatformDbRepositor
     }
 
     /// <summary>
-    /// Gets allocations with low stock that trigger alerts
-    /// </summary>
-    public async Task<SalesChannelStockAllocationCollection> GetLowStockAllocationsAsync(DbObjectId? merchantId = null)
-    {
-        try
-        {
-            var allocations = await DbCentre.SalesChannelStockAllocations
-                .Where(a => a.StockStatus == SalesChannelStockStatus.LowStock)
-                .Where(a => merchantId == null || a.MerchantId == merchantId)
-                .OrderBy(a => a.CurrentAllocatedQuantity) // Show most critical first
-                .ThenByDescending(a => a.CreatedOnUtc)
-                .ToListAsync();
-                
-            var collection = new SalesChannelStockAllocationCollection();
-            if (allocations != null && allocations.Any())
-            {
-                collection.AddRange(allocations);
-            }
-            return collection;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get low stock allocations: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
     /// Gets allocations grouped by sales channel for a merchant
     /// </summary>
     public async Task<Dictionary<string, List<SalesChannelStockAllocation>>> GetAllocationsGroupedByChannelAsync(DbObjectId? merchantId = null)
@@ -455,183 +392,6 @@ public partial class SalesChannelStockAllocationRepository : PlatformDbRepositor
         catch (Exception ex)
         {
             throw new InvalidOperationException($"Failed to get allocations grouped by channel: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
-    /// Gets allocations by fulfillment type for optimized allocation decisions
-    /// </summary>
-    public async Task<SalesChannelStockAllocationCollection> GetByFulfillmentTypeAsync(
-        SalesChannelFulfillmentType fulfillmentType,
-        DbObjectId? merchantId = null)
-    {
-        try
-        {
-            var query = DbCentre.SalesChannelStockAllocations.AsQueryable();
-
-            var allocations = await query
-                .Where(a => a.FulfillmentType == fulfillmentType)
-                .Where(a => merchantId == null || a.MerchantId == merchantId)
-                .OrderByDescending(a => a.CreatedOnUtc)
-                .ToListAsync();
-                
-            var collection = new SalesChannelStockAllocationCollection();
-            if (allocations != null && allocations.Any())
-            {
-                collection.AddRange(allocations);
-            }
-            return collection;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get allocations by fulfillment type {fulfillmentType}: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
-    /// Gets allocations by allocation strategy for strategy-based decisions
-    /// </summary>
-    public async Task<SalesChannelStockAllocationCollection> GetByAllocationStrategyAsync(
-        StockAllocationStrategy strategy,
-        DbObjectId? merchantId = null)
-    {
-        try
-        {
-            var query = DbCentre.SalesChannelStockAllocations.AsQueryable();
-
-            var allocations = await query
-                .Where(a => a.AllocationStrategy == strategy)
-                .Where(a => merchantId == null || a.MerchantId == merchantId)
-                .OrderByDescending(a => a.CreatedOnUtc)
-                .ToListAsync();
-                
-            var collection = new SalesChannelStockAllocationCollection();
-            if (allocations != null && allocations.Any())
-            {
-                collection.AddRange(allocations);
-            }
-            return collection;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get allocations by strategy {strategy}: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
-    /// Gets the total allocated quantity of a product across sales channels
-    /// </summary>
-    public async Task<decimal> GetTotalAllocatedQuantityAsync(DbObjectId productId, DbObjectId? merchantId = null)
-    {
-        try
-        {
-            var query = DbCentre.SalesChannelStockAllocations.AsQueryable();
-
-            var allocations = await query
-                .Where(a => a.ProductId == productId)
-                .Where(a => merchantId == null || a.MerchantId == merchantId)
-                .ToListAsync();
-
-            if (allocations == null || !allocations.Any())
-                return 0;
-
-            // Here "allocated" means the sum of AllocationQuantity. Matching documents are loaded
-            // and summed in memory, and no match gives 0.
-            return allocations.Sum(a => a.AllocationQuantity);
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get total allocated quantity for product {productId}: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
-    /// Gets the total available quantity of a product across sales channels
-    /// </summary>
-    public async Task<decimal> GetTotalAvailableQuantityAsync(DbObjectId productId, DbObjectId? merchantId = null)
-    {
-        try
-        {
-            var query = DbCentre.SalesChannelStockAllocations.AsQueryable();
-
-            var allocations = await query
-                .Where(a => a.ProductId == productId)
-                .Where(a => merchantId == null || a.MerchantId == merchantId)
-                .ToListAsync();
-
-            if (allocations == null || !allocations.Any())
-                return 0;
-
-            // Here "available" means the sum of CurrentAllocatedQuantity, summed in memory; no
-            // match gives 0.
-            return allocations.Sum(a => a.CurrentAllocatedQuantity);
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get total available quantity for product {productId}: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
-    /// Gets summary statistics for allocations by merchant
-    /// </summary>
-    public async Task<AllocationStatistics> GetAllocationStatisticsAsync(DbObjectId merchantId)
-    {
-        try
-        {
-            var allocations = await DbCentre.SalesChannelStockAllocations
-                .Where(a => a.MerchantId == merchantId)
-                .ToListAsync();
-
-            if (allocations == null || !allocations.Any())
-            {
-                // A merchant with no allocations gets a default-constructed statistics object.
-                return new AllocationStatistics();
-            }
-
-            var totalAllocations = allocations.Count;
-            var activeAllocations = allocations.Count(a => a.Status == EntityStatus.Active);
-            // The low-stock count compares quantity with threshold, inclusive at equality, and
-            // ignores StockStatus. The out-of-stock and restock counts use StockStatus only.
-            var lowStockAlerts = allocations.Count(a => a.CurrentAllocatedQuantity <= a.MinimumStockThreshold);
-            var outOfStockCount = allocations.Count(a => a.StockStatus == SalesChannelStockStatus.OutOfStock);
-            var restockRequiredCount = allocations.Count(a => 
-                a.StockStatus == SalesChannelStockStatus.OutOfStock ||
-                a.StockStatus == SalesChannelStockStatus.AllocationExhausted ||
-                a.StockStatus == SalesChannelStockStatus.CriticalLow);
-
-            // Names here do not match the totals methods: TotalAllocatedQuantity sums
-            // CurrentAllocatedQuantity, which GetTotalAvailableQuantityAsync calls available, and
-            // TotalReservedQuantity sums AllocationQuantity, which GetTotalAllocatedQuantityAsync
-            // calls allocated.
-            var totalAllocatedQuantity = allocations.Sum(a => a.CurrentAllocatedQuantity);
-            var totalReservedQuantity = allocations.Sum(a => a.AllocationQuantity);
-
-            // Only types that actually occur appear as keys; an absent key means a count of zero.
-            var byFulfillmentType = allocations
-                .GroupBy(a => a.FulfillmentType)
-                .ToDictionary(g => g.Key, g => g.Count());
-
-            var byStrategy = allocations
-                .GroupBy(a => a.AllocationStrategy)
-                .ToDictionary(g => g.Key, g => g.Count());
-
-            return new AllocationStatistics
-            {
-                TotalAllocations = totalAllocations,
-                ActiveAllocations = activeAllocations,
-                LowStockAlerts = lowStockAlerts,
-                OutOfStockCount = outOfStockCount,
-                RestockRequiredCount = restockRequiredCount,
-                TotalAllocatedQuantity = totalAllocatedQuantity,
-                TotalReservedQuantity = totalReservedQuantity,
-                AllocationsByFulfillmentType = byFulfillmentType,
-                AllocationsByStrategy = byStrategy
-            };
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get allocation statistics for merchant {merchantId}: {ex.Message}", ex);
         }
     }
 
@@ -805,44 +565,6 @@ public partial class SalesChannelStockAllocationRepository : PlatformDbRepositor
         catch (Exception ex)
         {
             throw new InvalidOperationException($"Failed to bulk process restocking: {ex.Message}", ex);
-        }
-    }
-
-    /// <summary>
-    /// Gets allocations that can be optimized (either up or down)
-    /// </summary>
-    public async Task<SalesChannelStockAllocationCollection> GetOptimizationCandidatesAsync(
-        DbObjectId? merchantId = null,
-        StockAllocationStrategy? strategy = null)
-    {
-        try
-        {
-            var query = DbCentre.SalesChannelStockAllocations.AsQueryable();
-
-            if (merchantId != null)
-                query = query.Where(a => a.MerchantId == merchantId);
-
-            if (strategy != null)
-                query = query.Where(a => a.AllocationStrategy == strategy);
-
-            // Only Active allocations are candidates, ordered from the lowest remaining quantity,
-            // newest first on ties.
-            var allocations = await query
-                .Where(a => a.Status == EntityStatus.Active)
-                .OrderBy(a => a.CurrentAllocatedQuantity)
-                .ThenByDescending(a => a.CreatedOnUtc)
-                .ToListAsync();
-                
-            var collection = new SalesChannelStockAllocationCollection();
-            if (allocations != null && allocations.Any())
-            {
-                collection.AddRange(allocations);
-            }
-            return collection;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException($"Failed to get optimization candidates: {ex.Message}", ex);
         }
     }
 

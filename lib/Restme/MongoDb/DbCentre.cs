@@ -175,4 +175,17 @@ public class DbCentre(IAppConfig appConfig) : MongoDbCentre(appConfig)
 
     public IMongoQuery<TorroZo.Common.Platform.Biz.Search.TrendingSearch> TrendingSearches
         => GetQuery<TorroZo.Common.Platform.Biz.Search.TrendingSearch>();
+
+    // OmniChannel: sales channels, stock allocation, shipping providers (issue 9)
+    public IMongoQuery<TorroZo.Common.Platform.Biz.Sales.SalesChannel> EnhancedSalesChannels
+        => GetQuery<TorroZo.Common.Platform.Biz.Sales.SalesChannel>();
+
+    public IMongoQuery<TorroZo.Common.Platform.OmniChannel.SalesChannelStockAllocation> SalesChannelStockAllocations
+        => GetQuery<TorroZo.Common.Platform.OmniChannel.SalesChannelStockAllocation>();
+
+    public IMongoQuery<TorroZo.Common.Platform.OmniChannel.ShippingProvider> ShippingProviders
+        => GetQuery<TorroZo.Common.Platform.OmniChannel.ShippingProvider>();
+
+    public IMongoQuery<TorroZo.Common.Platform.OmniChannel.MerchantShippingProvider> MerchantShippingProviders
+        => GetQuery<TorroZo.Common.Platform.OmniChannel.MerchantShippingProvider>();
 }

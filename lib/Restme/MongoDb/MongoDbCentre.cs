@@ -34,7 +34,7 @@ public class MongoDbCentre
 
     public IMongoCollection<T> GetCollection<T>(string name) => _database.GetCollection<T>(name);
 
-    public IMongoCollection<T> GetMongoDbCollection<T>(string name) => GetCollection<T>(name);
+    public IMongoCollection<T> GetMongoDbCollection<T>(string collectionName) => GetCollection<T>(collectionName);
 
     public IMongoQuery<T> GetQuery<T>() => new MongoQuery<T>(GetCollection<T>());
 

@@ -10,13 +10,13 @@ namespace TorroZo.Data.Platform.Biz.OmniChannel
         public EnhancedSalesChannelRepository(PlatformDb dbCentre, TorroZo.Common.Infrastructure.IAppConfig appConfig)
             : base(dbCentre, appConfig) { }
 
-        public async Task<TorroZo.Biz.OmniChannel.EnhancedSalesChannel?> GetByIdAsync(string id)
+        public async Task<TorroZo.Common.Platform.Biz.Sales.SalesChannel?> GetByIdAsync(string id)
         {
             try
             {
                 // Building the id from the string happens inside the try, so any exception there
                 // is logged and gives null.
-                return await DbCentre.GetMongoDbCollection<TorroZo.Biz.OmniChannel.EnhancedSalesChannel>("enhanced_sales_channels")
+                return await DbCentre.GetMongoDbCollection<TorroZo.Common.Platform.Biz.Sales.SalesChannel>("enhanced_sales_channels")
                     .FindOneAsync(e => e.Id == new TorroZo.DbObjectId(id));
             }
             catch (Exception ex)
@@ -26,17 +26,17 @@ namespace TorroZo.Data.Platform.Biz.OmniChannel
             }
         }
 
-        public async Task<List<TorroZo.Biz.OmniChannel.EnhancedSalesChannel>> ListAsync(int page = 1, int pageSize = 20, TorroZo.Biz.OmniChannel.SalesChannelType? type = null, bool? isActive = null)
+        public async Task<List<TorroZo.Common.Platform.Biz.Sales.SalesChannel>> ListAsync(int page = 1, int pageSize = 20, TorroZo.Common.Platform.OmniChannel.SalesChannelType? type = null, bool? isActive = null)
         {
             try
             {
                 // Every document is loaded and the type and active filters run in memory, so
                 // paging counts only the channels that pass both filters.
-                var channels = (await DbCentre.GetMongoDbCollection<TorroZo.Biz.OmniChannel.EnhancedSalesChannel>("enhanced_sales_channels")
+                var channels = (await DbCentre.GetMongoDbCollection<TorroZo.Common.Platform.Biz.Sales.SalesChannel>("enhanced_sales_channels")
                     .FindAsync(e => true)).ToList();
 
                 if (type.HasValue)
-                    channels = channels.Where(e => e.Type == type.Value).ToList();
+                    channels = channels.Where(e => e.ChannelType == type.Value).ToList();
 
                 if (isActive.HasValue)
                     channels = channels.Where(e => e.IsActive == isActive.Value).ToList();
@@ -49,15 +49,15 @@ namespace TorroZo.Data.Platform.Biz.OmniChannel
             catch (Exception ex)
             {
                 AppConfig.LogError(ex, "Error listing sales channels: page={Page}, type={Type}, isActive={IsActive}", page, type, isActive);
-                return new List<TorroZo.Biz.OmniChannel.EnhancedSalesChannel>();
+                return new List<TorroZo.Common.Platform.Biz.Sales.SalesChannel>();
             }
         }
 
-        public async Task<TorroZo.Biz.OmniChannel.EnhancedSalesChannel?> CreateAsync(TorroZo.Biz.OmniChannel.EnhancedSalesChannel channel)
+        public async Task<TorroZo.Common.Platform.Biz.Sales.SalesChannel?> CreateAsync(TorroZo.Common.Platform.Biz.Sales.SalesChannel channel)
         {
             try
             {
-                await DbCentre.GetMongoDbCollection<TorroZo.Biz.OmniChannel.EnhancedSalesChannel>("enhanced_sales_channels")
+                await DbCentre.GetMongoDbCollection<TorroZo.Common.Platform.Biz.Sales.SalesChannel>("enhanced_sales_channels")
                     .InsertOneAsync(channel);
                 // The same instance that was passed in is returned once the insert succeeds.
                 return channel;
@@ -69,11 +69,11 @@ namespace TorroZo.Data.Platform.Biz.OmniChannel
             }
         }
 
-        public async Task<bool> UpdateAsync(TorroZo.Biz.OmniChannel.EnhancedSalesChannel channel)
+        public async Task<bool> UpdateAsync(TorroZo.Common.Platform.Biz.Sales.SalesChannel channel)
         {
             try
             {
-                return await DbCentre.GetMongoDbCollection<TorroZo.Biz.OmniChannel.EnhancedSalesChannel>("enhanced_sales_channels")
+                return await DbCentre.GetMongoDbCollection<TorroZo.Common.Platform.Biz.Sales.SalesChannel>("enhanced_sales_channels")
                     .ReplaceOneAsync(e => e.Id == channel.Id, channel);
             }
             catch (Exception ex)
@@ -89,7 +89,7 @@ namespace TorroZo.Data.Platform.Biz.OmniChannel
             {
                 // True means no exception was thrown, not that a document with this id existed and
                 // was removed.
-                await DbCentre.GetMongoDbCollection<TorroZo.Biz.OmniChannel.EnhancedSalesChannel>("enhanced_sales_channels")
+                await DbCentre.GetMongoDbCollection<TorroZo.Common.Platform.Biz.Sales.SalesChannel>("enhanced_sales_channels")
                     .DeleteOneAsync(e => e.Id == new TorroZo.DbObjectId(id));
                 return true;
             }
@@ -104,7 +104,7 @@ namespace TorroZo.Data.Platform.Biz.OmniChannel
         {
             try
             {
-                return (await DbCentre.GetMongoDbCollection<TorroZo.Biz.OmniChannel.EnhancedSalesChannel>("enhanced_sales_channels")
+                return (await DbCentre.GetMongoDbCollection<TorroZo.Common.Platform.Biz.Sales.SalesChannel>("enhanced_sales_channels")
                     .FindAsync(e => true)).ToList().Count;
             }
             catch
@@ -117,7 +117,7 @@ namespace TorroZo.Data.Platform.Biz.OmniChannel
         {
             try
             {
-                var channels = (await DbCentre.GetMongoDbCollection<TorroZo.Biz.OmniChannel.EnhancedSalesChannel>("enhanced_sales_channels")
+                var channels = (await DbCentre.GetMongoDbCollection<TorroZo.Common.Platform.Biz.Sales.SalesChannel>("enhanced_sales_channels")
                     .FindAsync(e => true)).ToList();
                 // Revenue is summed in memory over all channels, active or not.
                 return channels.Sum(e => e.TotalRevenue);

@@ -1,5 +1,5 @@
 using MongoDB.Driver;
-using TorroZo.Biz.OmniChannel;
+using TorroZo.Common.Platform.OmniChannel;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Restme.MongoDb;
 
@@ -13,7 +13,7 @@ public class MerchantShippingProviderRepository
     public async Task<MerchantShippingProvider> GetByIdAsync(string id) {
         try {
             return await DbCentre.GetMongoDbCollection<MerchantShippingProvider>(collectionName: "merchant_shipping_providers")
-                .FindOneAsync(predicate: e => e.Id == id);
+                .FindOneAsync(predicate: e => e.Id == new DbObjectId(id));
         }
         catch (Exception e) {
             AppConfig.LogError(exception: e, message: "Error fetching merchant shipping provider by id: {Id}", args: id);
@@ -83,7 +83,7 @@ public class MerchantShippingProviderRepository
     public async Task<bool> DeleteAsync(string id) {
         try {
             await DbCentre.GetMongoDbCollection<MerchantShippingProvider>(collectionName: "merchant_shipping_providers")
-                .DeleteOneAsync(filter: e => e.Id == id);
+                .DeleteOneAsync(filter: e => e.Id == new DbObjectId(id));
             // Returns true whenever the call does not throw, even if no document had this id.
             return true;
         }

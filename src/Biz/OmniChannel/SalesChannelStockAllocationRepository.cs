@@ -1,4 +1,4 @@
-using TorroZo.Biz.OmniChannel;
+using TorroZo.Common.Platform.OmniChannel;
 using TorroZo.Common.Infrastructure;
 using MongoDB.Driver;
 using TorroZo.Restme.MongoDb;
@@ -56,7 +56,7 @@ public class SalesChannelStockAllocationRepository(
             if (!string.IsNullOrWhiteSpace(channelId))
             {
                 result = result.Where(e =>
-                    e.ChannelName.Contains(channelId)).ToList();
+                    e.SalesChannelName.Contains(channelId)).ToList();
             }
             
             if (!string.IsNullOrWhiteSpace(sku))
@@ -151,7 +151,7 @@ public class SalesChannelStockAllocationRepository(
             var allocation = (await DbCentre
                 .GetMongoDbCollection<SalesChannelStockAllocation>("stock_allocations")
                 .FindAsync(
-                    e => e.ChannelName == channelId && e.ProductSku == sku)).FirstOrDefault();
+                    e => e.SalesChannelName == channelId && e.ProductSku == sku)).FirstOrDefault();
             // Both a missing allocation and a failed query yield 0, so callers cannot tell "none
             // allocated" from an error.
             return allocation?.AllocatedQuantity ?? 0;
@@ -173,7 +173,7 @@ public class SalesChannelStockAllocationRepository(
             var entity = await DbCentre
                 .GetMongoDbCollection<SalesChannelStockAllocation>("stock_allocations")
                 .FindOneAsync(
-                    e => e.ChannelName == channelId && e.ProductSku == sku);
+                    e => e.SalesChannelName == channelId && e.ProductSku == sku);
             
             // A reservation succeeds only when a record matches both channel and SKU and its
             // available quantity covers the request; otherwise false is returned and nothing is
@@ -205,7 +205,7 @@ public class SalesChannelStockAllocationRepository(
             var entity = await DbCentre
                 .GetMongoDbCollection<SalesChannelStockAllocation>("stock_allocations")
                 .FindOneAsync(
-                    e => e.ChannelName == channelId && e.ProductSku == sku);
+                    e => e.SalesChannelName == channelId && e.ProductSku == sku);
             
             // Releasing can never drive the reserved quantity below zero: with 5 reserved, a
             // request to release 7 returns false and leaves the record unchanged.

@@ -1,5 +1,5 @@
 using MongoDB.Driver;
-using TorroZo.Biz.OmniChannel;
+using TorroZo.Common.Platform.OmniChannel;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Restme.MongoDb;
 

@@ -7,6 +7,9 @@ public class Currency
 
     public string Name { get; set; } = "";
 
+    /// <summary>The ISO 4217 code (USD), by which shipping rates name their currency (issue 9).</summary>
+    public string? ThreeLetterCode { get; set; }
+
     public RecordStatus Status { get; set; }
 
     public DbObjectId? OwnerMerchantId { get; set; }

@@ -7,9 +7,11 @@ namespace TorroZo.Common.Platform.Biz.Sales;
 /// <summary>
 /// A place where a merchant sells (its store, a marketplace, a till), with what its order and
 /// stock synchronisation do and the totals it has sold. The sales channel repositories of
-/// TorroZo.Data.Platform.Biz.Sales and TorroZo.Data.Platform.OmniChannel both keep it.
+/// TorroZo.Data.Platform.Biz.Sales and TorroZo.Data.Platform.OmniChannel both keep it, and the Biz
+/// OmniChannel repository, which names the collection "enhanced_sales_channels"; the DbCentre sets
+/// SalesChannels and EnhancedSalesChannels reach the same one.
 /// </summary>
-[DbCollection("sales_channels")]
+[DbCollection("enhanced_sales_channels")]
 public class SalesChannel
 {
     public DbObjectId Id { get; set; }
