@@ -203,7 +203,7 @@ public class ShippingProviderRepository(PlatformDb dbCentre, IAppConfig appConfi
 
             if (!string.IsNullOrEmpty(supportedCurrency))
             {
-                query = query.Where(p => p.SupportedCountries.Contains(supportedCurrency));
+                query = query.Where(p => p.CostStructure.Currency.ThreeLetterCode == supportedCurrency);
             }
 
             if (minBaseRate.HasValue)
