@@ -36,7 +36,6 @@ public readonly struct DbObjectId : IEquatable<DbObjectId>, IComparable<DbObject
 
     public bool IsNotNullOrEmpty() => !IsNullOrEmpty();
 
-    // Platform services (issue 11)
     public bool IsEmpty => IsNullOrEmpty();
 
     public bool Equals(DbObjectId other) => _value == other._value;
@@ -55,7 +54,7 @@ public readonly struct DbObjectId : IEquatable<DbObjectId>, IComparable<DbObject
 
     public static explicit operator DbObjectId(string id) => new(id);
 
-    // Catalog (issue 4): the id in string form, as a key of a document or of a dictionary.
+    // Catalog: the id in string form, as a key of a document or of a dictionary.
     public static explicit operator string(DbObjectId id) => id.ToString();
 }
 

@@ -10,7 +10,7 @@ public static class MongoCollectionExtensions
     public static async Task<T?> FindOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> predicate)
         => await collection.Find(predicate).Limit(1).FirstOrDefaultAsync();
 
-    // OmniChannel (issue 8): the driver's filter-expression calls for files that do not import
+    // OmniChannel: the driver's filter-expression calls for files that do not import
     // MongoDB.Driver, with the driver's own results.
 
     /// <summary>The driver's FindAsync(filter): a cursor over the matches.</summary>
@@ -20,7 +20,7 @@ public static class MongoCollectionExtensions
     /// <summary>Reads the rest of a cursor into a list.</summary>
     public static List<T> ToList<T>(this IAsyncCursor<T> cursor) => IAsyncCursorExtensions.ToList(cursor);
 
-    /// <summary>The driver's DeleteOneAsync(filter); its result also reads as the count deleted (issue 5).</summary>
+    /// <summary>The driver's DeleteOneAsync(filter); its result also reads as the count deleted.</summary>
     public static async Task<DeleteOneOutcome> DeleteOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter)
         => new(await IMongoCollectionExtensions.DeleteOneAsync(collection, filter));
 
@@ -28,13 +28,12 @@ public static class MongoCollectionExtensions
     public static async Task<ReplaceOneOutcome> ReplaceOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter, T replacement)
         => new(await IMongoCollectionExtensions.ReplaceOneAsync(collection, filter, replacement));
 
-    // Commerce (issue 5)
     /// <summary>The driver's FindAsync(filter) with a cancellation token: a cursor over the matches.</summary>
     public static Task<IAsyncCursor<T>> FindAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> filter, CancellationToken cancellationToken)
         => IMongoCollectionExtensions.FindAsync(collection, filter, cancellationToken: cancellationToken);
 }
 
-/// <summary>A delete's result, which callers may also take as the number of documents deleted (issue 5).</summary>
+/// <summary>A delete's result, which callers may also take as the number of documents deleted.</summary>
 public sealed class DeleteOneOutcome(DeleteResult result) : DeleteResult
 {
     public override bool IsAcknowledged => result.IsAcknowledged;

@@ -18,7 +18,6 @@ public interface IAppConfig
 
     void LogError(string message, Exception exception);
 
-    // Platform services (issue 11)
     /// <summary>The caches repositories may read through; null when none is set up.</summary>
     ICacheManager? Cache { get; }
 

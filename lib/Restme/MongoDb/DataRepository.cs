@@ -11,7 +11,6 @@ public abstract class DataRepository<TDbCentre>(TDbCentre dbCentre, IAppConfig a
 
     protected IAppConfig AppConfig { get; } = appConfig;
 
-    // Platform services (issue 11)
     /// <summary>
     /// The categories that the query picks (see CategoryQuery), each handed to the callback when
     /// one is given, then turned into the answer by buildResponse.
@@ -37,7 +36,6 @@ public abstract class DataRepository<TDbCentre>(TDbCentre dbCentre, IAppConfig a
         return buildResponse(found);
     }
 
-    // OmniChannel (issue 8)
     /// <summary>
     /// The entities of T's collection that match the filter, in the order sortBy gives (when
     /// given), at most limit of them (when given).

@@ -27,7 +27,7 @@ public interface IMongoQuery<T>
 
     IMongoQuery<T> Take(int count);
 
-    // Marketing (issue 7): the driver's names for a sort and a limit.
+    // The driver's names for a sort and a limit.
     IMongoListQuery<T> SortByDescending<TKey>(Expression<Func<T, TKey>> keySelector);
 
     IMongoListQuery<T> Limit(int count);
@@ -68,14 +68,12 @@ public interface IMongoQuery<T>
     /// </summary>
     Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false);
 
-    // Accounts (issue 3)
     /// <summary>The first document that matches both this query and the filter, or null.</summary>
     Task<T?> FirstOrDefaultAsync(FilterDefinition<T> filter);
 
     /// <summary>Sets one field to the value on every match.</summary>
     Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value);
 
-    // Platform services (issue 11)
     /// <summary>One page of the matches (PageIndex from zero), with TotalRecordsCount when asked for.</summary>
     Task<TCollection> FetchAsync<TItem, TCollection>(int pageIndex, int pageSize, bool expectTotalCount = false)
         where TCollection : EntityCollection<TItem>, new();
@@ -97,7 +95,6 @@ public interface IMongoQuery<T>
     /// <summary>This query's matches projected on the server to the selector's value.</summary>
     IMongoSelection<TResult> Select<TResult>(Expression<Func<T, TResult>> selector);
 
-    // Catalog (issue 4)
     /// <summary>
     /// Runs an aggregation pipeline: this query's filter as a first $match, then the stages, each a
     /// document given as a dictionary; the results are read as TResult.

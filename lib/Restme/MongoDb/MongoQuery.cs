@@ -47,7 +47,6 @@ public class MongoQuery<T>(
 
     public IMongoQuery<T> Take(int count) => new MongoQuery<T>(Collection, filter, sort, skip, count);
 
-    // Marketing (issue 7)
     public IMongoListQuery<T> SortByDescending<TKey>(Expression<Func<T, TKey>> keySelector) => OrderByDescending(keySelector);
 
     public IMongoListQuery<T> Limit(int count) => new MongoListQuery<T>(Collection, filter, sort, skip, count);
@@ -95,7 +94,6 @@ public class MongoQuery<T>(
         return Collection.ReplaceOneAsync(new BsonDocument("_id", id), entity, new ReplaceOptions { IsUpsert = upsert });
     }
 
-    // Platform services (issue 11)
     public async Task<TCollection> FetchAsync<TItem, TCollection>(int pageIndex, int pageSize, bool expectTotalCount = false)
         where TCollection : EntityCollection<TItem>, new()
         => await ((MongoQuery<T>)Skip(pageIndex * pageSize).Take(pageSize)).FetchAsync<TItem, TCollection>(expectTotalCount);
@@ -137,14 +135,12 @@ public class MongoQuery<T>(
         public Task<List<TResult>> FirstAsync() => find.Limit(1).ToListAsync();
     }
 
-    // Accounts (issue 3)
     public async Task<T?> FirstOrDefaultAsync(FilterDefinition<T> filter)
         => await Collection.Find(Filter & filter).Sort(Sort).Skip(skip).Limit(1).FirstOrDefaultAsync();
 
     public Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value)
         => UpdateAsync(update => update.Set(field, value));
 
-    // Catalog (issue 4)
     public Task<List<TResult>> AggregateAsync<TResult>(IEnumerable<IDictionary<string, object>> stages)
     {
         var pipeline = Collection.Aggregate();

@@ -5,7 +5,7 @@ namespace TorroZo.Common.Platform.Accounts;
 
 /// <summary>A merchant account: the business that owns customers, products and sites.</summary>
 [DbCollection("merchants")]
-[BsonIgnoreExtraElements] // TorroZo.Biz.Merchants.Merchant keeps fields of its own in the same documents (issue 5)
+[BsonIgnoreExtraElements] // TorroZo.Biz.Merchants.Merchant keeps fields of its own in the same documents
 public class Merchant
 {
     public DbObjectId Id { get; set; }

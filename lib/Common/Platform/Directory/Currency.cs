@@ -7,7 +7,7 @@ public class Currency
 
     public string Name { get; set; } = "";
 
-    /// <summary>The ISO 4217 code (USD), by which shipping rates name their currency (issue 9).</summary>
+    /// <summary>The ISO 4217 code (USD), by which shipping rates name their currency.</summary>
     public string? ThreeLetterCode { get; set; }
 
     public RecordStatus Status { get; set; }

@@ -18,7 +18,6 @@ public class PlatformAppConfig(string mongoDbConnectionString, string mongoDbDat
 
     public void LogError(string message, Exception exception) => logger?.LogError(exception, message);
 
-    // Platform services (issue 11)
     /// <summary>The caches (a TorroZo.Restme.Caching.CacheManager, say); null for none.</summary>
     public ICacheManager? Cache { get; set; }
 

@@ -24,7 +24,7 @@ public class Customer
 
     public DateTime CreatedOnUtc { get; set; }
 
-    // The customer repository of TorroZo.Data.Platform.Biz.Customers and the indexes (issue 5)
+    // The customer repository of TorroZo.Data.Platform.Biz.Customers and the indexes
     public string? FirstName { get; set; }
 
     public string? LastName { get; set; }
