@@ -8,21 +8,9 @@ using TorroZo.Data.Platform.Biz.Shipping;
 
 namespace TorroZo.Data.Platform.Tests.Shipping;
 
-/// <summary>The tenant context that the library's caller hands in.</summary>
-internal sealed class Tenant(string? tenantId) : ITenantContext
-{
-    public string? TenantId => tenantId;
-
-    public string? UserId => null;
-
-    public IReadOnlyList<string>? Roles => [];
-
-    public bool IsValid => tenantId != null;
-}
-
 public class ShipmentRepositoryTests(StandIn standIn) : DbTest(standIn)
 {
-    private ShipmentRepository For(string? tenant) => new(Db, Config, new Tenant(tenant));
+    private ShipmentRepository For(string? tenant) => new(Db, Config, new StaticTenantContext(tenant));
 
     [Fact]
     public async Task Stores_finds_updates_and_deletes_a_tenants_shipment()
@@ -154,7 +142,7 @@ public class ShippingZoneRepositoryTests(StandIn standIn) : DbTest(standIn)
     [Fact]
     public async Task Stores_finds_updates_and_deletes_a_tenants_zone()
     {
-        var repository = new ShippingZoneRepository(Db, Config, new Tenant("t1"));
+        var repository = new ShippingZoneRepository(Db, Config, new StaticTenantContext("t1"));
         var zone = await repository.CreateAsync(new ShippingZone { IsActive = true });
 
         Assert.Equal("t1", zone.TenantId);
@@ -168,11 +156,11 @@ public class ShippingZoneRepositoryTests(StandIn standIn) : DbTest(standIn)
     [Fact]
     public async Task Zones_are_listed_by_active_state_within_the_tenant()
     {
-        var repository = new ShippingZoneRepository(Db, Config, new Tenant("t1"));
+        var repository = new ShippingZoneRepository(Db, Config, new StaticTenantContext("t1"));
         await repository.CreateAsync(new ShippingZone { IsActive = true });
         await repository.CreateAsync(new ShippingZone { IsActive = true });
         await repository.CreateAsync(new ShippingZone { IsActive = false });
-        var other = await new ShippingZoneRepository(Db, Config, new Tenant("t2")).CreateAsync(new ShippingZone { IsActive = true });
+        var other = await new ShippingZoneRepository(Db, Config, new StaticTenantContext("t2")).CreateAsync(new ShippingZone { IsActive = true });
 
         Assert.Equal(2, (await repository.ListAsync(true)).Count);
         Assert.Single(await repository.ListAsync(false));
@@ -189,7 +177,7 @@ public class ShippingZoneRepositoryTests(StandIn standIn) : DbTest(standIn)
 
         Assert.Equal(zone.Id, (await anonymous.GetByIdAsync(zone.Id.ToString()))!.Id);
         Assert.Single(await anonymous.ListAsync(true));
-        Assert.Empty(await new ShippingZoneRepository(Db, Config, new Tenant("t1")).ListAsync());
+        Assert.Empty(await new ShippingZoneRepository(Db, Config, new StaticTenantContext("t1")).ListAsync());
     }
 }
 
@@ -237,7 +225,7 @@ public class CarrierConfigRepositoryTests(StandIn standIn) : DbTest(standIn)
     [Fact]
     public async Task Stores_a_tenants_own_config_and_finds_updates_and_deletes_it()
     {
-        var repository = new CarrierConfigRepository(Db, Config, new Tenant("t1"));
+        var repository = new CarrierConfigRepository(Db, Config, new StaticTenantContext("t1"));
         var config = await repository.CreateAsync(new CarrierConfig { TenantId = "t1", CarrierCode = "ups", AccountMode = CarrierAccountMode.Byo, EncryptedCredentials = Secret, IsActive = true });
         var id = config.Id.ToString();
 
@@ -249,7 +237,7 @@ public class CarrierConfigRepositoryTests(StandIn standIn) : DbTest(standIn)
         config.IsActive = false;
         Assert.True(await repository.UpdateAsync(config));
         Assert.Single(await repository.ListAsync(false));
-        Assert.Null(await new CarrierConfigRepository(Db, Config, new Tenant("t2")).GetByIdAsync(id));
+        Assert.Null(await new CarrierConfigRepository(Db, Config, new StaticTenantContext("t2")).GetByIdAsync(id));
         Assert.True(await repository.DeleteAsync(id));
         Assert.Null(await repository.GetByIdAsync(id));
     }
@@ -257,7 +245,7 @@ public class CarrierConfigRepositoryTests(StandIn standIn) : DbTest(standIn)
     [Fact]
     public async Task Platform_config_is_found_by_code_only_when_active_and_never_through_tenant_scope()
     {
-        var repository = new CarrierConfigRepository(Db, Config, new Tenant("t1"));
+        var repository = new CarrierConfigRepository(Db, Config, new StaticTenantContext("t1"));
         await repository.CreateAsync(new CarrierConfig { CarrierCode = "ups", AccountMode = CarrierAccountMode.Platform, EncryptedCredentials = Secret, IsActive = true });
         await repository.CreateAsync(new CarrierConfig { CarrierCode = "dhl", AccountMode = CarrierAccountMode.Platform, EncryptedCredentials = Secret });
 
@@ -270,7 +258,7 @@ public class CarrierConfigRepositoryTests(StandIn standIn) : DbTest(standIn)
     [Fact]
     public async Task Plaintext_secrets_and_wrong_tenant_for_the_mode_are_refused_before_any_write()
     {
-        var repository = new CarrierConfigRepository(Db, Config, new Tenant("t1"));
+        var repository = new CarrierConfigRepository(Db, Config, new StaticTenantContext("t1"));
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => repository.CreateAsync(new CarrierConfig { TenantId = "t1", AccountMode = CarrierAccountMode.Byo, EncryptedCredentials = "plain" }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => repository.CreateAsync(new CarrierConfig { TenantId = "t1", AccountMode = CarrierAccountMode.Byo, EncryptedCredentials = Secret, EncryptedWebhookSecret = "plain" }));

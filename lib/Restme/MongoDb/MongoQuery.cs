@@ -25,11 +25,11 @@ public class MongoQuery<T>(
 
     private SortDefinition<T> Sort => sort ?? new BsonDocument();
 
-    public IMongoQuery<T> Where(Expression<Func<T, bool>> predicate)
-    {
-        var condition = Builders<T>.Filter.Where(predicate);
-        return new MongoQuery<T>(Collection, filter == null ? condition : filter & condition, sort, skip, limit);
-    }
+    public IMongoQuery<T> Where(Expression<Func<T, bool>> predicate) => And(Builders<T>.Filter.Where(predicate));
+
+    /// <summary>This query narrowed further by the condition.</summary>
+    private MongoQuery<T> And(FilterDefinition<T> condition)
+        => new(Collection, filter == null ? condition : filter & condition, sort, skip, limit);
 
     public IMongoListQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> keySelector)
         => new MongoListQuery<T>(Collection, filter, Builders<T>.Sort.Ascending(Field(keySelector)), skip, limit);
@@ -123,8 +123,7 @@ public class MongoQuery<T>(
             }
             document[member.ElementName] = holder["v"];
         }
-        FilterDefinition<T> condition = document;
-        return new MongoQuery<T>(Collection, filter == null ? condition : filter & condition, sort, skip, limit);
+        return And(document);
     }
 
     public IMongoSelection<TResult> Select<TResult>(Expression<Func<T, TResult>> selector)
@@ -135,8 +134,7 @@ public class MongoQuery<T>(
         public Task<List<TResult>> FirstAsync() => find.Limit(1).ToListAsync();
     }
 
-    public async Task<T?> FirstOrDefaultAsync(FilterDefinition<T> filter)
-        => await Collection.Find(Filter & filter).Sort(Sort).Skip(skip).Limit(1).FirstOrDefaultAsync();
+    public Task<T?> FirstOrDefaultAsync(FilterDefinition<T> filter) => And(filter).FirstOrDefaultAsync();
 
     public Task<UpdateResult> SetAsync<TField>(Expression<Func<T, TField>> field, TField value)
         => UpdateAsync(update => update.Set(field, value));
