@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using MongoDB.Bson;
@@ -14,6 +15,9 @@ namespace TorroZo.Restme.MongoDb;
 /// </summary>
 public class MongoDbCentre
 {
+    // One client for each connection string, as the driver advises: a client holds the pool.
+    private static readonly ConcurrentDictionary<string, MongoClient> Clients = new();
+
     private readonly IMongoDatabase _database;
 
     static MongoDbCentre()
@@ -24,7 +28,7 @@ public class MongoDbCentre
 
     public MongoDbCentre(IAppConfig appConfig)
     {
-        var client = new MongoClient(appConfig.MongoDbConnectionString);
+        var client = Clients.GetOrAdd(appConfig.MongoDbConnectionString, connectionString => new MongoClient(connectionString));
         _database = client.GetDatabase(appConfig.MongoDbDatabaseName);
     }
 
