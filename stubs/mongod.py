@@ -455,6 +455,8 @@ def cmd_createindexes(db, body):
     for spec in body.get('indexes', []):
         keys = list(spec['key'].items())
         name = spec.get('name') or '_'.join('%s_%s' % kv for kv in keys)
+        if keys == [('_id', 1)] and name == '_id_':
+            continue  # every collection has this index already, as on a server
         for other in coll.list_indexes():
             if other['name'] != name and list(other['key'].items()) == keys:
                 if all(other.get(o) == spec.get(o) for o in INDEX_OPTIONS):

@@ -47,6 +47,7 @@ public class MongoIndexesTests(StandIn standIn) : DbTest(standIn)
         async Task<List<string>> Names(string collection)
             => (await (await Db.GetDatabase().GetCollection<BsonDocument>(collection).Indexes.ListAsync()).ToListAsync()).Select(i => i["name"].AsString).ToList();
         Assert.Contains("idx_name_text", await Names("products"));
+        Assert.Single(await Names("products"), "_id_");
         Assert.Contains("idx_parent_region", await Names("categories"));
         Assert.Contains("idx_region_email", await Names("customers"));
         Assert.Contains("idx_orderNumber", await Names("orders"));
