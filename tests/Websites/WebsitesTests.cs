@@ -89,11 +89,21 @@ public class SiteNavigationItemRepositoryTests(StandIn standIn) : DbTest(standIn
             });
         await categories.CreateAsync(new Category<SiteNavigationData> { OwnerMerchantId = merchant, Purpose = "footer" });
         await categories.CreateAsync(new Category<SiteNavigationData> { OwnerMerchantId = DbObjectId.NewId(), Purpose = "menu" });
+        await new CategoryRepository<ShopCategory>(Db, Config).CreateAsync(new Category<ShopCategory>
+        {
+            OwnerMerchantId = merchant, CategoryData = new ShopCategory { Name = "Shoes" }
+        });
         var repository = new SiteNavigationItemRepository(Db, Config);
 
         var menu = await repository.GetSiteNavigationItemsAsync(new CategoryQuery { OwnerMerchantId = merchant, Purpose = "menu" });
 
         Assert.Equal(new[] { "Home", "Shop", "Blog" }, menu.Select(c => c.CategoryData!.Title));
+        Assert.Equal(4, (await repository.GetSiteNavigationItemsAsync(new CategoryQuery { OwnerMerchantId = merchant })).Count);
+    }
+
+    private class ShopCategory : CategoryData
+    {
+        public string? Name { get; set; }
     }
 }
 
