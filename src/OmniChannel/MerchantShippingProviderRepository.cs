@@ -709,6 +709,7 @@ public class MerchantShippingProviderRepository :
             if (provider == null)
                 return false;
 
+            provider.ApiCredentials = credentials;
             await UpdateAsync(provider);
             return true;
         }

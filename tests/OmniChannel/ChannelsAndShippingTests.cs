@@ -183,6 +183,8 @@ public class EnhancedSalesChannelRepositoryTests(StandIn standIn) : DbTest(stand
         Assert.Equal(["a", "b"], await Names(_merchant, minOrders: 10, sortBy: "name"));
         Assert.Equal(["b"], await Names(sortBy: "revenue", direction: "desc", page: 2, pageSize: 1));
         Assert.Equal(["d", "b", "a"], (await repository.GetTopPerformingChannelsAsync(count: 3)).Select(c => c.Name));
+        Assert.Empty(await Names(pageSize: 0));
+        Assert.Empty(await repository.GetTopPerformingChannelsAsync(count: 0));
         Assert.Equal(["b"], (await repository.SearchChannelsAsync("b", _merchant)).Select(c => c.Name));
     }
 
@@ -313,6 +315,18 @@ public class MerchantShippingProviderRepositoryTests(StandIn standIn) : DbTest(s
         Assert.True(await repository.DeleteAsync(created.Id));
         Assert.False(await repository.DeleteAsync(created.Id));
         Assert.Null(await repository.GetByIdAsync(created.Id));
+    }
+
+    [Fact]
+    public async Task Stored_credentials_let_the_configuration_validate()
+    {
+        var repository = Repository;
+        var created = await Create("Post");
+
+        Assert.True(await repository.UpdateMerchantProviderCredentialsAsync(created.Id, new() { ["key"] = "k1" }));
+
+        Assert.Equal("k1", (await repository.GetByIdAsync(created.Id))!.ApiCredentials["key"]);
+        Assert.True(await repository.ValidateMerchantProviderConfigurationAsync(created.Id));
     }
 
     [Fact]

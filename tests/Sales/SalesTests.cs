@@ -34,10 +34,10 @@ public class SalesChannelRepositoryTests(StandIn standIn) : DbTest(standIn)
         await repository.CreateSalesChannelAsync(new SalesChannel { OwnerMerchantId = DbObjectId.NewId(), Name = "d", IsActive = true });
 
         async Task<IEnumerable<string?>> Names(SalesChannelQuery query) => (await repository.GetSalesChannelsAsync(query)).Select(c => c.Name);
-        Assert.Equal(new[] { "a", "b", "c" }, await Names(new SalesChannelQuery { MerchantId = _merchant }));
+        Assert.Equal(new[] { "a", "b", "c" }, await Names(new SalesChannelQuery { MerchantId = _merchant, PageSize = 10 }));
         Assert.Equal(new[] { "a" }, await Names(new SalesChannelQuery { MerchantId = _merchant, Sort = "name desc", PageIndex = 1, PageSize = 2 }));
-        Assert.Equal(new[] { "a" }, await Names(new SalesChannelQuery { MerchantId = _merchant, Type = SalesChannelType.OnlineStore, IsActive = true }));
-        Assert.Equal(new[] { "a", "b", "d" }, await Names(new SalesChannelQuery { IsActive = true, Sort = "created desc" }));
+        Assert.Equal(new[] { "a" }, await Names(new SalesChannelQuery { MerchantId = _merchant, Type = SalesChannelType.OnlineStore, IsActive = true, PageSize = 10 }));
+        Assert.Equal(new[] { "a", "b", "d" }, await Names(new SalesChannelQuery { IsActive = true, Sort = "created desc", PageSize = 10 }));
     }
 }
 

@@ -151,6 +151,8 @@ public class MongoQuery<T>(
     private IAsyncCursorSource<T> Find(int? take = null)
     {
         take ??= limit;
+        // The driver reads a limit of 0 as no limit; Take(0), as in LINQ, asks for nothing.
+        if (take == 0) return Collection.Find(new BsonDocument("_id", new BsonDocument("$in", new BsonArray())));
         var order = sort?.Render(new RenderArgs<T>(Collection.DocumentSerializer, Collection.Settings.SerializerRegistry));
         if (order != null && order.Names.Any(ComputedKey.Is))
             return Aggregate(order, take);
