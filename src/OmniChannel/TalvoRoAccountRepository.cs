@@ -143,7 +143,7 @@ namespace TorroZo.Data.Platform.OmniChannel
                 
                 if (hasLowBalance.HasValue && hasLowBalance.Value)
                 {
-                    filteredAccounts = filteredAccounts.Where(a => a.Status == EntityStatus.Active && a.IsActive == true);
+                    filteredAccounts = filteredAccounts.Where(a => a.AvailableBalance <= a.LowBalanceThreshold);
                 }
                 
                 if (minBalance.HasValue)

@@ -98,7 +98,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
             var summary = new UsageSummary
             {
                 AccountId = accountId,
-                MerchantId = accountId,
+                MerchantId = events?.FirstOrDefault()?.MerchantId ?? DbObjectId.Empty,
                 TotalEvents = events?.Count ?? 0,
                 ProcessedEvents = events?.Count(e => e.IsProcessed) ?? 0,
                 UnprocessedEvents = events?.Count(e => !e.IsProcessed) ?? 0,

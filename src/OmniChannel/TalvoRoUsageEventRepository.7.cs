@@ -42,7 +42,7 @@ namespace TorroZo.Data.Platform.OmniChannel
                 var trends = new UsageTrends
                 {
                     AccountId = accountId,
-                    MerchantId = accountId
+                    MerchantId = events?.FirstOrDefault()?.MerchantId ?? DbObjectId.Empty
                 };
 
                 // With no events, the trends come back with no trend data and no insights.

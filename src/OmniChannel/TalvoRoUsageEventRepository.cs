@@ -162,6 +162,9 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
             if (processed.HasValue)
                 query = query.Where(e => e.IsProcessed == processed.Value);
 
+            if (billingProcessed.HasValue)
+                query = query.Where(e => e.IsProcessed == billingProcessed.Value);
+
             if (fromDate.HasValue)
                 query = query.Where(e => e.EventTimestamp >= fromDate.Value);
 

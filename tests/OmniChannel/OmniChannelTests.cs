@@ -104,6 +104,8 @@ public class TalvoRoAccountRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(new[] { large.Id, small.Id, atThreshold.Id },
             (await repository.GetLowBalanceAccountsAsync(_merchant)).Select(a => a.Id));
         Assert.Equal(3, (await repository.GetAccountsRequiringAttentionAsync(_merchant)).Count);
+        Assert.Equal(new[] { atThreshold.Id, large.Id, small.Id }, (await repository.GetAccountsAsync(_merchant, isActive: true,
+            hasLowBalance: true, sortBy: "balance", sortDirection: "asc")).Select(a => a.Id));
     }
 
     [Fact]
@@ -272,6 +274,7 @@ public class TalvoRoUsageEventRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(later.Id, Assert.Single(await repository.GetEventsPendingBilling(_account)).Id);
         Assert.Equal(processedAt, (await repository.GetByIdAsync(earlier.Id)).ProcessedUtc);
         Assert.Equal(2, await repository.GetProcessedEventsCountAsync());
+        Assert.Equal(2, (await repository.GetUsageEventsAsync(_account, billingProcessed: true)).Count);
         Assert.Equal(1, await repository.DeleteOldProcessedEventsAsync(processedAt.AddDays(1)));
         Assert.Null(await repository.GetByIdAsync(earlier.Id));
         Assert.True(await repository.BulkUpdateBillingStatusAsync(new List<DbObjectId> { middle.Id }, false));
@@ -304,6 +307,7 @@ public class TalvoRoUsageEventRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(("ApiCall", 40m), (trends.TopUsageType, trends.PeakDailyUsage));
         Assert.Equal((10m, 1m), (fitted.TrendDirection, fitted.TrendStrength));
         Assert.Equal(new[] { "Usage is trending upward", "Strong trend pattern detected" }, fitted.TrendInsights);
+        Assert.Equal((_merchant, _merchant), (summary.MerchantId, fitted.MerchantId));
         Assert.Equal((100m, 20m, 3), (summary.TotalUsageAmount, summary.AverageEventAmount, summary.EventCountByType[TalvoRoUsageType.ApiCall]));
         Assert.Equal(new[] { 1, 2, 1, 1 }, (await repository.GetUsageTrends(_account, Day, Day.AddDays(4))).DataPoints.Select(p => p.UsageCount));
         Assert.Equal(4, (await repository.GetEventsGroupedByDateAsync(_account, Day, Day.AddDays(4))).Count);
