@@ -42,6 +42,12 @@ public class ShipmentRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.False(await other.UpdateAsync(mine));
         Assert.False(await other.DeleteAsync(id));
         Assert.Equal(ShipmentStatus.Pending, (await For("t1").GetByIdAsync(id))!.ShipmentStatus);
+
+        mine.TenantId = "t2";
+        Assert.False(await For("t1").UpdateAsync(mine));
+        mine.TenantId = "";
+        Assert.True(await For("t1").UpdateAsync(mine));
+        Assert.Equal("t1", (await For("t1").GetByIdAsync(id))!.TenantId);
     }
 
     [Fact]
@@ -149,6 +155,9 @@ public class ShippingZoneRepositoryTests(StandIn standIn) : DbTest(standIn)
         zone.IsActive = false;
         Assert.True(await repository.UpdateAsync(zone));
         Assert.False((await repository.GetByIdAsync(zone.Id.ToString()))!.IsActive);
+        zone.TenantId = "t2";
+        Assert.False(await repository.UpdateAsync(zone));
+        Assert.NotNull(await repository.GetByIdAsync(zone.Id.ToString()));
         Assert.True(await repository.DeleteAsync(zone.Id.ToString()));
         Assert.Null(await repository.GetByIdAsync(zone.Id.ToString()));
     }
@@ -237,6 +246,9 @@ public class CarrierConfigRepositoryTests(StandIn standIn) : DbTest(standIn)
         config.IsActive = false;
         Assert.True(await repository.UpdateAsync(config));
         Assert.Single(await repository.ListAsync(false));
+        config.TenantId = "t2";
+        Assert.False(await repository.UpdateAsync(config));
+        Assert.NotNull(await repository.GetByoAsync("t1", id));
         Assert.Null(await new CarrierConfigRepository(Db, Config, new StaticTenantContext("t2")).GetByIdAsync(id));
         Assert.True(await repository.DeleteAsync(id));
         Assert.Null(await repository.GetByIdAsync(id));

@@ -108,6 +108,10 @@ public class CarrierConfigRepository(
         if (!string.IsNullOrEmpty(config.EncryptedWebhookSecret))
             RequireCiphertext(config.EncryptedWebhookSecret, nameof(CarrierConfig.EncryptedWebhookSecret));
 
+        // A config that names another tenant than the current one is not written, so an update
+        // cannot move it into another tenant's scope.
+        if (config.TenantId != CurrentTenantId)
+            return false;
         var filter = Builders<CarrierConfig>.Filter.Eq(e => e.Id, config.Id);
         // Updates use context scoping. A config is replaced only when its stored TenantId equals
         // the current tenant's, or the placeholder when there is none.

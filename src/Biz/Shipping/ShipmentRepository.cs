@@ -145,6 +145,17 @@ public class ShipmentRepository : PlatformDbRepository<PlatformDb>, IShipmentRep
         var filter = Builders<Shipment>.Filter.Eq(e => e.Id, shipment.Id);
         filter = ApplyTenantScope(filter);
 
+        // As on create, a blank TenantId takes the current tenant, and a shipment stamped with
+        // another tenant is not written, so an update cannot move it out of or across tenants.
+        if (string.IsNullOrEmpty(shipment.TenantId))
+        {
+            shipment.TenantId = RequireTenantId();
+        }
+        if (shipment.TenantId != CurrentTenantId)
+        {
+            return false;
+        }
+
         var result = await Collection.ReplaceOneAsync(filter, shipment);
         // ModifiedCount is zero both when no document matches the id and tenant and when the
         // replacement changes nothing, so false does not always mean not found.

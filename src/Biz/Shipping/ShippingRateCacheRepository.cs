@@ -26,9 +26,9 @@ namespace TorroZo.Data.Platform.Biz.Shipping
             // Treat expired entries as absent
             if (entry != null && entry.ExpiresAt < DateTime.UtcNow)
             {
-                // The delete goes by Id, so a fresh entry upserted under the same key by another
-                // caller keeps its Id and is removed too if that Id matches.
-                await Collection.DeleteOneAsync(e => e.Id == entry.Id);
+                // The delete also checks the expiry, so a fresh entry upserted under the same key
+                // (which keeps the stored Id) in the meantime is not removed.
+                await Collection.DeleteOneAsync(e => e.Id == entry.Id && e.ExpiresAt < DateTime.UtcNow);
                 return null;
             }
             return entry;

@@ -98,6 +98,17 @@ namespace TorroZo.Data.Platform.Biz.Shipping
             // returns false.
             var filter = Builders<ShippingZone>.Filter.Eq(e => e.Id, zone.Id);
             filter = ApplyTenantScope(filter);
+            // As on create, a blank tenant id takes the caller's partition, and a zone that names
+            // another is not written, so an update cannot move it out of the caller's scope.
+            var tenantId = string.IsNullOrEmpty(CurrentTenantId) ? "__no_tenant__" : CurrentTenantId;
+            if (string.IsNullOrEmpty(zone.TenantId))
+            {
+                zone.TenantId = tenantId;
+            }
+            if (zone.TenantId != tenantId)
+            {
+                return false;
+            }
             var result = await Collection.ReplaceOneAsync(filter, zone);
             // ModifiedCount is 0 when the replacement is identical to the stored row, so an
             // unchanged save reports false even though the row exists.
