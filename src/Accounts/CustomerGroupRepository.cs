@@ -90,6 +90,14 @@ public class CustomerGroupRepository : PlatformDbRepository
                 g.Name.Contains(searchTerm) || 
                 (g.Description != null && g.Description.Contains(searchTerm)));
         }
+
+        // Active means Status Active; false asks for the groups of every other status.
+        if (isActive.HasValue)
+        {
+            query = isActive.Value
+                ? query.Where(g => g.Status == EntityStatus.Active)
+                : query.Where(g => g.Status != EntityStatus.Active);
+        }
         
         // Apply sorting
         query = sortBy switch
@@ -114,13 +122,20 @@ public class CustomerGroupRepository : PlatformDbRepository
     {
         var query = DbCentre.CustomerGroups.Where(g => g.OwnerMerchantId == merchantId);
         
-        // The same text filter as in SearchAsync, so the count matches the number of search
-        // results across all pages.
+        // The same text and active filters as in SearchAsync, so the count matches the number of
+        // search results across all pages.
         if (!string.IsNullOrEmpty(searchTerm))
         {
             query = query.Where(g => 
                 g.Name.Contains(searchTerm) || 
                 (g.Description != null && g.Description.Contains(searchTerm)));
+        }
+
+        if (isActive.HasValue)
+        {
+            query = isActive.Value
+                ? query.Where(g => g.Status == EntityStatus.Active)
+                : query.Where(g => g.Status != EntityStatus.Active);
         }
         
         return await query.CountAsync();

@@ -227,6 +227,13 @@ public class CustomerGroupRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(2, await repository.CountAsync(_merchant, "buyers"));
         Assert.Equal(["Gold", "Silver"], (await repository.SearchAsync(_merchant, skip: 1, limit: 5)).Select(g => g.Name));
         Assert.Equal(["top buyers", "buyers of old"], (await repository.SearchAsync(_merchant, "buyers", sortBy: "Description", ascending: false)).Select(g => g.Description));
+
+        var tin = Group("Tin");
+        tin.Status = EntityStatus.Inactive;
+        await repository.SaveAsync(tin);
+        Assert.Equal(["Bronze", "Gold", "Silver"], (await repository.SearchAsync(_merchant, isActive: true)).Select(g => g.Name));
+        Assert.Equal(["Tin"], (await repository.SearchAsync(_merchant, isActive: false)).Select(g => g.Name));
+        Assert.Equal(1, await repository.CountAsync(_merchant, isActive: false));
     }
 }
 

@@ -55,13 +55,15 @@ public class CoreCustomerGroupRepositoryTests(StandIn standIn) : DbTest(standIn)
     {
         var repository = new CustomerGroupRepository(Config);
         var merchant = DbObjectId.NewId();
-        var gold = await repository.CreateAsync(new Tag<CustomerGroupData> { Name = "Gold", OwnerMerchantId = merchant });
+        var gold = await repository.CreateAsync(new Tag<CustomerGroupData> { Name = "Gold", OwnerMerchantId = merchant, Status = EntityStatus.Active });
         await repository.CreateAsync(new Tag<CustomerGroupData> { Name = "Silver", OwnerMerchantId = merchant });
 
         Assert.Equal("Gold", (await repository.GetByIdAsync(gold.Id, merchant)).Name);
         Assert.Equal(gold.Id, (await repository.GetByNameAsync("Gold", merchant)).Id);
         Assert.Equal(["Silver", "Gold"], (await repository.SearchAsync(merchant, ascending: false)).Select(g => g.Name));
         Assert.Equal(1, await repository.CountAsync(merchant, "Sil"));
+        Assert.Equal(["Gold"], (await repository.SearchAsync(merchant, isActive: true)).Select(g => g.Name));
+        Assert.Equal(1, await repository.CountAsync(merchant, isActive: false));
         Assert.False(await repository.DeleteAsync(gold.Id, DbObjectId.NewId()));
         Assert.True(await repository.DeleteAsync(gold.Id, merchant));
         Assert.Single(await repository.GetByMerchantAsync(merchant));

@@ -100,6 +100,14 @@ public class CustomerGroupRepository : PlatformDbRepository
 									 (g.Description != null && g.Description.Contains(searchTerm)));
 		}
 
+		// Active means Status Active; false asks for the groups of every other status.
+		if (isActive.HasValue)
+		{
+			query = isActive.Value
+				? query.Where(g => g.Status == EntityStatus.Active)
+				: query.Where(g => g.Status != EntityStatus.Active);
+		}
+
 		// Apply sorting manually
 		switch (sortBy)
 		{
@@ -136,12 +144,19 @@ public class CustomerGroupRepository : PlatformDbRepository
 		var query = DbCentre.CustomerGroups
 			.Where(g => g.OwnerMerchantId == merchantId);
 
-		// This filter repeats the one in SearchAsync so the count equals the total that its pages
+		// These filters repeat the ones in SearchAsync so the count equals the total that its pages
 		// cover; change both together.
 		if (!string.IsNullOrEmpty(searchTerm))
 		{
 			query = query.Where(g => g.Name.Contains(searchTerm) ||
 									 (g.Description != null && g.Description.Contains(searchTerm)));
+		}
+
+		if (isActive.HasValue)
+		{
+			query = isActive.Value
+				? query.Where(g => g.Status == EntityStatus.Active)
+				: query.Where(g => g.Status != EntityStatus.Active);
 		}
 
 		return await query.CountAsync();
