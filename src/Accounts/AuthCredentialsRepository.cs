@@ -138,8 +138,9 @@ public class AuthCredentialsRepository(PlatformDb dbCentre, IAppConfig appConfig
 
     /// <summary>
     /// The new count is the caller's value plus one, written with Set rather than incremented, so
-    /// the caller must pass the count it just read. With 4 passed in, 5 is stored, which meets the
-    /// limit and locks the account until 30 minutes from now.
+    /// the caller must pass the count it just read; a count that is no longer the stored one
+    /// (another failure was recorded since) matches nothing and returns false. With 4 passed in, 5
+    /// is stored, which meets the limit and locks the account until 30 minutes from now.
     /// </summary>
     public async Task<bool> RecordFailedLoginAttemptAsync(DbObjectId authCredentialsId, int currentFailedCount)
     {
@@ -149,7 +150,7 @@ public class AuthCredentialsRepository(PlatformDb dbCentre, IAppConfig appConfig
 
         var newFailedCount = currentFailedCount + 1;
         var result = await DbCentre.AuthCredentials
-            .Where(ac => ac.Id == authCredentialsId)
+            .Where(ac => ac.Id == authCredentialsId && ac.AccessFailedCount == currentFailedCount)
             .UpdateAsync(update =>
             {
                 var builder = update.Set(ac => ac.AccessFailedCount, newFailedCount);

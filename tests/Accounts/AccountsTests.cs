@@ -64,7 +64,7 @@ public class AuthCredentialsRepositoryTests(StandIn standIn) : DbTest(standIn)
     public async Task Fifth_failed_login_locks_and_a_successful_one_unlocks()
     {
         var repository = new AuthCredentialsRepository(Db, Config);
-        var id = (await repository.CreateAsync(new AuthCredentials { ContactId = _contact })).Id;
+        var id = (await repository.CreateAsync(new AuthCredentials { ContactId = _contact, AccessFailedCount = 3 })).Id;
 
         Assert.True(await repository.RecordFailedLoginAttemptAsync(id, 3));
         Assert.False((await repository.GetByContactIdAsync(_contact)).LockoutEnabled);
@@ -73,6 +73,8 @@ public class AuthCredentialsRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(5, locked.AccessFailedCount);
         Assert.True(locked.LockoutEnabled);
         Assert.InRange(locked.LockoutEndUtc!.Value, DateTime.UtcNow.AddMinutes(29), DateTime.UtcNow.AddMinutes(31));
+        Assert.False(await repository.RecordFailedLoginAttemptAsync(id, 3));
+        Assert.Equal(5, (await repository.GetByContactIdAsync(_contact)).AccessFailedCount);
 
         Assert.True(await repository.RecordSuccessfulLoginAsync(id));
         var unlocked = await repository.GetByContactIdAsync(_contact);

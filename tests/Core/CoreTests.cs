@@ -17,12 +17,13 @@ public class CoreAuthCredentialsRepositoryTests(StandIn standIn) : DbTest(standI
         var contact = DbObjectId.NewId();
         var id = (await repository.CreateAsync(new AuthCredentials
         {
-            ContactId = contact, PasswordResetToken = "reset", PasswordResetExpiresUtc = DateTime.UtcNow.AddMinutes(-1)
+            ContactId = contact, AccessFailedCount = 4, PasswordResetToken = "reset", PasswordResetExpiresUtc = DateTime.UtcNow.AddMinutes(-1)
         })).Id;
 
         Assert.True(await repository.HasCredentialsAsync(contact));
         Assert.True(await repository.RecordFailedLoginAttemptAsync(id, 4));
         Assert.True((await repository.GetByContactIdAsync(contact)).LockoutEnabled);
+        Assert.False(await repository.RecordFailedLoginAttemptAsync(id, 4));
         Assert.True(await repository.UnlockAccountAsync(id));
         Assert.True(await repository.RecordSuccessfulLoginAsync(id));
         Assert.Single(await repository.GetExpiredTokensAsync());

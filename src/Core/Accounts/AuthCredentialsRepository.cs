@@ -209,10 +209,12 @@ public class AuthCredentialsRepository : PlatformDbRepository
     public async Task<bool> RecordFailedLoginAttemptAsync(DbObjectId authCredentialsId, int currentFailedCount)
     {
         var collection = DbCentre.GetCollection<AuthCredentials>();
-        var filter = Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentialsId);
+        // The filter also matches the count the caller read, so a write from a stale read (another
+        // failure was recorded since) matches nothing instead of overwriting that count.
+        var filter = Builders<AuthCredentials>.Filter.And(
+            Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentialsId),
+            Builders<AuthCredentials>.Filter.Eq(ac => ac.AccessFailedCount, currentFailedCount));
         
-        // The new count comes from the caller's read, not an $inc, so two failures handled at once
-        // can both write the same value and one attempt goes uncounted.
         var newFailedCount = currentFailedCount + 1;
         var update = Builders<AuthCredentials>.Update
             .Set(ac => ac.AccessFailedCount, newFailedCount);
@@ -226,7 +228,8 @@ public class AuthCredentialsRepository : PlatformDbRepository
                           .Set(ac => ac.LockoutEnabled, true);
         }
             
-        // ModifiedCount is zero when no record matches, so false means the id was not found.
+        // ModifiedCount is zero when no record matches, so false means the id was not found or its
+        // count is no longer the one the caller read.
         var result = await collection.UpdateOneAsync(filter, update);
         return result.ModifiedCount > 0;
     }
