@@ -131,9 +131,9 @@ public class AuthCredentialsRepository(PlatformDb dbCentre, IAppConfig appConfig
                 .Set(ac => ac.LockoutEnabled, false)
                 .Set(ac => ac.AccessFailedCount, 0));
 
-        // ModifiedCount is zero both when no document matches and when the stored values already
-        // equal the new ones, so unlocking an account that is already unlocked returns false.
-        return result.ModifiedCount > 0;
+        // MatchedCount, so unlocking an account that is already unlocked also returns true; false
+        // means that no document has this id.
+        return result.MatchedCount > 0;
     }
 
     /// <summary>

@@ -80,7 +80,7 @@ public class AuthCredentialsRepositoryTests(StandIn standIn) : DbTest(standIn)
         var unlocked = await repository.GetByContactIdAsync(_contact);
         Assert.Equal((0, false, null, 1), (unlocked.AccessFailedCount, unlocked.LockoutEnabled, unlocked.LockoutEndUtc, unlocked.LoginCount));
         Assert.NotNull(unlocked.LastLoginUtc);
-        Assert.False(await repository.UnlockAccountAsync(id));
+        Assert.True(await repository.UnlockAccountAsync(id));
         Assert.False(await repository.RecordSuccessfulLoginAsync(DbObjectId.NewId()));
     }
 

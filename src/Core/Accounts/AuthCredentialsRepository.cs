@@ -195,9 +195,9 @@ public class AuthCredentialsRepository : PlatformDbRepository
             .Set(ac => ac.AccessFailedCount, 0);
             
         var result = await collection.UpdateOneAsync(filter, update);
-        // ModifiedCount counts only changed documents, so unlocking a record that is already
-        // unlocked with a zero count returns false even though it exists.
-        return result.ModifiedCount > 0;
+        // MatchedCount, so unlocking a record that is already unlocked also returns true; false
+        // means the id was not found.
+        return result.MatchedCount > 0;
     }
 
     /// <summary>
