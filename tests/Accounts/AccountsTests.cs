@@ -64,7 +64,7 @@ public class AuthCredentialsRepositoryTests(StandIn standIn) : DbTest(standIn)
     public async Task Fifth_failed_login_locks_and_a_successful_one_unlocks()
     {
         var repository = new AuthCredentialsRepository(Db, Config);
-        var id = (await repository.CreateAsync(new AuthCredentials { ContactId = _contact })).Id;
+        var id = (await repository.CreateAsync(new AuthCredentials { ContactId = _contact, AccessFailedCount = 3 })).Id;
 
         Assert.True(await repository.RecordFailedLoginAttemptAsync(id, 3));
         Assert.False((await repository.GetByContactIdAsync(_contact)).LockoutEnabled);
@@ -73,12 +73,14 @@ public class AuthCredentialsRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(5, locked.AccessFailedCount);
         Assert.True(locked.LockoutEnabled);
         Assert.InRange(locked.LockoutEndUtc!.Value, DateTime.UtcNow.AddMinutes(29), DateTime.UtcNow.AddMinutes(31));
+        Assert.False(await repository.RecordFailedLoginAttemptAsync(id, 3));
+        Assert.Equal(5, (await repository.GetByContactIdAsync(_contact)).AccessFailedCount);
 
         Assert.True(await repository.RecordSuccessfulLoginAsync(id));
         var unlocked = await repository.GetByContactIdAsync(_contact);
         Assert.Equal((0, false, null, 1), (unlocked.AccessFailedCount, unlocked.LockoutEnabled, unlocked.LockoutEndUtc, unlocked.LoginCount));
         Assert.NotNull(unlocked.LastLoginUtc);
-        Assert.False(await repository.UnlockAccountAsync(id));
+        Assert.True(await repository.UnlockAccountAsync(id));
         Assert.False(await repository.RecordSuccessfulLoginAsync(DbObjectId.NewId()));
     }
 
@@ -227,6 +229,13 @@ public class CustomerGroupRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(2, await repository.CountAsync(_merchant, "buyers"));
         Assert.Equal(["Gold", "Silver"], (await repository.SearchAsync(_merchant, skip: 1, limit: 5)).Select(g => g.Name));
         Assert.Equal(["top buyers", "buyers of old"], (await repository.SearchAsync(_merchant, "buyers", sortBy: "Description", ascending: false)).Select(g => g.Description));
+
+        var tin = Group("Tin");
+        tin.Status = EntityStatus.Inactive;
+        await repository.SaveAsync(tin);
+        Assert.Equal(["Bronze", "Gold", "Silver"], (await repository.SearchAsync(_merchant, isActive: true)).Select(g => g.Name));
+        Assert.Equal(["Tin"], (await repository.SearchAsync(_merchant, isActive: false)).Select(g => g.Name));
+        Assert.Equal(1, await repository.CountAsync(_merchant, isActive: false));
     }
 }
 
