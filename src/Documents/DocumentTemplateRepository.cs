@@ -61,15 +61,15 @@ public class DocumentTemplateRepository : PlatformDbRepository
         var query = DbCentre.DocumentTemplates
             .Where(t => t.Name == name);
         
-        // With a merchant, the match may be the merchant's own template or a shared one;
-        // FirstOrDefault has no ordering, so either may come back when both share the name.
-        // Without a merchant, only shared templates are searched.
+        // With a merchant, the match may be the merchant's own template or a shared one; the
+        // owner sorts descending, so the merchant's own (a null owner sorts last) comes back when
+        // both share the name. Without a merchant, only shared templates are searched.
         if (merchantId.HasValue)
             query = query.Where(t => t.OwnerMerchantId == merchantId.Value || t.OwnerMerchantId == null);
         else
             query = query.Where(t => t.OwnerMerchantId == null);
         
-        return await query.FirstOrDefaultAsync();
+        return await query.OrderByDescending(t => t.OwnerMerchantId).FirstOrDefaultAsync();
     }
 
     /// <summary>
@@ -154,15 +154,15 @@ public class DocumentTemplateRepository : PlatformDbRepository
     /// </summary>
     public async Task IncrementUsageAsync(DbObjectId templateId)
     {
-        // Read-modify-write: two concurrent calls can load the same count and both save count + 1,
-        // so one use is lost. The whole document is written back, so edits made between the read
-        // and the save are overwritten.
+        // The count is raised on the server ($inc) and only the two usage fields are written, so
+        // concurrent calls each count and edits made meanwhile are kept.
         var template = await GetByIdAsync(templateId);
         if (template == null) return;
         
-        template.UsageCount++;
-        template.LastUsedUtc = DateTime.UtcNow;
-        
-        await SaveAsync(template);
+        await DbCentre.DocumentTemplates
+            .Where(t => t.Id == templateId)
+            .UpdateAsync(update => update
+                .Inc(t => t.UsageCount, 1)
+                .Set(t => t.LastUsedUtc, DateTime.UtcNow));
     }
 }

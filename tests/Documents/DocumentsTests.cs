@@ -26,6 +26,8 @@ public class DocumentTemplateRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(system.Id, Assert.Single(await repository.GetByDocumentTypeAsync(PdfDocumentType.Invoice)).Id);
         Assert.Equal(own.Id, (await repository.GetByNameAsync("My invoice", _merchant)).Id);
         Assert.Null(await repository.GetByNameAsync("My invoice"));
+        var ownInvoice = await Create("Invoice", _merchant);
+        Assert.Equal(ownInvoice.Id, (await repository.GetByNameAsync("Invoice", _merchant)).Id);
 
         await repository.IncrementUsageAsync(own.Id);
         await repository.IncrementUsageAsync(own.Id);
