@@ -151,11 +151,16 @@ public class PermissionGroupRepository : PlatformDbRepository
     public async Task<PermissionGroup> UpdateAsync(PermissionGroup group)
     {
         group.ModifiedOnUtc = DateTime.UtcNow;
+        // The stored code is read before the save, so the entry under a code that this update
+        // changes can be expired below.
+        var stored = await DbCentre.PermissionGroups.Where(pg => pg.Id == group.Id).FirstOrDefaultAsync();
         await SaveAsync(group);
         var cacheProvider = AppConfig.Cache?.GetProvider<ICacheProvider>("default");
         if (cacheProvider != null)
         {
             await cacheProvider.CachemeAsync($"{CacheKeyPrefix}{group.Id}", group, CacheTtlSeconds, -1);
+            if (stored != null && stored.Code != group.Code)
+                await cacheProvider.CachemeAsync<object>($"{CacheKeyByCode}{stored.Code}", null!, 1, -1);
             // The by-code entry is rewritten as well, because GetByCodeAsync reads that key first.
             await cacheProvider.CachemeAsync($"{CacheKeyByCode}{group.Code}", group, CacheTtlSeconds, -1);
             // Any change can alter IsActive or SortOrder, so the cached list is expired the same
@@ -196,6 +201,8 @@ public class PermissionGroupRepository : PlatformDbRepository
     /// </summary>
     public async Task<bool> DeleteAsync(DbObjectId id)
     {
+        // The group is read first, so its by-code entry can be expired with the others.
+        var group = await DbCentre.PermissionGroups.Where(pg => pg.Id == id).FirstOrDefaultAsync();
         var result = await DbCentre.PermissionGroups
             .Where(pg => pg.Id == id)
             .DeleteOneAsync();
@@ -209,6 +216,8 @@ public class PermissionGroupRepository : PlatformDbRepository
                 // The id entry is overwritten with null on a 1-second TTL so it lapses almost at
                 // once.
                 await cacheProvider.CachemeAsync($"{CacheKeyPrefix}{id}", (object)null!, 1, -1);
+                if (group != null)
+                    await cacheProvider.CachemeAsync<object>($"{CacheKeyByCode}{group.Code}", null!, 1, -1);
                 await cacheProvider.CachemeAsync<object>(CacheKeyAllActive, null!, 1, -1);
             }
             return true;

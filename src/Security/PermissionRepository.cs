@@ -175,14 +175,17 @@ public class PermissionRepository : PlatformDbRepository
     public async Task<Permission> UpdateAsync(Permission permission)
     {
         permission.ModifiedOnUtc = DateTime.UtcNow;
+        // The stored code is read before the save, so the entry under a code that this update
+        // changes can be expired below.
+        var stored = await DbCentre.Permissions.Where(p => p.Id == permission.Id).FirstOrDefaultAsync();
         await SaveAsync(permission);
         // Update cache with fresh data
         var cacheProvider = AppConfig.Cache?.GetProvider<ICacheProvider>("default");
         if (cacheProvider is not null)
         {
             await cacheProvider.CachemeAsync<Permission?>($"{CacheKeyPrefix}{permission.Id}", permission, CacheTtlSeconds);
-            // The code entry is keyed by the new code, so if the code was changed, the entry under
-            // the old code keeps pointing at this permission until its fifteen minutes run out.
+            if (stored is not null && stored.Code != permission.Code)
+                await cacheProvider.CachemeAsync<object?>($"{CacheKeyByCode}{stored.Code}", null, 1);
             await cacheProvider.CachemeAsync<Permission?>($"{CacheKeyByCode}{permission.Code}", permission, CacheTtlSeconds);
             // Any change can alter membership or ordering of the active list, so that entry is
             // cleared instead of patched.

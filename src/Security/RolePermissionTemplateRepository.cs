@@ -157,9 +157,11 @@ public class RolePermissionTemplateRepository : PlatformDbRepository
     /// <returns>True if updated successfully; otherwise false.</returns>
     public async Task<bool> UpdatePermissionsAsync(PlatformRole role, List<DbObjectId> permissionIds, DbObjectId? modifiedBy = null)
     {
-        // The template may come from the cache, so the fields set below change the cached instance
-        // too until the cache entry is removed after the save.
-        var template = await GetByRoleAsync(role);
+        // The template is read from the database, not the cache, so the fields set below never
+        // change the instance that the cache shares with other readers.
+        var template = await DbCentre.RolePermissionTemplates
+            .Where(rt => rt.Role == role && rt.IsActive)
+            .FirstOrDefaultAsync();
         if (template == null)
         {
             return false;

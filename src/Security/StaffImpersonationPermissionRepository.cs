@@ -181,17 +181,24 @@ public class StaffImpersonationPermissionRepository : PlatformDbRepository
         DbObjectId staffContactId,
         DbObjectId targetMerchantId)
     {
-        // Only a currently valid permission can be revoked. Returns false if none exists, if it is
-        // already inactive, or if it is outside its window. Revoking keeps the record and only
-        // clears IsActive.
-        var existing = await GetPermissionAsync(staffContactId, targetMerchantId);
+        // Every active permission of the pair is revoked, whatever its window, so one that starts
+        // later is withdrawn too. Returns false if none is active. Revoking keeps the records and
+        // only clears IsActive.
+        var existing = await DbCentre
+            .StaffImpersonationPermissions
+            .Where(p => p.StaffContactId == staffContactId &&
+                        p.TargetMerchantId == targetMerchantId &&
+                        p.IsActive)
+            .FirstOrDefaultAsync();
 
         if (existing == null)
             return false;
 
         await DbCentre
             .StaffImpersonationPermissions
-            .Where(p => p.Id == existing.Id)
+            .Where(p => p.StaffContactId == staffContactId &&
+                        p.TargetMerchantId == targetMerchantId &&
+                        p.IsActive)
             .UpdateAsync(update => update
                 .Set(p => p.IsActive, false)
                 .Set(p => p.ModifiedOnUtc, DateTime.UtcNow));

@@ -32,6 +32,10 @@ public class PermissionRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Single(await repository.GetByIdsAsync(new List<DbObjectId> { edit.Id, edit.Id, DbObjectId.NewId() }));
         Assert.True(await repository.CodeExistsAsync("orders.edit"));
         Assert.False(await repository.CodeExistsAsync("orders.edit", edit.Id));
+
+        edit.Code = "orders.change";
+        await repository.UpdateAsync(edit);
+        Assert.Null(await repository.GetByCodeAsync("orders.edit"));
     }
 
     [Theory]
@@ -72,6 +76,7 @@ public class PermissionGroupRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(3, (await repository.GetByIdAsync(sales.Id))!.SortOrder);
         Assert.True(await repository.DeleteAsync(sales.Id));
         Assert.Null(await repository.GetByIdAsync(sales.Id));
+        Assert.Null(await repository.GetByCodeAsync("sales"));
         Assert.Equal(new[] { "admin" }, (await repository.GetAllActiveAsync()).Select(g => g.Code));
     }
 }
@@ -88,7 +93,9 @@ public class RolePermissionTemplateRepositoryTests(StandIn standIn) : DbTest(sta
         var created = await repository.UpsertByRoleAsync(new RolePermissionTemplate { Role = PlatformRole.Support, IsActive = true });
         var again = await repository.UpsertByRoleAsync(new RolePermissionTemplate { Role = PlatformRole.Support, IsActive = true });
         Assert.Equal(created.Id, again.Id);
+        var read = (await repository.GetByRoleAsync(PlatformRole.Support))!;
         Assert.True(await repository.UpdatePermissionsAsync(PlatformRole.Support, new List<DbObjectId> { permission }));
+        Assert.Empty(read.PermissionIds);
         Assert.False(await repository.UpdatePermissionsAsync(PlatformRole.Admin, new List<DbObjectId>()));
         await repository.CreateAsync(new RolePermissionTemplate { Role = PlatformRole.Admin, IsActive = true });
 
@@ -185,7 +192,7 @@ public class StaffImpersonationPermissionRepositoryTests(StandIn standIn) : DbTe
         var now = DateTime.UtcNow;
         var open = await repository.GrantPermissionAsync(_staff, _merchant, Support);
         await repository.GrantPermissionAsync(DbObjectId.NewId(), _merchant, Full, validUntilUtc: now.AddMinutes(-1));
-        await repository.GrantPermissionAsync(DbObjectId.NewId(), _merchant, Full, validFromUtc: now.AddHours(1));
+        var later = await repository.GrantPermissionAsync(DbObjectId.NewId(), _merchant, Full, validFromUtc: now.AddHours(1));
         var windowed = await repository.GrantPermissionAsync(DbObjectId.NewId(), _merchant, Full,
             validFromUtc: now.AddHours(-1), validUntilUtc: now.AddHours(1));
         var revoked = await repository.GrantPermissionAsync(DbObjectId.NewId(), _merchant, Full);
@@ -196,5 +203,9 @@ public class StaffImpersonationPermissionRepositoryTests(StandIn standIn) : DbTe
         Assert.Equal(2, (await repository.GetActivePermissionsForStaffAsync(_staff)).Count);
         await repository.UpdatePermissionAsync(revoked.Id, isActive: true);
         Assert.Equal(3, (await repository.GetStaffWhoCanImpersonateAsync(_merchant)).Count);
+
+        await repository.GrantPermissionAsync(later.StaffContactId, _merchant, Support);
+        Assert.True(await repository.RevokePermissionAsync(later.StaffContactId, _merchant));
+        Assert.Empty(await repository.GetAllWithFilteringAsync(staffContactId: later.StaffContactId, isActive: true));
     }
 }
