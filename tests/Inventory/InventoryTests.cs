@@ -79,6 +79,24 @@ public class InventoryRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.False(await repository.ReserveStockAsync(DbObjectId.NewId().ToString(), 1, "order-3"));
         Assert.False(await repository.ReleaseStockAsync("not-an-id", 1, "order-3"));
     }
+
+    [Fact]
+    public async Task Concurrent_adjustments_all_count_and_concurrent_reserves_and_releases_stop_at_what_is_there()
+    {
+        var repository = new InventoryRepository(Db, Config);
+        var product = DbObjectId.NewId().ToString();
+        await repository.InsertAsync(new InventoryItem { ProductId = new DbObjectId(product), Quantity = 5 });
+
+        await Task.WhenAll(Enumerable.Range(0, 20).Select(_ => repository.AdjustStockAsync(product, 1, "delivery")));
+        var reserved = await Task.WhenAll(Enumerable.Range(0, 40).Select(_ => repository.ReserveStockAsync(product, 1, "order")));
+
+        var stored = (await repository.GetByProductIdAsync(product))!;
+        Assert.Equal((25, 25), (stored.Quantity, stored.ReservedQuantity));
+        Assert.Equal(25, reserved.Count(r => r));
+
+        var released = await Task.WhenAll(Enumerable.Range(0, 40).Select(_ => repository.ReleaseStockAsync(product, 1, "order")));
+        Assert.Equal((25, 0), (released.Count(r => r), (await repository.GetByProductIdAsync(product))!.ReservedQuantity));
+    }
 }
 
 public class ProductStockRepositoryTests(StandIn standIn) : DbTest(standIn)

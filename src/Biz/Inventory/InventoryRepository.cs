@@ -230,10 +230,9 @@ public class InventoryRepository : PlatformDbRepository<PlatformDb>, IInventoryR
     }
 
     /// <summary>
-    /// Read, add, then replace the whole document: a concurrent change to the same record between
-    /// the read and the replace is overwritten. quantityChange may be negative and nothing bounds
-    /// the result, so Quantity can drop below zero. An unknown product is silently ignored, and
-    /// reason is not used.
+    /// The change is added on the server ($inc), so concurrent adjustments of the same record all
+    /// count. quantityChange may be negative and nothing bounds the result, so Quantity can drop
+    /// below zero. An unknown product is silently ignored, and reason is not used.
     /// </summary>
     public async Task AdjustStockAsync(string productId, int quantityChange, string? reason = null)
     {
@@ -242,9 +241,8 @@ public class InventoryRepository : PlatformDbRepository<PlatformDb>, IInventoryR
             var item = await GetByProductIdAsync(productId);
             if (item != null)
             {
-                item.Quantity += quantityChange;
                 var collection = DbCentre.GetMongoDbCollection<InventoryItem>("inventory");
-                await collection.ReplaceOneAsync(e => e.Id == item.Id, item);
+                await collection.UpdateOneAsync(e => e.Id == item.Id, Builders<InventoryItem>.Update.Inc(e => e.Quantity, quantityChange));
             }
         }
         catch (Exception ex)
@@ -255,8 +253,9 @@ public class InventoryRepository : PlatformDbRepository<PlatformDb>, IInventoryR
 
     /// <summary>
     /// Succeeds only when AvailableQuantity covers the request; otherwise returns false and writes
-    /// nothing. The check and the write are two round trips, so a concurrent reserve on the same
-    /// product can pass the same check before either replace lands. reservationId is not used.
+    /// nothing. The update matches only while Quantity is as read and the reserved units still
+    /// leave room, so a concurrent change that uses up the stock first makes it return false.
+    /// reservationId is not used.
     /// </summary>
     public async Task<bool> ReserveStockAsync(string productId, int quantity, string? reservationId = null)
     {
@@ -266,10 +265,11 @@ public class InventoryRepository : PlatformDbRepository<PlatformDb>, IInventoryR
             if (item == null || item.AvailableQuantity < quantity)
                 return false;
 
-            item.ReservedQuantity += quantity;
             var collection = DbCentre.GetMongoDbCollection<InventoryItem>("inventory");
-            await collection.ReplaceOneAsync(e => e.Id == item.Id, item);
-            return true;
+            var result = await collection.UpdateOneAsync(
+                e => e.Id == item.Id && e.Quantity == item.Quantity && e.ReservedQuantity <= item.Quantity - quantity,
+                Builders<InventoryItem>.Update.Inc(e => e.ReservedQuantity, quantity));
+            return result.MatchedCount > 0;
         }
         catch (Exception ex)
         {
@@ -280,7 +280,8 @@ public class InventoryRepository : PlatformDbRepository<PlatformDb>, IInventoryR
 
     /// <summary>
     /// Fails without writing when the release exceeds ReservedQuantity, so ReservedQuantity never
-    /// goes below zero through this method. reservationId is not used.
+    /// goes below zero through this method; the check is repeated in the update's filter, so
+    /// concurrent releases cannot overshoot either. reservationId is not used.
     /// </summary>
     public async Task<bool> ReleaseStockAsync(string productId, int quantity, string? reservationId = null)
     {
@@ -290,10 +291,11 @@ public class InventoryRepository : PlatformDbRepository<PlatformDb>, IInventoryR
             if (item == null || item.ReservedQuantity < quantity)
                 return false;
 
-            item.ReservedQuantity -= quantity;
             var collection = DbCentre.GetMongoDbCollection<InventoryItem>("inventory");
-            await collection.ReplaceOneAsync(e => e.Id == item.Id, item);
-            return true;
+            var result = await collection.UpdateOneAsync(
+                e => e.Id == item.Id && e.ReservedQuantity >= quantity,
+                Builders<InventoryItem>.Update.Inc(e => e.ReservedQuantity, -quantity));
+            return result.MatchedCount > 0;
         }
         catch (Exception ex)
         {
