@@ -232,7 +232,8 @@ public class InventoryRepository : PlatformDbRepository<PlatformDb>, IInventoryR
     /// <summary>
     /// The change is added on the server ($inc), so concurrent adjustments of the same record all
     /// count. quantityChange may be negative and nothing bounds the result, so Quantity can drop
-    /// below zero. An unknown product is silently ignored, and reason is not used.
+    /// below zero. An unknown product (or a failed lookup, see GetByProductIdAsync) is silently
+    /// ignored, and reason is not used. An error on the update is logged and rethrown.
     /// </summary>
     public async Task AdjustStockAsync(string productId, int quantityChange, string? reason = null)
     {
@@ -248,6 +249,7 @@ public class InventoryRepository : PlatformDbRepository<PlatformDb>, IInventoryR
         catch (Exception ex)
         {
             AppConfig.LogError(ex, "Error adjusting stock for product: {ProductId}", productId);
+            throw;
         }
     }
 
