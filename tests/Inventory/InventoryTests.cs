@@ -136,7 +136,7 @@ public class ProductStockRepositoryTests(StandIn standIn) : DbTest(standIn)
 
         var page = await repository.GetProductStockLevelsAsync(new ProductStockQuery { PageIndex = 2, PageSize = 2 });
 
-        Assert.Equal(1, page.TotalCount);
+        Assert.Equal(5, page.TotalCount);
         Assert.Equal(4, Assert.Single(page.Items).Quantity);
     }
 }

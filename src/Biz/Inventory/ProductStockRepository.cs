@@ -64,7 +64,7 @@ public class ProductStockRepository : PlatformDbRepository
         return new ProductStockCollection
         {
             Items = resultItems,
-            TotalCount = resultItems.Count
+            TotalCount = (int)await DbCentre.ProductStock.CountAsync()
         };
     }
 

@@ -26,7 +26,7 @@ public class ProductStockQuery : EntityQuery
 {
 }
 
-/// <summary>One page of stock records and how many it holds.</summary>
+/// <summary>One page of stock records and how many records there are in all.</summary>
 public class ProductStockCollection
 {
     public List<ProductStock> Items { get; set; } = [];
