@@ -137,6 +137,11 @@ public class TierPriceRepositoryTests(StandIn standIn) : DbTest(standIn)
 
         Assert.Equal(new[] { 1, 10, 50 }, tiers.Cast<ProductTierPrice>().Select(t => t.LowestRange));
         Assert.Equal(0, await Db.Prices.CountAsync());
+
+        var product = DbObjectId.NewId();
+        await Db.ProductTierPrices.InsertAsync(new ProductTierPrice { ProductId = product, LowestRange = 5, Status = EntityStatus.Active, Amount = 20m });
+        var productTiers = await new TierPriceRepository(Db, Config).GetTierPricesAsync(new PriceQuery { ProductId = product });
+        Assert.Equal(5, Assert.Single(productTiers.Cast<ProductTierPrice>()).LowestRange);
     }
 }
 

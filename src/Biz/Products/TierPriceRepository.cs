@@ -13,11 +13,14 @@ public class TierPriceRepository(PlatformDb dbCentre, IAppConfig appConfig) : Pl
 {
     public async Task<PriceCollection> GetTierPricesAsync(PriceQuery priceQuery)
     {
-        // Only active tiers, in ascending order of LowestRange, so the tier with the smallest
-        // quantity comes first. If none match, the collection is empty.
+        // Only active tiers, of the query's product when it names one, in ascending order of
+        // LowestRange, so the tier with the smallest quantity comes first. If none match, the
+        // collection is empty.
+        var tierPrices = DbCentre.ProductTierPrices.Where(p => p.Status == DbRecordStatus.Active);
+        if (priceQuery.ProductId.HasValue)
+            tierPrices = tierPrices.Where(p => p.ProductId == priceQuery.ProductId.Value);
         var pricesList =
-            await DbCentre.ProductTierPrices.Where(p => p.Status == DbRecordStatus.Active)
-                .OrderBy(p => p.LowestRange)
+            await tierPrices.OrderBy(p => p.LowestRange)
                 .ToListAsync();
         var prices = new PriceCollection();
         prices.AddRange(pricesList);

@@ -34,6 +34,8 @@ public enum PricePurpose
 
 public class PriceQuery : EntityQuery
 {
+    /// <summary>The product whose prices are asked for; null asks for every product's.</summary>
+    public DbObjectId? ProductId { get; set; }
 }
 
 public class PriceCollection : EntityCollection<Price>
