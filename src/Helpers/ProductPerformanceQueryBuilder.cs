@@ -135,6 +135,10 @@ public partial class ProductPerformanceQueryBuilder
     public async Task<ProductCategoryPerformanceCollection> ExecuteCategoryAsync(ProductQuery query, 
         IMongoQuery<ProductCategoryPerformance> categoryQuery, bool isSiteQuery = false)
     {
+        // Apply sorting
+        if (!string.IsNullOrEmpty(query.Sort))
+            categoryQuery = ApplyCategorySorting(categoryQuery, query.Sort);
+
         // Execute query
         return await (categoryQuery)
             .FetchAsync<ProductCategoryPerformance, ProductCategoryPerformanceCollection>(query.ExpectTotalCount ?? false);

@@ -3,6 +3,7 @@ using TorroZo.Common.Platform.Biz.Products;
 using TorroZo.Common.Platform.Directory;
 using TorroZo.Common.Platform.Websites;
 using TorroZo.Data.Platform.Biz.Products;
+using TorroZo.Data.Platform.Helpers;
 using RecordStatus = TorroZo.Enums.RecordStatus;
 
 namespace TorroZo.Data.Platform.Tests.Products;
@@ -254,6 +255,18 @@ public class ProductPerformanceRepositoryTests(StandIn standIn) : DbTest(standIn
             CreatedOnUtcFrom = new DateTime(2024, 1, 2, 0, 0, 0, DateTimeKind.Utc), CreatedOnUtcTo = new DateTime(2024, 1, 3, 0, 0, 0, DateTimeKind.Utc)
         }));
         Assert.Equal(new[] { 2, 1 }, await IndexesAsync(products, new ProductQuery { OwnerMerchantId = _merchant, StockUnitPriceFrom = 15m, StockUnitPriceTo = 30m }));
+    }
+
+    [Fact]
+    public async Task Category_performances_follow_the_query_sort()
+    {
+        foreach (var total in new[] { 10m, 30m, 20m })
+            await Db.GetQuery<ProductCategoryPerformance>().InsertAsync(new ProductCategoryPerformance { Id = DbObjectId.NewId(), Category = new() { Id = DbObjectId.NewId() }, SalesTotal = total });
+
+        var categories = await Db.ProductPerformances.CreateProductPerformanceQuery(Db)
+            .ExecuteCategoryAsync(new ProductQuery { Sort = "TotalRevenue DESC" }, Db.GetQuery<ProductCategoryPerformance>());
+
+        Assert.Equal(new[] { 30m, 20m, 10m }, categories.Select(c => c.SalesTotal));
     }
 
     [Fact]
