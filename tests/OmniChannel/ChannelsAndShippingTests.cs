@@ -404,6 +404,19 @@ public class BizChannelAndShippingRepositoryTests(StandIn standIn) : DbTest(stan
     }
 
     [Fact]
+    public async Task Biz_concurrent_reserves_and_releases_each_count_once_and_never_oversell()
+    {
+        var repository = new BizOmni.SalesChannelStockAllocationRepository(Db, Config);
+        var created = await repository.CreateAsync(new SalesChannelStockAllocation { SalesChannelName = "web", ProductSku = "SKU-2", AllocatedQuantity = 10 });
+
+        var reserved = (await Task.WhenAll(Enumerable.Range(0, 20).Select(_ => repository.ReserveStockAsync("web", "SKU-2", 1)))).Count(r => r);
+        Assert.InRange(reserved, 1, 10);
+        Assert.Equal(reserved, (await repository.GetByIdAsync(created.Id.ToString()))!.ReservedQuantity);
+        var released = (await Task.WhenAll(Enumerable.Range(0, 20).Select(_ => repository.ReleaseStockAsync("web", "SKU-2", 1)))).Count(r => r);
+        Assert.Equal(reserved - released, (await repository.GetByIdAsync(created.Id.ToString()))!.ReservedQuantity);
+    }
+
+    [Fact]
     public async Task Biz_shipping_providers_are_stored_and_listed_by_country_and_activity()
     {
         var repository = new BizOmni.ShippingProviderRepository(Db, Config);

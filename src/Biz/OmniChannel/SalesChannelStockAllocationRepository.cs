@@ -181,12 +181,16 @@ public class SalesChannelStockAllocationRepository(
             if(entity == null || entity.AvailableQuantity < quantity)
                 return false;
             
-            // The count is changed on the loaded copy and the whole document is then replaced by
-            // id, so the result is whatever the replace call reports.
-            entity.ReservedQuantity += quantity;
-            return await DbCentre
+            // The count is raised on the server ($inc) only while the allocation still holds what
+            // was read and has room for the request, so a concurrent change makes it match nothing
+            // and false is returned instead of overwriting that change.
+            var result = await DbCentre
                 .GetMongoDbCollection<SalesChannelStockAllocation>("stock_allocations")
-                .ReplaceOneAsync(e => e.Id == entity.Id, entity);
+                .UpdateOneAsync(
+                    e => e.Id == entity.Id && e.AllocatedQuantity == entity.AllocatedQuantity
+                        && e.ReservedQuantity <= entity.AllocatedQuantity - quantity,
+                    Builders<SalesChannelStockAllocation>.Update.Inc(e => e.ReservedQuantity, quantity));
+            return result.IsAcknowledged && result.MatchedCount > 0;
         }
         catch
         {
@@ -212,11 +216,14 @@ public class SalesChannelStockAllocationRepository(
             if(entity == null || entity.ReservedQuantity < quantity)
                 return false;
             
-            // As with reserving, the whole loaded document is written back by id after the change.
-            entity.ReservedQuantity -= quantity;
-            return await DbCentre
+            // As with reserving, the count is lowered on the server, and only while enough is still
+            // reserved there.
+            var result = await DbCentre
                 .GetMongoDbCollection<SalesChannelStockAllocation>("stock_allocations")
-                .ReplaceOneAsync(e => e.Id == entity.Id, entity);
+                .UpdateOneAsync(
+                    e => e.Id == entity.Id && e.ReservedQuantity >= quantity,
+                    Builders<SalesChannelStockAllocation>.Update.Inc(e => e.ReservedQuantity, -quantity));
+            return result.IsAcknowledged && result.MatchedCount > 0;
         }
         catch
         {
