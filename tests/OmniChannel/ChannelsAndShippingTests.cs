@@ -434,13 +434,13 @@ public class BizChannelAndShippingRepositoryTests(StandIn standIn) : DbTest(stan
     }
 
     [Fact]
-    public async Task Biz_merchant_providers_are_stored_and_listed_by_merchant_name()
+    public async Task Biz_merchant_providers_are_stored_and_listed_by_merchant_and_activity()
     {
         var repository = new BizOmni.MerchantShippingProviderRepository(Db, Config);
-        var created = await repository.CreateAsync(new MerchantShippingProvider { MerchantName = "Corner Shop", IsActive = true });
+        var created = await repository.CreateAsync(new MerchantShippingProvider { MerchantId = DbObjectId.NewId(), MerchantName = "Corner Shop", IsActive = true });
         await repository.CreateAsync(new MerchantShippingProvider { MerchantName = "Bakery" });
 
-        Assert.Equal(["Corner Shop"], (await repository.ListAsync(merchantId: "Corner")).Select(p => p.MerchantName));
+        Assert.Equal(["Corner Shop"], (await repository.ListAsync(merchantId: created.MerchantId.ToString())).Select(p => p.MerchantName));
         Assert.Equal(["Bakery"], (await repository.ListAsync(isActive: false)).Select(p => p.MerchantName));
         created.ProviderName = "Post";
         Assert.True(await repository.UpdateAsync(created));

@@ -35,10 +35,9 @@ public class MerchantShippingProviderRepository
                 (await DbCentre.GetMongoDbCollection<MerchantShippingProvider>(collectionName: "merchant_shipping_providers")
                     .FindAsync(e => true)).ToList();
             if (!string.IsNullOrWhiteSpace(merchantId)) {
-                // The merchantId argument is matched as a case-sensitive substring of
-                // MerchantName, not as an id. A record whose MerchantName is null throws here, and
-                // the catch then returns an empty list.
-                list = list.Where(e => e.MerchantName.Contains(merchantId)).ToList();
+                // The merchantId argument is matched against MerchantId. An id that does not parse
+                // throws here, and the catch then returns an empty list.
+                list = list.Where(e => e.MerchantId == new DbObjectId(merchantId)).ToList();
             }
 
             if (isActive.HasValue) {
