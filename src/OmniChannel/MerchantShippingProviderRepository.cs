@@ -179,7 +179,13 @@ public class MerchantShippingProviderRepository :
                 query = query.Where(mp => mp.IsActive == isEnabled.Value);
 
             if (isDefault.HasValue)
-                query = query.Where(mp => mp.IsActive == isDefault.Value);
+                query = query.Where(mp => mp.IsDefault == isDefault.Value);
+
+            if (minPriorityScore.HasValue)
+                query = query.Where(mp => mp.PriorityScore >= minPriorityScore.Value);
+
+            if (maxPriorityScore.HasValue)
+                query = query.Where(mp => mp.PriorityScore <= maxPriorityScore.Value);
 
             if (hasCustomRates.HasValue)
                 query = query.Where(mp => mp.ServiceMappings.Any() == hasCustomRates.Value);
@@ -187,11 +193,11 @@ public class MerchantShippingProviderRepository :
             // Apply sorting
             var isDescending = sortDirection?.ToLower() == "desc";
             // Sort keys are matched case-insensitively; any other value, including null, falls
-            // back to newest ActivatedOnUtc first, which is also the order every other list method
-            // here uses.
+            // back to newest ActivatedOnUtc first, which is also the order the other list methods
+            // here use, except the top-priority one.
             query = (sortBy?.ToLower()) switch
             {
-                "priority" => isDescending ? query.OrderByDescending(mp => mp.ActivatedOnUtc) : query.OrderBy(mp => mp.ActivatedOnUtc),
+                "priority" => isDescending ? query.OrderByDescending(mp => mp.PriorityScore) : query.OrderBy(mp => mp.PriorityScore),
                 "name" => isDescending ? query.OrderByDescending(mp => mp.ProviderName) : query.OrderBy(mp => mp.ProviderName),
                 "createdon" => isDescending ? query.OrderByDescending(mp => mp.ActivatedOnUtc) : query.OrderBy(mp => mp.ActivatedOnUtc),
                 _ => query.OrderByDescending(mp => mp.ActivatedOnUtc)
@@ -308,7 +314,7 @@ public class MerchantShippingProviderRepository :
                 return null;
 
             var provider = await DbCentre.MerchantShippingProviders
-                .Where(mp => mp.MerchantId == merchantId && mp.IsActive == true)
+                .Where(mp => mp.MerchantId == merchantId && mp.IsActive == true && mp.IsDefault)
                 .FetchAsync();
 
             return provider;
@@ -330,7 +336,8 @@ public class MerchantShippingProviderRepository :
                 return new MerchantShippingProviderCollection();
 
             var providers = await DbCentre.MerchantShippingProviders
-                .Where(mp => mp.MerchantId == merchantId && mp.IsActive)
+                .Where(mp => mp.MerchantId == merchantId && mp.IsActive
+                    && mp.PriorityScore >= minPriority && mp.PriorityScore <= maxPriority)
                 .OrderByDescending(mp => mp.ActivatedOnUtc)
                 .ToListAsync();
 
@@ -376,7 +383,7 @@ public class MerchantShippingProviderRepository :
 
             var providers = await DbCentre.MerchantShippingProviders
                 .Where(mp => mp.MerchantId == merchantId && mp.IsActive == true && mp.Status == EntityStatus.Active)
-                .OrderByDescending(mp => mp.ActivatedOnUtc)
+                .OrderByDescending(mp => mp.PriorityScore)
                 .Take(count)
                 .ToListAsync();
 
@@ -523,10 +530,9 @@ public class MerchantShippingProviderRepository :
 
             if (merchantProviders != null && merchantProviders.Any())
             {
-                // ToDictionary throws on a duplicate key, so a merchant with two links to the same
-                // ShippingProviderId makes this call fail instead of merging the entries.
-                analytics.UsageByProvider = merchantProviders.ToDictionary(p => p.ShippingProviderId, _ => 0);
-                analytics.CostByProvider = merchantProviders.ToDictionary(p => p.ShippingProviderId, _ => 0m);
+                // A merchant with two links to the same ShippingProviderId gets one entry for it.
+                analytics.UsageByProvider = merchantProviders.DistinctBy(p => p.ShippingProviderId).ToDictionary(p => p.ShippingProviderId, _ => 0);
+                analytics.CostByProvider = merchantProviders.DistinctBy(p => p.ShippingProviderId).ToDictionary(p => p.ShippingProviderId, _ => 0m);
                 analytics.PerformanceByProvider = new Dictionary<DbObjectId, decimal>();
                 analytics.AverageDeliveryTime = 0;
                 analytics.TotalShippingCost = 0;
@@ -653,6 +659,7 @@ public class MerchantShippingProviderRepository :
                 var provider = await GetByIdAsync(merchantProviderIds[i]);
                 if (provider != null)
                 {
+                    provider.PriorityScore = priorityScores[i];
                     await UpdateAsync(provider);
                 }
             }

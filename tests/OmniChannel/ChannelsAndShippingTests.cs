@@ -292,10 +292,12 @@ public class MerchantShippingProviderRepositoryTests(StandIn standIn) : DbTest(s
 
     private MerchantShippingProviderRepository Repository => new(Db, Config);
 
-    private Task<MerchantShippingProvider> Create(string name, bool active = true, DbObjectId? provider = null, DbObjectId? merchant = null)
+    private Task<MerchantShippingProvider> Create(string name, bool active = true, DbObjectId? provider = null, DbObjectId? merchant = null,
+        decimal priority = 0m, bool isDefault = false)
         => Repository.CreateAsync(new MerchantShippingProvider
         {
-            MerchantId = merchant ?? _merchant, ShippingProviderId = provider ?? DbObjectId.NewId(), ProviderName = name, IsActive = active
+            MerchantId = merchant ?? _merchant, ShippingProviderId = provider ?? DbObjectId.NewId(), ProviderName = name, IsActive = active,
+            PriorityScore = priority, IsDefault = isDefault
         });
 
     [Fact]
@@ -334,7 +336,7 @@ public class MerchantShippingProviderRepositoryTests(StandIn standIn) : DbTest(s
     {
         var repository = Repository;
         await Create("Off", active: false);
-        var on = await Create("On");
+        var on = await Create("On", isDefault: true);
         await Create("Other", merchant: DbObjectId.NewId());
 
         Assert.Equal(on.Id, (await repository.GetDefaultMerchantProviderAsync(_merchant))!.Id);
@@ -345,6 +347,24 @@ public class MerchantShippingProviderRepositoryTests(StandIn standIn) : DbTest(s
 
         Assert.False(await repository.ValidateMerchantProviderConfigurationAsync(on.Id));   // no credentials
         Assert.Null(await repository.GetDefaultMerchantProviderAsync(_merchant));
+    }
+
+    [Fact]
+    public async Task Priority_scores_and_the_default_flag_select_and_order_a_merchants_providers()
+    {
+        var repository = Repository;
+        var low = await Create("Low", priority: 1m);
+        var high = await Create("High", priority: 9m, isDefault: true);
+        await Create("Mid", priority: 5m);
+
+        Assert.Equal(high.Id, (await repository.GetDefaultMerchantProviderAsync(_merchant))!.Id);
+        Assert.Equal(["High", "Mid"], (await repository.GetTopPriorityProvidersAsync(_merchant, 2)).Select(p => p.ProviderName));
+        Assert.Equal(["High", "Mid"], (await repository.GetByPriorityRangeAsync(_merchant, 4m, 9m)).Select(p => p.ProviderName).Order());
+        Assert.Equal(["Mid"], (await repository.GetMerchantProvidersAsync(_merchant, minPriorityScore: 2m, maxPriorityScore: 6m)).Select(p => p.ProviderName));
+        Assert.Equal(["High"], (await repository.GetMerchantProvidersAsync(_merchant, isDefault: true)).Select(p => p.ProviderName));
+        Assert.Equal(["Low", "Mid", "High"], (await repository.GetMerchantProvidersAsync(_merchant, sortBy: "priority")).Select(p => p.ProviderName));
+        Assert.True(await repository.BulkUpdatePriorityScoresAsync([low.Id], [10m]));
+        Assert.Equal(["Low"], (await repository.GetTopPriorityProvidersAsync(_merchant, 1)).Select(p => p.ProviderName));
     }
 
     [Fact]
@@ -360,6 +380,8 @@ public class MerchantShippingProviderRepositoryTests(StandIn standIn) : DbTest(s
         Assert.Equal((2, 1, "Post"), (analytics.TotalConfiguredProviders, analytics.EnabledProviders, analytics.BestPerformingProvider));
         Assert.Equal(2, analytics.UsageByProvider.Count);
         Assert.Equal(2, (await repository.GetProviderPopularityMetricsAsync())[post]);
+        await Create("Post again", provider: post);
+        Assert.Equal(2, (await repository.GetMerchantProviderAnalyticsAsync(_merchant)).UsageByProvider.Count);
         var empty = await Assert.ThrowsAsync<InvalidOperationException>(() => repository.GetMerchantProviderAnalyticsAsync(DbObjectId.Empty));
         Assert.IsType<ArgumentException>(empty.InnerException);
     }

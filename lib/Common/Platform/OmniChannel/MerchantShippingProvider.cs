@@ -22,6 +22,12 @@ public class MerchantShippingProvider
 
     public bool IsActive { get; set; }
 
+    /// <summary>Whether this is the merchant's default provider.</summary>
+    public bool IsDefault { get; set; }
+
+    /// <summary>The merchant's priority for this provider; the highest score comes first.</summary>
+    public decimal PriorityScore { get; set; }
+
     public EntityStatus Status { get; set; }
 
     public Dictionary<string, string> ApiCredentials { get; set; } = new();
