@@ -418,7 +418,7 @@ public class BizChannelAndShippingRepositoryTests(StandIn standIn) : DbTest(stan
         Assert.False(await repository.ReleaseStockAsync("web", "SKU-1", 7));
         Assert.True(await repository.ReleaseStockAsync("web", "SKU-1", 2));
         Assert.Equal(4, (await repository.GetByIdAsync(created.Id.ToString()))!.ReservedQuantity);
-        Assert.Single(await repository.ListAsync(channelId: "we", sku: "SKU-1"));
+        Assert.Single(await repository.ListAsync(channelId: "web", sku: "SKU-1"));
         Assert.Empty(await repository.ListAsync(sku: "sku-1"));
         Assert.True(await repository.UpdateAsync(created));
         Assert.True(await repository.DeleteAsync(created.Id.ToString()));

@@ -51,12 +51,12 @@ public class SalesChannelStockAllocationRepository(
             
             var result = allocations.ToList();
             
-            // Filters run in memory after every allocation is loaded; the channel filter is a
-            // substring match on ChannelName.
+            // Filters run in memory after every allocation is loaded; the channel filter is an
+            // exact match on SalesChannelName, as in reserving and releasing.
             if (!string.IsNullOrWhiteSpace(channelId))
             {
                 result = result.Where(e =>
-                    e.SalesChannelName.Contains(channelId)).ToList();
+                    e.SalesChannelName == channelId).ToList();
             }
             
             if (!string.IsNullOrWhiteSpace(sku))
