@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading.Tasks;
 using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
@@ -414,10 +415,11 @@ namespace TorroZo.Data.Platform.OmniChannel
                 if (account == null)
                     return false;
                 
-                account.AvailableBalance += amount;
-                
-                await UpdateAsync(account);
-                return true;
+                // Added on the server ($inc), so concurrent top-ups and charges all count.
+                var result = await DbCentre.TalvoRoAccounts
+                    .Where(a => a.Id == accountId)
+                    .UpdateAsync(u => u.Inc(a => a.AvailableBalance, amount));
+                return result.MatchedCount > 0;
             }
             catch (Exception ex)
             {
@@ -445,12 +447,13 @@ namespace TorroZo.Data.Platform.OmniChannel
                     return false;
                 
                 // Moving the amount between the two balances keeps their sum unchanged. Reserving
-                // 20 from 100 available gives 80 available and 20 reserved.
-                account.AvailableBalance -= amount;
-                account.ReservedBalance += amount;
-                
-                await UpdateAsync(account);
-                return true;
+                // 20 from 100 available gives 80 available and 20 reserved. The move runs on the
+                // server only while the available balance still covers it, so a concurrent change
+                // is kept and a reserve that it leaves short returns false.
+                var result = await DbCentre.TalvoRoAccounts
+                    .Where(a => a.Id == accountId && a.AvailableBalance >= amount)
+                    .UpdateAsync(u => u.Inc(a => a.AvailableBalance, -amount).Inc(a => a.ReservedBalance, amount));
+                return result.MatchedCount > 0;
             }
             catch (Exception ex)
             {
@@ -476,11 +479,11 @@ namespace TorroZo.Data.Platform.OmniChannel
                 if (account.ReservedBalance < amount)
                     return false;
                 
-                account.ReservedBalance -= amount;
-                account.AvailableBalance += amount;
-                
-                await UpdateAsync(account);
-                return true;
+                // As in ReserveFundsAsync, the move runs on the server while the reserve covers it.
+                var result = await DbCentre.TalvoRoAccounts
+                    .Where(a => a.Id == accountId && a.ReservedBalance >= amount)
+                    .UpdateAsync(u => u.Inc(a => a.ReservedBalance, -amount).Inc(a => a.AvailableBalance, amount));
+                return result.MatchedCount > 0;
             }
             catch (Exception ex)
             {
@@ -502,14 +505,21 @@ namespace TorroZo.Data.Platform.OmniChannel
                 if (account == null)
                     return false;
                 
-                // Charge reserved funds first, then available funds
+                // Charge reserved funds first, then available funds. The charge runs on the server
+                // only while the balance it takes from still covers it, so concurrent charges and
+                // top-ups all count and never overdraw; a charge that a concurrent one leaves
+                // short returns false.
+                var charge = DbCentre.TalvoRoAccounts.Where(a => a.Id == accountId);
+                Expression<Func<TalvoRoAccount, decimal>> balance;
                 if (account.ReservedBalance >= amount)
                 {
-                    account.ReservedBalance -= amount;
+                    charge = charge.Where(a => a.ReservedBalance >= amount);
+                    balance = a => a.ReservedBalance;
                 }
                 else if (account.AvailableBalance >= amount)
                 {
-                    account.AvailableBalance -= amount;
+                    charge = charge.Where(a => a.AvailableBalance >= amount);
+                    balance = a => a.AvailableBalance;
                 }
                 else
                 {
@@ -519,12 +529,11 @@ namespace TorroZo.Data.Platform.OmniChannel
                 }
                 
                 // Update usage tracking
-                account.CurrentMonthUsage += amount;
-                account.LifetimeUsage += amount;
-                account.LastTransactionUtc = DateTime.UtcNow;
-                
-                await UpdateAsync(account);
-                return true;
+                var result = await charge.UpdateAsync(u => u.Inc(balance, -amount)
+                    .Inc(a => a.CurrentMonthUsage, amount)
+                    .Inc(a => a.LifetimeUsage, amount)
+                    .Set(a => a.LastTransactionUtc, DateTime.UtcNow));
+                return result.MatchedCount > 0;
             }
             catch (Exception ex)
             {

@@ -89,6 +89,23 @@ public class TalvoRoAccountRepositoryTests(StandIn standIn) : DbTest(standIn)
     }
 
     [Fact]
+    public async Task Concurrent_top_ups_reserves_and_charges_on_one_account_each_count_and_never_overdraw()
+    {
+        var repository = Repository;
+        var account = await Create(10m);
+
+        await Task.WhenAll(Enumerable.Range(0, 10).SelectMany(_ => new[]
+            { repository.AddFundsAsync(account.Id, 5m), repository.ReserveFundsAsync(account.Id, 1m) }));
+        var stored = (await repository.GetByIdAsync(account.Id))!;
+        Assert.Equal((50m, 10m), (stored.AvailableBalance, stored.ReservedBalance));
+        await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => repository.ReleaseReservedFundsAsync(account.Id, 1m)));
+        var charged = await Task.WhenAll(Enumerable.Range(0, 20).Select(_ => repository.ChargeAccountAsync(account.Id, 4m)));
+
+        stored = (await repository.GetByIdAsync(account.Id))!;
+        Assert.Equal((15, 0m, 0m, 60m), (charged.Count(c => c), stored.AvailableBalance, stored.ReservedBalance, stored.LifetimeUsage));
+    }
+
+    [Fact]
     public async Task Low_balance_accounts_are_the_active_ones_at_or_under_their_threshold_largest_shortfall_first()
     {
         var repository = Repository;
@@ -351,6 +368,10 @@ public class BizTalvoRoAccountRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.NotNull((await repository.GetByIdAsync(id)).LastTransactionUtc);
         Assert.Equal(0m, await repository.GetBalanceAsync(DbObjectId.NewId().ToString()));
         Assert.False(await repository.AddToWalletAsync("not an id", "fees", 1m));
+
+        await Task.WhenAll(Enumerable.Range(0, 30).Select(_ => repository.AddToWalletAsync(id, "fees", 1m)));
+        var withdrawn = await Task.WhenAll(Enumerable.Range(0, 45).Select(_ => repository.WithdrawFromWalletAsync(id, "fees", 1m)));
+        Assert.Equal((30, 4m), (withdrawn.Count(w => w), await repository.GetBalanceAsync(id)));
 
         Assert.Equal("T-1", Assert.Single(await repository.ListAsync(ownerId: owner.ToString())).AccountNumber);
         Assert.Equal("T-2", Assert.Single(await repository.ListAsync(page: 2, pageSize: 1)).AccountNumber);

@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using MongoDB.Driver;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.OmniChannel;
 using TorroZo.Restme.MongoDb;
@@ -124,26 +125,19 @@ public class TalvoRoAccountRepository : PlatformDbRepository<PlatformDb>, ITalvo
         try
         {
             var collection = DbCentre.GetMongoDbCollection<TalvoRoAccount>("talvoro_accounts");
-            // Read, change and replace run as separate calls, so two concurrent updates to one
-            // account can each read the same balance and the later replace wins.
             var account = await collection
                                 .FindOneAsync(e => e.Id == new DbObjectId(accountId));
 
             if (account == null) return false;
 
-            if (!account.Wallets.ContainsKey(walletName))
-            {
-                // A missing wallet is created at zero so the first credit starts from a known
-                // value.
-                account.Wallets[walletName] = 0;
-            }
-
-            // The amount is added as given; the sign of the amount is not checked.
-            account.Wallets[walletName] += amount;
-            account.LastTransactionUtc = DateTime.UtcNow;
-
-            return await collection
-                  .ReplaceOneAsync(e => e.Id == account.Id, account);
+            // The amount is added on the server ($inc), so concurrent updates to one account all
+            // count; a missing wallet is created at zero first. The amount is added as given; the
+            // sign of the amount is not checked.
+            var result = await collection
+                  .UpdateOneAsync(e => e.Id == account.Id,
+                                  Builders<TalvoRoAccount>.Update.Inc(e => e.Wallets[walletName], amount)
+                                                                 .Set(e => e.LastTransactionUtc, DateTime.UtcNow));
+            return result.MatchedCount > 0;
         }
         catch
         {
@@ -167,11 +161,13 @@ public class TalvoRoAccountRepository : PlatformDbRepository<PlatformDb>, ITalvo
                 return false;
             }
 
-            account.Wallets[walletName] -= amount;
-            account.LastTransactionUtc = DateTime.UtcNow;
-
-            return await collection
-                  .ReplaceOneAsync(e => e.Id == account.Id, account);
+            // Taken off on the server only while the wallet still holds the amount, so a
+            // concurrent withdrawal that leaves it short reports false.
+            var result = await collection
+                  .UpdateOneAsync(e => e.Id == account.Id && e.Wallets[walletName] >= amount,
+                                  Builders<TalvoRoAccount>.Update.Inc(e => e.Wallets[walletName], -amount)
+                                                                 .Set(e => e.LastTransactionUtc, DateTime.UtcNow));
+            return result.MatchedCount > 0;
         }
         catch
         {
