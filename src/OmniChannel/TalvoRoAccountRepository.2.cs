@@ -232,17 +232,36 @@ public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAc
     }
 
     /// <summary>
-    /// Ranking is by lifetime usage across all time; the date arguments do not narrow it.
+    /// With no dates, ranking is by lifetime usage across all time; with a from or to date, by the
+    /// total cost of each account's usage events in that period, both ends inclusive.
     /// </summary>
     public async Task<TalvoRoAccountCollection> GetTopSpendingAccountsAsync(int count = 10, DateTime? fromDate = null, DateTime? toDate = null)
     {
         try
         {
-            // Take with count zero returns an empty collection.
-            var accounts = await DbCentre.TalvoRoAccounts
-                .OrderByDescending(a => a.LifetimeUsage)
-                .Take(count)
-                .ToListAsync();
+            List<TalvoRoAccount> accounts;
+            if (fromDate.HasValue || toDate.HasValue)
+            {
+                var events = await DbCentre.TalvoRoUsageEvents
+                    .Where(e => (fromDate == null || e.EventTimestamp >= fromDate.Value) &&
+                                (toDate == null || e.EventTimestamp <= toDate.Value))
+                    .ToListAsync();
+                var ranked = events.GroupBy(e => e.AccountId)
+                    .OrderByDescending(g => g.Sum(e => e.TotalCost))
+                    .Take(count)
+                    .Select(g => g.Key)
+                    .ToList();
+                var spenders = await DbCentre.TalvoRoAccounts.Where(a => ranked.Contains(a.Id)).ToListAsync();
+                accounts = spenders.OrderBy(a => ranked.IndexOf(a.Id)).ToList();
+            }
+            else
+            {
+                // Take with count zero returns an empty collection.
+                accounts = await DbCentre.TalvoRoAccounts
+                    .OrderByDescending(a => a.LifetimeUsage)
+                    .Take(count)
+                    .ToListAsync();
+            }
             
             var result = new TalvoRoAccountCollection();
             if (accounts?.Any() == true)

@@ -174,6 +174,24 @@ public class TalvoRoAccountRepositoryTests(StandIn standIn) : DbTest(standIn)
     }
 
     [Fact]
+    public async Task Top_spending_ranks_by_lifetime_usage_or_by_the_usage_events_of_a_period()
+    {
+        var repository = Repository;
+        var day = new DateTime(2026, 3, 2, 0, 0, 0, DateTimeKind.Utc);
+        var lifetime = await Create(100m);
+        var period = await Create(100m);
+        Assert.True(await repository.ChargeAccountAsync(lifetime.Id, 90m));
+        Assert.True(await repository.ChargeAccountAsync(period.Id, 10m));
+        foreach (var (account, hours, cost) in new[] { (lifetime, -24.0, 90m), (lifetime, 2, 1m), (period, 3, 10m) })
+            await Db.TalvoRoUsageEvents.InsertAsync(new TalvoRoUsageEvent
+                { AccountId = account.Id, MerchantId = _merchant, EventTimestamp = day.AddHours(hours), TotalCost = cost });
+
+        Assert.Equal(new[] { lifetime.Id, period.Id }, (await repository.GetTopSpendingAccountsAsync()).Select(a => a.Id));
+        Assert.Equal(new[] { period.Id, lifetime.Id }, (await repository.GetTopSpendingAccountsAsync(5, day, day.AddDays(1))).Select(a => a.Id));
+        Assert.Equal(period.Id, Assert.Single(await repository.GetTopSpendingAccountsAsync(1, day)).Id);
+    }
+
+    [Fact]
     public async Task Lists_accounts_filtered_sorted_and_paged()
     {
         var repository = Repository;
