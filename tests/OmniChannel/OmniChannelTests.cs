@@ -89,6 +89,23 @@ public class TalvoRoAccountRepositoryTests(StandIn standIn) : DbTest(standIn)
     }
 
     [Fact]
+    public async Task Concurrent_top_ups_reserves_and_charges_on_one_account_each_count_and_never_overdraw()
+    {
+        var repository = Repository;
+        var account = await Create(10m);
+
+        await Task.WhenAll(Enumerable.Range(0, 10).SelectMany(_ => new[]
+            { repository.AddFundsAsync(account.Id, 5m), repository.ReserveFundsAsync(account.Id, 1m) }));
+        var stored = (await repository.GetByIdAsync(account.Id))!;
+        Assert.Equal((50m, 10m), (stored.AvailableBalance, stored.ReservedBalance));
+        await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => repository.ReleaseReservedFundsAsync(account.Id, 1m)));
+        var charged = await Task.WhenAll(Enumerable.Range(0, 20).Select(_ => repository.ChargeAccountAsync(account.Id, 4m)));
+
+        stored = (await repository.GetByIdAsync(account.Id))!;
+        Assert.Equal((15, 0m, 0m, 60m), (charged.Count(c => c), stored.AvailableBalance, stored.ReservedBalance, stored.LifetimeUsage));
+    }
+
+    [Fact]
     public async Task Low_balance_accounts_are_the_active_ones_at_or_under_their_threshold_largest_shortfall_first()
     {
         var repository = Repository;
@@ -154,6 +171,24 @@ public class TalvoRoAccountRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.Equal(1660m, await repository.GetTotalBalanceAsync(_merchant));
         Assert.Equal(6560m, await repository.GetTotalAvailableBalanceAsync());
         Assert.Equal(0m, (await repository.GetAccountBalanceStatisticsAsync(DbObjectId.NewId())).TotalBalance);
+    }
+
+    [Fact]
+    public async Task Top_spending_ranks_by_lifetime_usage_or_by_the_usage_events_of_a_period()
+    {
+        var repository = Repository;
+        var day = new DateTime(2026, 3, 2, 0, 0, 0, DateTimeKind.Utc);
+        var lifetime = await Create(100m);
+        var period = await Create(100m);
+        Assert.True(await repository.ChargeAccountAsync(lifetime.Id, 90m));
+        Assert.True(await repository.ChargeAccountAsync(period.Id, 10m));
+        foreach (var (account, hours, cost) in new[] { (lifetime, -24.0, 90m), (lifetime, 2, 1m), (period, 3, 10m) })
+            await Db.TalvoRoUsageEvents.InsertAsync(new TalvoRoUsageEvent
+                { AccountId = account.Id, MerchantId = _merchant, EventTimestamp = day.AddHours(hours), TotalCost = cost });
+
+        Assert.Equal(new[] { lifetime.Id, period.Id }, (await repository.GetTopSpendingAccountsAsync()).Select(a => a.Id));
+        Assert.Equal(new[] { period.Id, lifetime.Id }, (await repository.GetTopSpendingAccountsAsync(5, day, day.AddDays(1))).Select(a => a.Id));
+        Assert.Equal(period.Id, Assert.Single(await repository.GetTopSpendingAccountsAsync(1, day)).Id);
     }
 
     [Fact]
@@ -351,6 +386,10 @@ public class BizTalvoRoAccountRepositoryTests(StandIn standIn) : DbTest(standIn)
         Assert.NotNull((await repository.GetByIdAsync(id)).LastTransactionUtc);
         Assert.Equal(0m, await repository.GetBalanceAsync(DbObjectId.NewId().ToString()));
         Assert.False(await repository.AddToWalletAsync("not an id", "fees", 1m));
+
+        await Task.WhenAll(Enumerable.Range(0, 30).Select(_ => repository.AddToWalletAsync(id, "fees", 1m)));
+        var withdrawn = await Task.WhenAll(Enumerable.Range(0, 45).Select(_ => repository.WithdrawFromWalletAsync(id, "fees", 1m)));
+        Assert.Equal((30, 4m), (withdrawn.Count(w => w), await repository.GetBalanceAsync(id)));
 
         Assert.Equal("T-1", Assert.Single(await repository.ListAsync(ownerId: owner.ToString())).AccountNumber);
         Assert.Equal("T-2", Assert.Single(await repository.ListAsync(page: 2, pageSize: 1)).AccountNumber);
