@@ -71,9 +71,9 @@ public class MerchantRepository : PlatformDbRepository<PlatformDb>, IMerchantRep
             if (!string.IsNullOrWhiteSpace(search))
             {
                 var searchLower = search.ToLower();
-                // Case-insensitive substring match on Name; a merchant whose Name is null throws
-                // here and the whole call falls back to an empty list.
-                merchants = merchants.Where(e => e.Name.ToLower().Contains(searchLower)).ToList();
+                // Case-insensitive substring match on Name; a merchant whose Name is null does not
+                // match.
+                merchants = merchants.Where(e => e.Name != null && e.Name.ToLower().Contains(searchLower)).ToList();
             }
 
             // Filter by status if provided
@@ -121,10 +121,8 @@ public class MerchantRepository : PlatformDbRepository<PlatformDb>, IMerchantRep
     {
         try
         {
-            // Replaces the whole stored document, and true is returned even when no document
-            // matched the Id.
-            await DbCentre.GetMongoDbCollection<Merchant>("merchants").ReplaceOneAsync(e => e.Id == merchant.Id, merchant);
-            return true;
+            // Replaces the whole stored document; true only when a document matched the Id.
+            return await DbCentre.GetMongoDbCollection<Merchant>("merchants").ReplaceOneAsync(e => e.Id == merchant.Id, merchant);
         }
         catch (Exception ex)
         {

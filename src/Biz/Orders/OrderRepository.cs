@@ -100,10 +100,8 @@ public class OrderRepository : PlatformDbRepository<PlatformDb>, IOrderRepositor
         try
         {
             var collection = DbCentre.GetMongoDbCollection<TorroZo.Biz.Orders.Order>("orders");
-            // Success is reported even when no document has a matching Id, because the replace
-            // result is not checked.
-            await collection.ReplaceOneAsync(e => e.Id == order.Id, order);
-            return true;
+            // Success only when a document has a matching Id.
+            return await collection.ReplaceOneAsync(e => e.Id == order.Id, order);
         }
         catch (Exception ex)
         {

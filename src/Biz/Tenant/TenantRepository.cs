@@ -93,13 +93,10 @@ public class TenantRepository
     {
         try
         {
-            await ((MongoDbCentre)DbCentre)
+            // True only when a stored tenant matched the Id.
+            return await ((MongoDbCentre)DbCentre)
                  .GetMongoDbCollection<TorroZo.Biz.Tenant.Tenant>("tenants")
                  .ReplaceOneAsync(e => e.Id == tenant.Id, tenant);
-
-            // True only means no exception was thrown; a replace or delete that matched no
-            // document still reports success.
-            return true;
         }
         catch (Exception exception)
         {
