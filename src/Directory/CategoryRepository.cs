@@ -209,9 +209,9 @@ public class CategoryRepository<T>: PlatformDbRepository
         // Each descendant is saved through UpdateAsync. That call only cascades further when the
         // stored ParentId differs from the descendant's ParentId, and a descendant's ParentId is
         // unchanged here. So the descendant's own subtree is not walked again from this loop.
-        // Descendants come back unordered, so a child may be handled before its parent's stored
-        // chain has been rewritten.
-        foreach (var descendant in descendants)
+        // Descendants come back unordered, so they are handled shortest stored chain first: each
+        // parent's chain is rewritten before its children copy it.
+        foreach (var descendant in descendants.OrderBy(d => d.Ancestors!.Length))
         {
             await RecalculateAncestorsAsync(descendant);
             await UpdateAsync(descendant);

@@ -162,6 +162,13 @@ public class CategoryRepositoryTests(StandIn standIn) : DbTest(standIn)
         child.ParentId = null;
         await repository.UpdateAsync(child);
         Assert.Equal(new[] { child.Id }, (await repository.GetByIdAsync(grandchild.Id, _merchant))!.Ancestors);
+
+        // first, stored before grandchild, now sits below it: moving child must rebuild grandchild's chain first.
+        first.ParentId = grandchild.Id;
+        await repository.UpdateAsync(first);
+        child.ParentId = second.Id;
+        await repository.UpdateAsync(child);
+        Assert.Equal(new[] { second.Id, child.Id, grandchild.Id }, (await repository.GetByIdAsync(first.Id, _merchant))!.Ancestors);
     }
 
     [Fact]
