@@ -70,7 +70,7 @@ public class CurrencyRepository : PlatformDbRepository
 
         if (currencyQuery.MerchantId.IsNotNullOrEmpty())
         {
-            currencies = currencies.Where(c => c.OwnerMerchantId == currencyQuery.MerchantId);
+            currencies = currencies.Where(c => c.SystemDefined == true || c.OwnerMerchantId == currencyQuery.MerchantId);
         }
 
         currencies = currencies.Where(c => c.SystemDefined == true || c.OwnerMerchantId == currencyQuery.MerchantId);

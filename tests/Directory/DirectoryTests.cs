@@ -92,10 +92,12 @@ public class CurrencyRepositoryTests(StandIn standIn) : DbTest(standIn)
         var all = await repository.GetCurrenciesAsync(new CurrencyQuery { PageSize = 10 });
         var merchants = await repository.GetAccountCurrenciesAsync(new CurrencyQuery { MerchantId = merchant, Sort = "name desc", PageSize = 10 });
         var site = await repository.GetSiteCurrenciesAsync(new CurrencyQuery { PageSize = 10 });
+        var merchantSite = await repository.GetSiteCurrenciesAsync(new CurrencyQuery { MerchantId = merchant, PageSize = 10 });
 
         Assert.Equal(new[] { "Dollar", "Euro", "Yen" }, all.Select(c => c.Name));
         Assert.Equal("Dollar", Assert.Single(merchants).Name);
         Assert.Equal(new[] { "Euro" }, site.Select(c => c.Name));
+        Assert.Equal(new[] { "Dollar", "Euro" }, merchantSite.Select(c => c.Name));
     }
 }
 
