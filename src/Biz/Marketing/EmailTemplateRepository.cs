@@ -143,15 +143,13 @@ public class EmailTemplateRepository : PlatformDbRepository
     /// </summary>
     public async Task IncrementUsageAsync(DbObjectId id, DbObjectId merchantId)
     {
-        // The lookup is scoped to the merchant, so a missing or foreign template is left unchanged
-        // without error.
-        var template = await GetByIdAsync(id, merchantId);
-        if (template != null)
-        {
-            template.UsageCount++;
-            template.LastUsedUtc = DateTime.UtcNow;
-            await DbCentre.EmailTemplates.ReplaceAsync(template);
-        }
+        // One update on the server, so sends at the same time each add their increment. Its filter
+        // is scoped to the merchant, so a missing or foreign template is left unchanged without error.
+        await DbCentre.EmailTemplates
+            .Where(t => t.Id == id && t.OwnerMerchantId == merchantId)
+            .UpdateAsync(update => update
+                .Inc(t => t.UsageCount, 1)
+                .Set(t => t.LastUsedUtc, DateTime.UtcNow));
     }
 
     /// <summary>
