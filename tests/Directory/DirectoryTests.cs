@@ -92,10 +92,12 @@ public class CurrencyRepositoryTests(StandIn standIn) : DbTest(standIn)
         var all = await repository.GetCurrenciesAsync(new CurrencyQuery { PageSize = 10 });
         var merchants = await repository.GetAccountCurrenciesAsync(new CurrencyQuery { MerchantId = merchant, Sort = "name desc", PageSize = 10 });
         var site = await repository.GetSiteCurrenciesAsync(new CurrencyQuery { PageSize = 10 });
+        var merchantSite = await repository.GetSiteCurrenciesAsync(new CurrencyQuery { MerchantId = merchant, PageSize = 10 });
 
         Assert.Equal(new[] { "Dollar", "Euro", "Yen" }, all.Select(c => c.Name));
         Assert.Equal("Dollar", Assert.Single(merchants).Name);
         Assert.Equal(new[] { "Euro" }, site.Select(c => c.Name));
+        Assert.Equal(new[] { "Dollar", "Euro" }, merchantSite.Select(c => c.Name));
     }
 }
 
@@ -162,6 +164,13 @@ public class CategoryRepositoryTests(StandIn standIn) : DbTest(standIn)
         child.ParentId = null;
         await repository.UpdateAsync(child);
         Assert.Equal(new[] { child.Id }, (await repository.GetByIdAsync(grandchild.Id, _merchant))!.Ancestors);
+
+        // first, stored before grandchild, now sits below it: moving child must rebuild grandchild's chain first.
+        first.ParentId = grandchild.Id;
+        await repository.UpdateAsync(first);
+        child.ParentId = second.Id;
+        await repository.UpdateAsync(child);
+        Assert.Equal(new[] { second.Id, child.Id, grandchild.Id }, (await repository.GetByIdAsync(first.Id, _merchant))!.Ancestors);
     }
 
     [Fact]
