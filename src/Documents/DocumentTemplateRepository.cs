@@ -155,10 +155,8 @@ public class DocumentTemplateRepository : PlatformDbRepository
     public async Task IncrementUsageAsync(DbObjectId templateId)
     {
         // The count is raised on the server ($inc) and only the two usage fields are written, so
-        // concurrent calls each count and edits made meanwhile are kept.
-        var template = await GetByIdAsync(templateId);
-        if (template == null) return;
-        
+        // concurrent calls each count and edits made meanwhile are kept. A missing template
+        // matches nothing and is left as it is.
         await DbCentre.DocumentTemplates
             .Where(t => t.Id == templateId)
             .UpdateAsync(update => update

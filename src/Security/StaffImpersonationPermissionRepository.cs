@@ -184,17 +184,7 @@ public class StaffImpersonationPermissionRepository : PlatformDbRepository
         // Every active permission of the pair is revoked, whatever its window, so one that starts
         // later is withdrawn too. Returns false if none is active. Revoking keeps the records and
         // only clears IsActive.
-        var existing = await DbCentre
-            .StaffImpersonationPermissions
-            .Where(p => p.StaffContactId == staffContactId &&
-                        p.TargetMerchantId == targetMerchantId &&
-                        p.IsActive)
-            .FirstOrDefaultAsync();
-
-        if (existing == null)
-            return false;
-
-        await DbCentre
+        var result = await DbCentre
             .StaffImpersonationPermissions
             .Where(p => p.StaffContactId == staffContactId &&
                         p.TargetMerchantId == targetMerchantId &&
@@ -203,7 +193,7 @@ public class StaffImpersonationPermissionRepository : PlatformDbRepository
                 .Set(p => p.IsActive, false)
                 .Set(p => p.ModifiedOnUtc, DateTime.UtcNow));
 
-        return true;
+        return result.MatchedCount > 0;
     }
 
     /// <summary>
