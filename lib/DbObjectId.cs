@@ -54,7 +54,7 @@ public readonly struct DbObjectId : IEquatable<DbObjectId>, IComparable<DbObject
 
     public static explicit operator DbObjectId(string id) => new(id);
 
-    // Catalog: the id in string form, as a key of a document or of a dictionary.
+    // The id in string form, as a key of a document or of a dictionary.
     public static explicit operator string(DbObjectId id) => id.ToString();
 }
 

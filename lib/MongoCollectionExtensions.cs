@@ -10,7 +10,7 @@ public static class MongoCollectionExtensions
     public static async Task<T?> FindOneAsync<T>(this IMongoCollection<T> collection, Expression<Func<T, bool>> predicate)
         => await collection.Find(predicate).Limit(1).FirstOrDefaultAsync();
 
-    // OmniChannel: the driver's filter-expression calls for files that do not import
+    // The driver's filter-expression calls for files that do not import
     // MongoDB.Driver, with the driver's own results.
 
     /// <summary>The driver's FindAsync(filter): a cursor over the matches.</summary>

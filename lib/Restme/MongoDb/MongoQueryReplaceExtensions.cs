@@ -15,7 +15,7 @@ public static class MongoQueryUseUpsertExtensions
         => query.ReplaceAsync(entity, upsert: useUpsert);
 }
 
-// Platform services: ReplaceAsync(item: x, upsert: true) and ReplaceAsync(x, saveNew: true)
+// ReplaceAsync(item: x, upsert: true) and ReplaceAsync(x, saveNew: true)
 public static class MongoQueryItemExtensions
 {
     public static Task<MongoDB.Driver.ReplaceOneResult> ReplaceAsync<T>(this IMongoQuery<T> query, T item, bool upsert)
@@ -28,7 +28,7 @@ public static class MongoQuerySaveNewExtensions
         => query.ReplaceAsync(entity, upsert: saveNew);
 }
 
-// OmniChannel: ReplaceAsync(x, replaceIfExist: true)
+// ReplaceAsync(x, replaceIfExist: true)
 public static class MongoQueryReplaceIfExistExtensions
 {
     public static Task<MongoDB.Driver.ReplaceOneResult> ReplaceAsync<T>(this IMongoQuery<T> query, T entity, bool replaceIfExist)
