@@ -96,7 +96,7 @@ public class MongoQuery<T>(
 
     public async Task<TCollection> FetchAsync<TItem, TCollection>(int pageIndex, int pageSize, bool expectTotalCount = false)
         where TCollection : EntityCollection<TItem>, new()
-        => await ((MongoQuery<T>)Skip(pageIndex * pageSize).Take(pageSize)).FetchAsync<TItem, TCollection>(expectTotalCount);
+        => await Skip(pageIndex * pageSize).Take(pageSize).FetchAsync<TItem, TCollection>(expectTotalCount);
 
     public Task InsertOneAsync(T entity) => InsertAsync(entity);
 
