@@ -178,26 +178,26 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
                 query = query.Where(e => e.TotalCost <= maxAmount.Value);
 
             // Apply sorting
-            var sortDirection_final = sortDirection?.ToLowerInvariant() == "desc" ? "desc" : "asc";
+            var direction = sortDirection?.ToLowerInvariant() == "desc" ? "desc" : "asc";
             
             // Both sortBy and sortDirection are matched case-insensitively. Direction is ascending
             // unless it is "desc", and a null or unrecognised sortBy orders by CreatedUtc. The
             // "eventtype" key orders by EventName.
             query = sortBy?.ToLowerInvariant() switch
             {
-                "eventtimestamp" => sortDirection_final == "desc" 
+                "eventtimestamp" => direction == "desc" 
                     ? query.OrderByDescending(e => e.EventTimestamp)
                     : query.OrderBy(e => e.EventTimestamp),
-                "totalcost" => sortDirection_final == "desc"
+                "totalcost" => direction == "desc"
                     ? query.OrderByDescending(e => e.TotalCost)
                     : query.OrderBy(e => e.TotalCost),
-                "eventtype" => sortDirection_final == "desc"
+                "eventtype" => direction == "desc"
                     ? query.OrderByDescending(e => e.EventName)
                     : query.OrderBy(e => e.EventName),
-                "processedutc" => sortDirection_final == "desc"
+                "processedutc" => direction == "desc"
                     ? query.OrderByDescending(e => e.ProcessedUtc)
                     : query.OrderBy(e => e.ProcessedUtc),
-                _ => sortDirection_final == "desc"
+                _ => direction == "desc"
                     ? query.OrderByDescending(e => e.CreatedUtc)
                     : query.OrderBy(e => e.CreatedUtc)
             };
