@@ -65,28 +65,28 @@ namespace TorroZo.Data.Platform.OmniChannel
                         // Each x is the day's position in date order (0..n-1), not its actual
                         // date, so gaps between days are closed up. With at least two days, the
                         // slope's denominator n*sumX2 - sumX^2 is never zero.
-                        var firstValue = orderedData.Count;
-                        var sum = Enumerable.Range(0, firstValue).Sum();
+                        var n = orderedData.Count;
+                        var sumX = Enumerable.Range(0, n).Sum();
                         var sumY = orderedData.Sum(kv => (double)kv.Value);
                         // Worked example: daily totals 10, 20, 30 give n=3, sumX=3, sumY=60,
                         // sumXY=80 and sumX2=5, so slope = (240-180)/(15-9) = 10 per day.
-                        var sumXY = Enumerable.Range(0, firstValue).Select(i => i * (double)orderedData[i].Value).Sum();
-                        var sumX2 = Enumerable.Range(0, firstValue).Sum(i => i * i);
+                        var sumXY = Enumerable.Range(0, n).Select(i => i * (double)orderedData[i].Value).Sum();
+                        var sumX2 = Enumerable.Range(0, n).Sum(i => i * i);
 
                         // Linear regression for trend slope
-                        var slope = ((firstValue * sumXY) - (sum * sumY)) / 
-                                   ((firstValue * sumX2) - (sum * sum));
+                        var slope = ((n * sumXY) - (sumX * sumY)) / 
+                                   ((n * sumX2) - (sumX * sumX));
 
                         // Calculate trend direction and strength
                         trends.TrendDirection = (decimal)slope;
                         
                         // Calculate trend strength (R-squared approximation)
-                        var yMean = sumY / firstValue;
+                        var yMean = sumY / n;
                         // When every day has the same total, ssTot is 0, and strength is set to 0
                         // instead of dividing by zero.
                         var ssTot = orderedData.Sum(kv => Math.Pow((double)kv.Value - yMean, 2));
-                        var ssRes = Enumerable.Range(0, firstValue)
-                            .Select(i => Math.Pow((double)orderedData[i].Value - (yMean + slope * (i - (double)sum / firstValue)), 2))
+                        var ssRes = Enumerable.Range(0, n)
+                            .Select(i => Math.Pow((double)orderedData[i].Value - (yMean + slope * (i - (double)sumX / n)), 2))
                             .Sum();
                         
                         // This is 1 - ssRes/ssTot, measured around the fitted line yMean + slope*(i - mean i).
