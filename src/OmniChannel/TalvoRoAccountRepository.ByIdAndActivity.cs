@@ -109,7 +109,7 @@ public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAc
 
             var accounts = await query.ToListAsync();
 
-            var analytics = new
+            return new
             {
                 TotalAccounts = accounts?.Count ?? 0,
                 ActiveAccounts = accounts?.Count(a => a.IsActive) ?? 0,
@@ -125,8 +125,6 @@ public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAc
                     GeneratedAt = DateTime.UtcNow
                 }
             };
-
-            return analytics;
         }
         catch (Exception ex)
         {

@@ -312,7 +312,7 @@ public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAc
                 .Where(a => merchantId == null || a.MerchantId == merchantId.Value)
                 .ToListAsync();
             
-            var analytics = new
+            return new
             {
                 TotalAccounts = accounts.Count,
                 TotalAvailableBalance = accounts.Sum(a => a.AvailableBalance),
@@ -329,8 +329,6 @@ public partial class TalvoRoAccountRepository : PlatformDbRepository, ITalvoRoAc
                     AverageTransactionSize = 0m
                 }
             };
-            
-            return analytics;
         }
         catch (Exception ex)
         {

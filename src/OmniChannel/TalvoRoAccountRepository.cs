@@ -228,12 +228,10 @@ namespace TorroZo.Data.Platform.OmniChannel
         {
             try
             {
-                var account = await DbCentre.TalvoRoAccounts
+                return await DbCentre.TalvoRoAccounts
                     .Where(a => a.MerchantId == merchantId && a.AccountType == accountType)
                     .OrderByDescending(a => a.CreatedOnUtc)
                     .FirstOrDefaultAsync();
-                
-                return account;
             }
             catch (Exception ex)
             {

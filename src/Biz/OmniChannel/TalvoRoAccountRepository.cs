@@ -19,10 +19,9 @@ public class TalvoRoAccountRepository : PlatformDbRepository<PlatformDb>, ITalvo
     {
         try
         {
-            var account = await DbCentre
+            return await DbCentre
                                 .GetMongoDbCollection<TalvoRoAccount>("talvoro_accounts")
                                 .FindOneAsync(e => e.Id == new DbObjectId(id));
-            return account;
         }
         catch (Exception ex)
         {
