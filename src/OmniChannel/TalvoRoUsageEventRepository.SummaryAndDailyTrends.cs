@@ -50,11 +50,9 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
             
             // Usage types with no events are absent from the dictionary rather than present with
             // zero.
-            var countByType = events?
+            return events?
                 .GroupBy(e => e.UsageType)
                 .ToDictionary(g => g.Key, g => g.Count()) ?? new Dictionary<TalvoRoUsageType, int>();
-            
-            return countByType;
         }
         catch (Exception ex)
         {

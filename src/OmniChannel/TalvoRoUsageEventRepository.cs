@@ -428,7 +428,7 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
 
             // EventsByType and CostByType hold only the usage types that occur in the range, and
             // both use the same keys.
-            var summary = new UsageSummary
+            return new UsageSummary
             {
                 AccountId = accountId,
                 TotalCost = events.Sum(e => e.TotalCost),
@@ -440,8 +440,6 @@ public partial class TalvoRoUsageEventRepository : PlatformDbRepository, ITalvoR
                 CostByType = events.GroupBy(e => e.UsageType)
                     .ToDictionary(g => g.Key, g => g.Sum(e => e.TotalCost))
             };
-
-            return summary;
         }
         catch (Exception ex)
         {
