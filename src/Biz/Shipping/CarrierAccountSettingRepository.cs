@@ -17,7 +17,7 @@ public class CarrierAccountSettingRepository : PlatformDbRepository<PlatformDb>,
     }
 
     private IMongoCollection<CarrierAccountSetting> Collection =>
-        ((Restme.MongoDb.MongoDbCentre)DbCentre).GetCollection<CarrierAccountSetting>("carrier_account_settings");
+        DbCentre.GetCollection<CarrierAccountSetting>("carrier_account_settings");
 
     public async Task<CarrierAccountSetting?> GetAsync(string tenantId, string carrierCode)
     {

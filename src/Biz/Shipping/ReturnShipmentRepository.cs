@@ -18,7 +18,7 @@ namespace TorroZo.Data.Platform.Biz.Shipping
         }
 
         private IMongoCollection<ReturnShipment> Collection
-            => ((MongoDbCentre)DbCentre).GetCollection<ReturnShipment>("return_shipments");
+            => DbCentre.GetCollection<ReturnShipment>("return_shipments");
 
         public async Task<ReturnShipment> GetByIdAsync(string id)
         {

@@ -38,7 +38,7 @@ public class ShipmentRepository : PlatformDbRepository<PlatformDb>, IShipmentRep
     {
     }
 
-    private IMongoCollection<Shipment> Collection => ((Restme.MongoDb.MongoDbCentre)DbCentre).GetCollection<Shipment>("shipments");
+    private IMongoCollection<Shipment> Collection => DbCentre.GetCollection<Shipment>("shipments");
 
     /// <summary>
     /// Current tenant ID from the request context (fail-closed per BR-07).

@@ -15,7 +15,7 @@ namespace TorroZo.Data.Platform.Biz.Shipping
         }
 
         private IMongoCollection<ShippingRateCacheEntry> Collection
-            => ((MongoDbCentre)DbCentre).GetCollection<ShippingRateCacheEntry>("shipping_rate_snapshots");
+            => DbCentre.GetCollection<ShippingRateCacheEntry>("shipping_rate_snapshots");
 
         public async Task<ShippingRateCacheEntry> GetAsync(string cacheKey)
         {

@@ -28,7 +28,7 @@ namespace TorroZo.Data.Platform.Biz.Shipping
         /// and any unique index expect.
         /// </summary>
         private IMongoCollection<BsonDocument> Collection =>
-            ((MongoDbCentre)DbCentre).GetDatabase().GetCollection<BsonDocument>("shipping_webhook_processed");
+            DbCentre.GetDatabase().GetCollection<BsonDocument>("shipping_webhook_processed");
 
         public async Task<bool> IsProcessedAsync(string carrierCode, string signatureId)
         {

@@ -36,7 +36,7 @@ namespace TorroZo.Data.Platform.Biz.Shipping
         }
 
         private IMongoCollection<ShippingZone> Collection =>
-            ((MongoDbCentre)DbCentre).GetCollection<ShippingZone>("shipping_zones");
+            DbCentre.GetCollection<ShippingZone>("shipping_zones");
 
         /// <summary>
         /// Read on every call, so a tenant context that changes during the scope changes which rows
