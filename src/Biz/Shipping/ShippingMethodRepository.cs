@@ -20,9 +20,9 @@ public class ShippingMethodRepository : PlatformDbRepository
         // An empty sort falls back to ordering by name, ascending.
         var sortColumn = shippingMethodQuery.Sort.IsNullOrEmpty() ? "name asc" : shippingMethodQuery.Sort;
         var sortBy = sortColumn?.Split(' ')[0];
-        var sortAsc = sortColumn?.Contains("desc") == true;
+        var sortDescending = sortColumn?.Contains("desc") == true;
         if (sortBy == "name")
-            shippingMethods = sortAsc ? shippingMethods.OrderByDescending(sm => sm.Name) : shippingMethods.OrderBy(sm => sm.Name);
+            shippingMethods = sortDescending ? shippingMethods.OrderByDescending(sm => sm.Name) : shippingMethods.OrderBy(sm => sm.Name);
         else
             shippingMethods = shippingMethods.OrderBy(sm => sm.Name);
         
