@@ -168,7 +168,7 @@ public class EnhancedSalesChannelRepository : PlatformDbRepository, ISalesChanne
     /// <returns>Collection of filtered sales channels</returns>
     public async Task<SalesChannelCollection> GetChannelsAsync(
         DbObjectId? ownerMerchantId = null,
-        SalesChannelType? channelChannelType = null,
+        SalesChannelType? channelType = null,
         ProductFeedType? marketplacePlatform = null,
         bool? isActive = null,
         bool? orderSyncEnabled = null,
@@ -191,8 +191,8 @@ public class EnhancedSalesChannelRepository : PlatformDbRepository, ISalesChanne
             if (ownerMerchantId.HasValue && !ownerMerchantId.Value.IsNullOrEmpty())
                 query = query.Where(c => c.OwnerMerchantId == ownerMerchantId.Value);
 
-            if (channelChannelType.HasValue)
-                query = query.Where(c => c.ChannelType == channelChannelType.Value);
+            if (channelType.HasValue)
+                query = query.Where(c => c.ChannelType == channelType.Value);
 
             if (marketplacePlatform.HasValue)
                 query = query.Where(c => c.MarketplacePlatform == marketplacePlatform.Value);
@@ -280,14 +280,14 @@ public class EnhancedSalesChannelRepository : PlatformDbRepository, ISalesChanne
 
     /// <summary>
     /// Gets sales channels by channel type	/// </summary>
-    /// <param name="channelChannelType">Channel type</param>
+    /// <param name="channelType">Channel type</param>
     /// <returns>Collection of sales channels of the specified type</returns>
-    public async Task<SalesChannelCollection> GetByChannelTypeAsync(SalesChannelType channelChannelType)
+    public async Task<SalesChannelCollection> GetByChannelTypeAsync(SalesChannelType channelType)
     {
         try
         {
             var channels = await DbCentre.SalesChannels
-                .Where(c => c.ChannelType == channelChannelType)
+                .Where(c => c.ChannelType == channelType)
                 .OrderByDescending(c => c.TotalRevenue)
                 .ToListAsync();
 
