@@ -110,11 +110,9 @@ public class MerchantShippingProviderRepository :
             if (merchantProviderId.IsNullOrEmpty())
                 return null;
 
-            var merchantProvider = await DbCentre.MerchantShippingProviders
+            return await DbCentre.MerchantShippingProviders
                 .Where(mp => mp.Id == merchantProviderId)
                 .FetchAsync();
-
-            return merchantProvider;
         }
         catch (Exception ex)
         {
@@ -313,11 +311,9 @@ public class MerchantShippingProviderRepository :
             if (merchantId.IsNullOrEmpty())
                 return null;
 
-            var provider = await DbCentre.MerchantShippingProviders
+            return await DbCentre.MerchantShippingProviders
                 .Where(mp => mp.MerchantId == merchantId && mp.IsActive == true && mp.IsDefault)
                 .FetchAsync();
-
-            return provider;
         }
         catch (Exception ex)
         {

@@ -78,8 +78,7 @@ public class ShippingProviderRepository : PlatformDbRepository<PlatformDb>, IShi
     {
         try
         {
-            var result = await DbCentre.GetMongoDbCollection<ShippingProvider>("shipping_providers").ReplaceOneAsync(e => e.Id == provider.Id, provider);
-            return result;
+            return await DbCentre.GetMongoDbCollection<ShippingProvider>("shipping_providers").ReplaceOneAsync(e => e.Id == provider.Id, provider);
         }
         catch (Exception ex)
         {
