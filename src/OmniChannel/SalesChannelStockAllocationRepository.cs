@@ -429,22 +429,20 @@ public partial class SalesChannelStockAllocationRepository : PlatformDbRepositor
             // of each allocation, for example allocation 200 with 50 remaining gives 75. It only
             // counts allocations with a positive AllocationQuantity, so there is no division by
             // zero, and it goes negative when the current quantity exceeds the allocation.
-            var metrics = new Dictionary<string, decimal>
+            return new Dictionary<string, decimal>
             {
                 ["TotalAllocations"] = totalAllocations,
                 ["OptimizedAllocations"] = optimizedAllocations,
                 ["OptimizationRate"] = totalAllocations > 0 ? (optimizedAllocations / totalAllocations) * 100 : 0,
                 ["OutOfStockAllocations"] = outOfStockAllocations,
-                ["OutOfStockRate"] = totalAllocations > 0 ? (decimal)(outOfStockAllocations / totalAllocations) * 100 : 0,
+                ["OutOfStockRate"] = totalAllocations > 0 ? (outOfStockAllocations / totalAllocations) * 100 : 0,
                 ["LowStockAllocations"] = lowStockAllocations,
-                ["LowStockRate"] = totalAllocations > 0 ? (decimal)(lowStockAllocations / totalAllocations) * 100 : 0,
+                ["LowStockRate"] = totalAllocations > 0 ? (lowStockAllocations / totalAllocations) * 100 : 0,
                 ["AverageAllocationUtilization"] = allocations.Where(a => a.AllocationQuantity > 0).Any() 
                     ? allocations.Where(a => a.AllocationQuantity > 0)
                         .Average(a => (a.AllocationQuantity - a.CurrentAllocatedQuantity) / a.AllocationQuantity * 100)
                     : 0
             };
-
-            return metrics;
         }
         catch (Exception ex)
         {
