@@ -79,7 +79,7 @@ public class AuthCredentialsRepository : PlatformDbRepository
         
         // Upsert keyed on Id replaces the whole document, so any field left unset on the object is
         // overwritten in storage.
-        var result = await collection.ReplaceOneAsync(
+        await collection.ReplaceOneAsync(
             filter,
             authCredentials,
             new ReplaceOptions { IsUpsert = true });
