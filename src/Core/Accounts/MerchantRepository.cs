@@ -83,22 +83,22 @@ public class MerchantRepository : PlatformDbRepository
             merchantQuery = merchantQuery.Where(m => m.Email != null && m.Email.Contains(query.Email));
 
         if (query.MerchantType.HasValue)
-            merchantQuery = merchantQuery.Where(m => (int)m.MerchantType == (int)query.MerchantType.Value);
+            merchantQuery = merchantQuery.Where(m => m.MerchantType == query.MerchantType.Value);
 
         if (query.BusinessType.HasValue)
-            merchantQuery = merchantQuery.Where(m => (int?)m.BusinessType == (int?)query.BusinessType.Value);
+            merchantQuery = merchantQuery.Where(m => m.BusinessType == query.BusinessType.Value);
 
         if (!string.IsNullOrWhiteSpace(query.Industry))
             merchantQuery = merchantQuery.Where(m => m.Industry != null && m.Industry.Contains(query.Industry));
 
         if (query.Tier.HasValue)
-            merchantQuery = merchantQuery.Where(m => (int)m.Tier == (int)query.Tier.Value);
+            merchantQuery = merchantQuery.Where(m => m.Tier == query.Tier.Value);
 
         if (!string.IsNullOrWhiteSpace(query.SubscriptionPlan))
             merchantQuery = merchantQuery.Where(m => m.SubscriptionPlan != null && m.SubscriptionPlan.Contains(query.SubscriptionPlan));
 
         if (query.Status.HasValue)
-            merchantQuery = merchantQuery.Where(m => (int)m.Status == (int)query.Status.Value);
+            merchantQuery = merchantQuery.Where(m => m.Status == query.Status.Value);
 
         if (query.CreatedOnUtcFrom.HasValue)
             merchantQuery = merchantQuery.Where(m => m.CreatedOnUtc >= query.CreatedOnUtcFrom.Value);
@@ -161,7 +161,7 @@ public class MerchantRepository : PlatformDbRepository
         }
 
         if (query.Status.HasValue)
-            countQuery = countQuery.Where(m => (int)m.Status == (int)query.Status.Value);
+            countQuery = countQuery.Where(m => m.Status == query.Status.Value);
 
         var totalCount = await countQuery.CountAsync();
 
