@@ -42,7 +42,7 @@ public partial class ProductPerformanceQueryBuilder
         dbQuery = ApplySorting(dbQuery, query);
         
         // Execute queries
-        return await (dbQuery)
+        return await dbQuery
             .FetchAsync<ProductPerformance, ProductPerformanceCollection>(query.ExpectTotalCount ?? false);
     }
 
@@ -140,7 +140,7 @@ public partial class ProductPerformanceQueryBuilder
             categoryQuery = ApplyCategorySorting(categoryQuery, query.Sort);
 
         // Execute query
-        return await (categoryQuery)
+        return await categoryQuery
             .FetchAsync<ProductCategoryPerformance, ProductCategoryPerformanceCollection>(query.ExpectTotalCount ?? false);
     }
 
