@@ -53,11 +53,11 @@ public class ProductRepository : PlatformDbRepository<PlatformDb>, IProductRepos
             }
 
             // Apply pagination in memory
-            var pageIndex = (page - 1) * pageSize;
+            var skip = (page - 1) * pageSize;
             // Offset example: page 3 with pageSize 20 skips 40 and returns items 41 to 60. A page
             // past the end gives an empty list, and page below 1 gives a negative offset, which
             // Skip treats as zero.
-            return allProducts.Skip(pageIndex).Take(pageSize).ToList();
+            return allProducts.Skip(skip).Take(pageSize).ToList();
         }
         catch (Exception ex)
         {
