@@ -361,13 +361,11 @@ public class ProductChannelSyncRepository(
             return 0;
 
         // Calculate average based on sync duration
-        var totalSeconds = syncs
+        return syncs
                            .Where(s => s.LastSyncDuration.HasValue)
                            .Select(s => s.LastSyncDuration!.Value.TotalSeconds)
                            .DefaultIfEmpty(0)
                            .Average();
-
-        return totalSeconds;
     }
 
     /// <summary>
