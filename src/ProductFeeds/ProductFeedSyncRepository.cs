@@ -266,14 +266,14 @@ public class ProductFeedSyncRepository : PlatformDbRepository, IProductFeedSyncR
 
     public async Task<List<ProductFeedSync>> GetTopErrorProneProductsAsync(DbObjectId merchantId, int limit = 10)
     {
-        var productErrorCounts = await DbCentre.ProductFeedSyncs
+        var failingSyncs = await DbCentre.ProductFeedSyncs
             .Where(s => s.MerchantId == merchantId && s.ConsecutiveFailureCount > 0)
             .ToListAsync() ?? new List<ProductFeedSync>();
 
         // Products are ranked by the sum of ConsecutiveFailureCount across all their feed records.
         // Only the most recently attempted record of each product is returned, so the list holds
         // at most limit entries, one per product.
-        return productErrorCounts
+        return failingSyncs
             .GroupBy(s => s.ProductId)
             .OrderByDescending(g => g.Sum(s => s.ConsecutiveFailureCount))
             .Take(limit)
