@@ -46,7 +46,7 @@ public class AddressRepository(PlatformDb dbCentre, IAppConfig appConfig) : Plat
         // finds addresses of either kind. Purpose is compared by its integer value.
         return await DbCentre.Addresses
             .Where(a => a.OwnerMerchantId == merchantId
-                        && (int)a.AddressPurpose == (int)purpose)
+                        && a.AddressPurpose == purpose)
             .Where(a => a.OwnerContactId == ownerId || a.OwnerCustomerId == ownerId)
             .OrderByDescending(a => a.CreatedOnUtc)
             .ToListAsync();
