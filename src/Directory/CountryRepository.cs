@@ -51,9 +51,7 @@ public class CountryRepository : PlatformDbRepository
           if (countryId.IsNullOrEmpty())
                return null;
 
-          var country = await DbCentre.Countries.Where(c => c.Id == countryId).FetchAsync();
-
-          return country;
+          return await DbCentre.Countries.Where(c => c.Id == countryId).FetchAsync();
 
      }
 }
