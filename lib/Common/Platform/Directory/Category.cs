@@ -22,7 +22,7 @@ public class Category<T> where T : CategoryData
 }
 
 /// <summary>The base of the data that a kind of category carries.</summary>
-// Catalog: "categories" holds the product categories (TorroZo.Biz.Categories.Category).
+// "categories" holds the product categories (TorroZo.Biz.Categories.Category).
 [TorroZo.Restme.MongoDb.DbCollection("category_trees")]
 public class CategoryData
 {

@@ -8,7 +8,7 @@ public class Country
 
     public string Name { get; set; } = "";
 
-    // Catalog: a manufacturer's origin country is searched by this code.
+    // A manufacturer's origin country is searched by this code.
     public string? TwoLetterIsoCode { get; set; }
 
     public CommonRecordStatus Status { get; set; }
