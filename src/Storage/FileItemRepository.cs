@@ -33,11 +33,10 @@ public class FileItemRepository(PlatformDb dbCentre, IAppConfig appConfig)
             return null;
         }
 
-        var id = await DbCentre.LegacyFileItems
-                               .Where(fi => fi.LegacyId == fileItemId)
-                               .Select(fi => fi.Id)
-                               .FetchAsync();
-        return id;
+        return await DbCentre.LegacyFileItems
+                             .Where(fi => fi.LegacyId == fileItemId)
+                             .Select(fi => fi.Id)
+                             .FetchAsync();
     }
 
     public async Task<FileItem?> GetFileItemAsync(DbObjectId id)
