@@ -124,9 +124,7 @@ public class PdfGenerationResultRepository : PlatformDbRepository
                 .DeleteAsync();
         }
         
-        var oldCount = results.Count;
-
-        return oldCount;
+        return results.Count;
     }
 
     public async Task<PdfGenerationStatistics> GetStatisticsAsync(DateTime fromUtc, DateTime toUtc)
