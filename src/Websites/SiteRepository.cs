@@ -26,11 +26,10 @@ public class SiteRepository : PlatformDbRepository
         // surrounding spaces. For example, " ABC " looks up "abc".
         fqdn = fqdn.ToLower().Trim();
 
-        var sites = await DbCentre.Sites.Where(s => s.DefaultDomain != null &&
-                                                    s.DefaultDomain.RootDomainName == fqdn &&
-                                                    s.Status == EntityStatus.Alive)
+        return await DbCentre.Sites.Where(s => s.DefaultDomain != null &&
+                                               s.DefaultDomain.RootDomainName == fqdn &&
+                                               s.Status == EntityStatus.Alive)
             .FetchAsync();
-        return sites;
     }
 
     /// <summary>
