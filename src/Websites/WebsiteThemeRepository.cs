@@ -15,12 +15,10 @@ public class WebsiteThemeRepository(PlatformDb dbCentre, IAppConfig appConfig)
         // Empty ids fail fast instead of querying.
         if (themeId.IsNullOrEmpty()) throw new ArgumentException("invalid theme id", nameof(themeId));
 
-        // Only themes whose Status casts to 10 are returned; any other status yields null, the
+        // Only Published themes are returned; any other status yields null, the
         // same as a missing id, so callers cannot tell the two apart.
-        var theme = await DbCentre.SiteThemes
-                                  .Where(st => st.Id == themeId && (int)st.Status == 10)
-                                  .FetchAsync();
-
-        return theme;
+        return await DbCentre.SiteThemes
+                             .Where(st => st.Id == themeId && st.Status == WebsiteThemeStatus.Published)
+                             .FetchAsync();
     }
 }
