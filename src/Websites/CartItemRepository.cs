@@ -14,8 +14,8 @@ public class CartItemRepository : PlatformDbRepository
     public async Task<List<CartItem>> GetByUserIdAsync(DbObjectId userId, DbObjectId merchantId, TorroZo.Common.Platform.Websites.CartType cartType = TorroZo.Common.Platform.Websites.CartType.Shopping)
     {
         var collection = DbCentre.CartItems
-            .Where(c =>  c.UserId == (DbObjectId?)userId && c.MerchantId == (DbObjectId?)merchantId 
-                                                         && (int)(c.CartType) == (int)cartType);
+            .Where(c =>  c.UserId == userId && c.MerchantId == merchantId 
+                                                         && c.CartType == cartType);
         return await collection.OrderByDescending(c => c.AddedOnUtc).ToListAsync();
     }
     
@@ -25,7 +25,7 @@ public class CartItemRepository : PlatformDbRepository
         // An empty id returns null without querying.
         if(cartItemId.IsNullOrEmpty()) return null;
         var collection = DbCentre.CartItems
-            .Where(c => c.Id == (DbObjectId)cartItemId && c.MerchantId == (DbObjectId?)merchantId);
+            .Where(c => c.Id == cartItemId && c.MerchantId == merchantId);
         return await collection.FetchAsync();
     }
     
@@ -38,10 +38,10 @@ public class CartItemRepository : PlatformDbRepository
         TorroZo.Common.Platform.Websites.CartType cartType = TorroZo.Common.Platform.Websites.CartType.Shopping)
     {
         var collection = DbCentre.CartItems
-            .Where(c => c.UserId == (DbObjectId?)userId &&
-                            c.MerchantId == (DbObjectId?)merchantId &&
-                            c.ProductId == (DbObjectId?)productId &&
-                            (int)c.CartType == (int)cartType);
+            .Where(c => c.UserId == userId &&
+                            c.MerchantId == merchantId &&
+                            c.ProductId == productId &&
+                            c.CartType == cartType);
         // An empty variant id counts the same as no variant.
         if (variantId != null && !variantId.Value.IsNullOrEmpty())
         {
@@ -81,7 +81,7 @@ public class CartItemRepository : PlatformDbRepository
     public async Task<bool> DeleteAsync(DbObjectId cartItemId, DbObjectId merchantId)
     {
         var collection = DbCentre.CartItems
-            .Where(c => c.Id == (DbObjectId)cartItemId && c.MerchantId == (DbObjectId?)merchantId);
+            .Where(c => c.Id == cartItemId && c.MerchantId == merchantId);
         
         var result = await collection.DeleteOneAsync();
         return result.DeletedCount > 0;
@@ -91,8 +91,8 @@ public class CartItemRepository : PlatformDbRepository
     public async Task<bool> ClearCartAsync(DbObjectId userId, DbObjectId merchantId, TorroZo.Common.Platform.Websites.CartType cartType = TorroZo.Common.Platform.Websites.CartType.Shopping)
     {
         var result = await DbCentre.CartItems
-            .Where(c => c.UserId == (DbObjectId?)userId && c.MerchantId == (DbObjectId?)merchantId 
-                                                        && (int)(c.CartType) ==  (int)(cartType))
+            .Where(c => c.UserId == userId && c.MerchantId == merchantId 
+                                                        && c.CartType == cartType)
             .DeleteManyAsync();
         // False also covers a basket that was already empty, so it does not by itself mean the
         // call failed.
@@ -103,8 +103,8 @@ public class CartItemRepository : PlatformDbRepository
     public async Task<int> GetCartItemCountAsync(DbObjectId userId, DbObjectId merchantId, TorroZo.Common.Platform.Websites.CartType cartType = TorroZo.Common.Platform.Websites.CartType.Shopping)
     {
         var count = await DbCentre.CartItems
-            .Where(c => c.UserId == (DbObjectId?)userId && c.MerchantId == (DbObjectId?)merchantId
-                                                        && (int)(c.CartType) ==  (int)(cartType))
+            .Where(c => c.UserId == userId && c.MerchantId == merchantId
+                                                        && c.CartType == cartType)
             .CountAsync();
         // The store's count is narrowed to int here.
         return (int)count;
