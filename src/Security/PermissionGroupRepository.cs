@@ -43,7 +43,7 @@ public class PermissionGroupRepository : PlatformDbRepository
             cacheKey,
             false,
             true,
-            (Func<PermissionGroup, Task<bool>>?)null,
+            null,
             async () =>
             {
                 var entity = await DbCentre.PermissionGroups
@@ -75,7 +75,7 @@ public class PermissionGroupRepository : PlatformDbRepository
             cacheKey,
             false,
             true,
-            (Func<PermissionGroup, Task<bool>>?)null,
+            null,
             async () =>
             {
                 var entity = await DbCentre.PermissionGroups
@@ -106,7 +106,7 @@ public class PermissionGroupRepository : PlatformDbRepository
             cacheKey,
             false,
             true,
-            (Func<List<PermissionGroup>, Task<bool>>?)null,
+            null,
             async () =>
             {
                 var list = await DbCentre.PermissionGroups
