@@ -17,7 +17,7 @@ namespace TorroZo.Data.Platform.Biz.Customers
     /// </summary>
     public class CustomerErasureJobRepository : PlatformDbRepository<PlatformDb>, ICustomerErasureJobRepository, IScopedService, IOEliteService
     {
-        private IMongoCollection<CustomerErasureJob> Collection => ((MongoDbCentre)DbCentre).GetCollection<CustomerErasureJob>("customer_erasure_jobs");
+        private IMongoCollection<CustomerErasureJob> Collection => DbCentre.GetCollection<CustomerErasureJob>("customer_erasure_jobs");
         private ITenantContext _tenantContext;
         private string? CurrentTenantId => _tenantContext.TenantId;
         /// <summary>

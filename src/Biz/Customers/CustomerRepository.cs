@@ -21,7 +21,7 @@ public class CustomerRepository : PlatformDbRepository<PlatformDb>, ICustomerRep
         {
             // An id that cannot be parsed as a DbObjectId throws here and is reported as not found
             // (null).
-            return await ((MongoDbCentre)DbCentre)
+            return await DbCentre
                 .GetMongoDbCollection<Customer>("customers")
                 .FindOneAsync(e => e.Id == new DbObjectId(id));
         }
@@ -36,7 +36,7 @@ public class CustomerRepository : PlatformDbRepository<PlatformDb>, ICustomerRep
     {
         try
         {
-            return await ((MongoDbCentre)DbCentre)
+            return await DbCentre
                 .GetMongoDbCollection<Customer>("customers")
                 .FindOneAsync(e => e.Email == email);
         }
@@ -56,7 +56,7 @@ public class CustomerRepository : PlatformDbRepository<PlatformDb>, ICustomerRep
     {
         try
         {
-            var customers = (await ((MongoDbCentre)DbCentre)
+            var customers = (await DbCentre
                 .GetMongoDbCollection<Customer>("customers")
                 .FindAsync(e => true))
                 .ToList();
@@ -93,7 +93,7 @@ public class CustomerRepository : PlatformDbRepository<PlatformDb>, ICustomerRep
     {
         try
         {
-            await ((MongoDbCentre)DbCentre)
+            await DbCentre
                 .GetMongoDbCollection<Customer>("customers")
                 .InsertOneAsync(customer);
 
@@ -116,7 +116,7 @@ public class CustomerRepository : PlatformDbRepository<PlatformDb>, ICustomerRep
         {
             // The replace's match count is not checked, so true is returned even when no customer
             // has this Id.
-            await ((MongoDbCentre)DbCentre)
+            await DbCentre
                 .GetMongoDbCollection<Customer>("customers")
                 .ReplaceOneAsync(e => e.Id == customer.Id, customer);
             return true;
@@ -133,7 +133,7 @@ public class CustomerRepository : PlatformDbRepository<PlatformDb>, ICustomerRep
         try
         {
             // Returns true whether or not a document matched; only an exception gives false.
-            await ((MongoDbCentre)DbCentre)
+            await DbCentre
                 .GetMongoDbCollection<Customer>("customers")
                 .DeleteOneAsync(e => e.Id == new DbObjectId(id));
             return true;

@@ -24,7 +24,7 @@ namespace TorroZo.Data.Platform.Biz.Payments
             {
                 // Any exception, including one from building the id, is logged and answered with
                 // null, so null does not tell "not found" from "failed".
-                var collection = ((MongoDbCentre)DbCentre).GetMongoDbCollection<Payment>("payments_domain");
+                var collection = DbCentre.GetMongoDbCollection<Payment>("payments_domain");
                 return await collection.FindOneAsync(e => e.Id == new DbObjectId(id));
             }
             catch (Exception ex)
@@ -38,7 +38,7 @@ namespace TorroZo.Data.Platform.Biz.Payments
         {
             try
             {
-                var allPayments = await ((MongoDbCentre)DbCentre)
+                var allPayments = await DbCentre
                     .GetMongoDbCollection<Payment>("payments_domain")
                     .FindAsync(e => true);
 
@@ -73,7 +73,7 @@ namespace TorroZo.Data.Platform.Biz.Payments
         {
             try
             {
-                var collection = ((MongoDbCentre)DbCentre).GetMongoDbCollection<Payment>("payments_domain");
+                var collection = DbCentre.GetMongoDbCollection<Payment>("payments_domain");
                 return await collection.FindOneAsync(e => e.OrderId == orderId);
             }
             catch (Exception ex)
@@ -87,7 +87,7 @@ namespace TorroZo.Data.Platform.Biz.Payments
         {
             try
             {
-                var collection = ((MongoDbCentre)DbCentre).GetMongoDbCollection<Payment>("payments_domain");
+                var collection = DbCentre.GetMongoDbCollection<Payment>("payments_domain");
                 await collection.InsertOneAsync(payment);
                 return payment;
             }
@@ -102,7 +102,7 @@ namespace TorroZo.Data.Platform.Biz.Payments
         {
             try
             {
-                var collection = ((MongoDbCentre)DbCentre).GetMongoDbCollection<Payment>("payments_domain");
+                var collection = DbCentre.GetMongoDbCollection<Payment>("payments_domain");
                 // The caller's object is stamped before the replace, so it carries the new
                 // UpdatedAt even when the replace fails.
                 payment.UpdatedAt = DateTime.UtcNow;
@@ -119,7 +119,7 @@ namespace TorroZo.Data.Platform.Biz.Payments
         {
             try
             {
-                var collection = ((MongoDbCentre)DbCentre).GetMongoDbCollection<Payment>("payments_domain");
+                var collection = DbCentre.GetMongoDbCollection<Payment>("payments_domain");
                 var result = await collection.DeleteOneAsync(e => e.Id == new DbObjectId(id));
                 // A missing id and a failure both give false; true means at least one document was
                 // removed.

@@ -21,7 +21,7 @@ public class TenantRepository
         {
             // A malformed id that DbObjectId cannot parse lands in the catch and yields null, the
             // same as a missing tenant.
-            return await ((MongoDbCentre)DbCentre)
+            return await DbCentre
                           .GetMongoDbCollection<TorroZo.Biz.Tenant.Tenant>("tenants")
                           .FindOneAsync(e => e.Id == new DbObjectId(id));
         }
@@ -38,7 +38,7 @@ public class TenantRepository
         {
             // Reads every tenant document into memory and does search and paging client-side, so
             // cost grows with the whole collection, not the page size.
-            var tenants = (await ((MongoDbCentre)DbCentre)
+            var tenants = (await DbCentre
                                 .GetMongoDbCollection<TorroZo.Biz.Tenant.Tenant>("tenants")
                                 .FindAsync(e => true))
                          .ToList();
@@ -75,7 +75,7 @@ public class TenantRepository
     {
         try
         {
-            await ((MongoDbCentre)DbCentre)
+            await DbCentre
                  .GetMongoDbCollection<TorroZo.Biz.Tenant.Tenant>("tenants")
                  .InsertOneAsync(tenant);
 
@@ -94,7 +94,7 @@ public class TenantRepository
         try
         {
             // True only when a stored tenant matched the Id.
-            return await ((MongoDbCentre)DbCentre)
+            return await DbCentre
                  .GetMongoDbCollection<TorroZo.Biz.Tenant.Tenant>("tenants")
                  .ReplaceOneAsync(e => e.Id == tenant.Id, tenant);
         }
@@ -109,7 +109,7 @@ public class TenantRepository
     {
         try
         {
-            await ((MongoDbCentre)DbCentre)
+            await DbCentre
                  .GetMongoDbCollection<TorroZo.Biz.Tenant.Tenant>("tenants")
                  .DeleteOneAsync(e => e.Id == new DbObjectId(id));
 

@@ -25,7 +25,7 @@ namespace TorroZo.Data.Platform.Biz.Users
         {
             try
             {
-                var col = (DbCentre as MongoDbCentre)!.GetMongoDbCollection<User>("users");
+                var col = DbCentre.GetMongoDbCollection<User>("users");
                 // The id is converted inside the try, so any exception raised while building it is
                 // logged and yields null like a failed query.
                 return await col.FindOneAsync(e => e.Id == new DbObjectId(id));
@@ -41,7 +41,7 @@ namespace TorroZo.Data.Platform.Biz.Users
         {
             try
             {
-                var col = (DbCentre as MongoDbCentre)!.GetMongoDbCollection<User>("users");
+                var col = DbCentre.GetMongoDbCollection<User>("users");
                 return await col.FindOneAsync(e => e.Username == username);
             }
             catch (Exception ex)
@@ -55,7 +55,7 @@ namespace TorroZo.Data.Platform.Biz.Users
         {
             try
             {
-                var col = (DbCentre as MongoDbCentre)!.GetMongoDbCollection<User>("users");
+                var col = DbCentre.GetMongoDbCollection<User>("users");
                 return await col.FindOneAsync(e => e.Email == email);
             }
             catch (Exception ex)
@@ -69,7 +69,7 @@ namespace TorroZo.Data.Platform.Biz.Users
         {
             try
             {
-                var col = (DbCentre as MongoDbCentre)!.GetMongoDbCollection<User>("users");
+                var col = DbCentre.GetMongoDbCollection<User>("users");
                 
                 // Fetch all users
                 var allUsers = (await col.FindAsync(e => true)).ToList();
@@ -107,7 +107,7 @@ namespace TorroZo.Data.Platform.Biz.Users
         {
             try
             {
-                var col = (DbCentre as MongoDbCentre)!.GetMongoDbCollection<User>("users");
+                var col = DbCentre.GetMongoDbCollection<User>("users");
                 await col.InsertOneAsync(user);
                 return user;
             }
@@ -124,7 +124,7 @@ namespace TorroZo.Data.Platform.Biz.Users
         {
             try
             {
-                var col = (DbCentre as MongoDbCentre)!.GetMongoDbCollection<User>("users");
+                var col = DbCentre.GetMongoDbCollection<User>("users");
                 await col.ReplaceOneAsync(e => e.Id == user.Id, user);
                 // True only means the replace did not throw, not that a user with this id existed
                 // and was replaced.
@@ -141,7 +141,7 @@ namespace TorroZo.Data.Platform.Biz.Users
         {
             try
             {
-                var col = (DbCentre as MongoDbCentre)!.GetMongoDbCollection<User>("users");
+                var col = DbCentre.GetMongoDbCollection<User>("users");
                 await col.DeleteOneAsync(e => e.Id == new DbObjectId(id));
                 // True only means the delete did not throw, even when no user had this id.
                 return true;
