@@ -119,7 +119,7 @@ public class RoleRepository : PlatformDbRepository<PlatformDb>, IRoleRepository
         }
         catch (Exception ex)
         {
-            AppConfig.LogError(ex, "Error updating role: {Id}", (object)role.Id);
+            AppConfig.LogError(ex, "Error updating role: {Id}", role.Id);
             return false;
         }
     }
