@@ -119,7 +119,7 @@ public class SearchRepository : PlatformDbRepository
         // not depend on case. An empty prefix matches every active suggestion.
         var normalizedPrefix = queryPrefix.ToLowerInvariant().Trim();
         
-        var suggestions = await DbCentre.SearchSuggestions
+        return await DbCentre.SearchSuggestions
             .Where(s => s.OwnerMerchantId == merchantId)
             .Where(s => s.IsActive == true)
             .Where(s => s.NormalizedSuggestion.StartsWith(normalizedPrefix))
@@ -127,8 +127,6 @@ public class SearchRepository : PlatformDbRepository
             .ThenByDescending(s => s.UseCount)
             .Take(limit)
             .ToListAsync();
-
-        return suggestions;
     }
 
     /// <summary>
