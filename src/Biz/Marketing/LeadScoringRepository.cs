@@ -130,7 +130,7 @@ public class LeadScoringRepository : PlatformDbRepository
             .Limit(pageSize)
             .FetchAsync();
 
-        return ((List<LeadScoringRule>)(object)rules, totalCount);
+        return (rules, totalCount);
     }
 
     /// <summary>
@@ -221,7 +221,7 @@ public class LeadScoringRepository : PlatformDbRepository
             .Limit(pageSize)
             .FetchAsync();
 
-        return ((List<LeadNurturingCampaign>)(object)campaigns, totalCount);
+        return (campaigns, totalCount);
     }
 
     /// <summary>
