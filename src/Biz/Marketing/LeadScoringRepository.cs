@@ -29,12 +29,10 @@ public class LeadScoringRepository : PlatformDbRepository
     {
         // The merchant filter makes a lead belonging to another merchant come back as null, the
         // same as a missing one.
-        var score = await DbCentre
+        return await DbCentre
             .LeadScores
             .Where(s => s.LeadId == leadId && s.OwnerMerchantId == merchantId)
             .FetchAsync();
-
-        return score;
     }
 
     /// <summary>
@@ -86,12 +84,10 @@ public class LeadScoringRepository : PlatformDbRepository
     /// </summary>
     public async Task<LeadScoringRule?> GetRuleByIdAsync(DbObjectId id, DbObjectId merchantId)
     {
-        var rule = await DbCentre
+        return await DbCentre
             .LeadScoringRules
             .Where(r => r.Id == id && r.OwnerMerchantId == merchantId)
             .FetchAsync();
-
-        return rule;
     }
 
     /// <summary>
@@ -186,12 +182,10 @@ public class LeadScoringRepository : PlatformDbRepository
     /// </summary>
     public async Task<LeadNurturingCampaign?> GetCampaignByIdAsync(DbObjectId id, DbObjectId merchantId)
     {
-        var campaign = await DbCentre
+        return await DbCentre
             .LeadNurturingCampaigns
             .Where(c => c.Id == id && c.OwnerMerchantId == merchantId)
             .FetchAsync();
-
-        return campaign;
     }
 
     /// <summary>

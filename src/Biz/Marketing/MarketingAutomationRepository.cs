@@ -53,7 +53,7 @@ namespace TorroZo.Data.Platform.Biz.Marketing
             var skip = (page - 1) * pageSize;
             // A null or empty tags array applies no tag filter; otherwise an automation matches if
             // it shares at least one tag.
-            var automations = await DbCentre.MarketingAutomations
+            return await DbCentre.MarketingAutomations
                 .Where(a => a.OwnerMerchantId == merchantId 
                            && (status == null || a.Status == status)
                            && (automationType == null || a.TriggerType == automationType)
@@ -62,8 +62,6 @@ namespace TorroZo.Data.Platform.Biz.Marketing
                 .Skip(skip)
                 .Take(pageSize)
                 .ToListAsync();
-
-            return automations;
         }
 
         /// <summary>
@@ -77,14 +75,12 @@ namespace TorroZo.Data.Platform.Biz.Marketing
         {
             // This filter must stay identical to the one in GetPagedAsync, or the total will not
             // match the pages.
-            var count = await DbCentre.MarketingAutomations
+            return await DbCentre.MarketingAutomations
                 .Where(a => a.OwnerMerchantId == merchantId 
                            && (status == null || a.Status == status)
                            && (automationType == null || a.TriggerType == automationType)
                            && (tags == null || tags.Length == 0 || (a.Tags != null && a.Tags.Any(t => tags.Contains(t)))))
                 .CountAsync();
-
-            return count;
         }
 
         /// <summary>
@@ -93,11 +89,9 @@ namespace TorroZo.Data.Platform.Biz.Marketing
         public async Task<MarketingAutomation> GetByIdAsync(DbObjectId id, DbObjectId merchantId)
         {
             // The merchant check means an id owned by another merchant finds nothing.
-            var automation = await DbCentre.MarketingAutomations
+            return await DbCentre.MarketingAutomations
                 .Where(a => a.Id == id && a.OwnerMerchantId == merchantId)
                 .FetchAsync();
-
-            return automation;
         }
 
         /// <summary>
@@ -129,11 +123,9 @@ namespace TorroZo.Data.Platform.Biz.Marketing
         public async Task<List<MarketingAutomation>> GetActiveAutomationsAsync(DbObjectId merchantId)
         {
             // Returns every match at once, with no paging or sort order.
-            var automations = await DbCentre.MarketingAutomations
+            return await DbCentre.MarketingAutomations
                 .Where(a => a.OwnerMerchantId == merchantId && a.Status == AutomationStatus.Active)
                 .ToListAsync();
-
-            return automations;
         }
     }
 }
