@@ -103,11 +103,10 @@ public class SocialMediaRepository : PlatformDbRepository
 
     public async Task<List<SocialMediaAccount>> GetAccountsAsync(DbObjectId merchantId)
     {
-        var items = await DbCentre.SocialMediaAccounts
+        return await DbCentre.SocialMediaAccounts
             .Where(a => a.OwnerMerchantId == merchantId)
             .OrderBy(a => a.Platform)
             .FetchAsync();
-        return items.Cast<SocialMediaAccount>().ToList();
     }
 
     public async Task<bool> DisconnectAccountAsync(DbObjectId id, DbObjectId merchantId)
