@@ -110,7 +110,7 @@ public class CampaignRepository : PlatformDbRepository<PlatformDb>, ICampaignRep
         try
         {
             var collection = DbCentre.GetMongoDbCollection<Campaign>("campaigns");
-            var result = await collection.ReplaceOneAsync(
+            await collection.ReplaceOneAsync(
                 e => e.Id == campaign.Id, campaign);
             return true;
         }
